@@ -1,0 +1,1061 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Resources;
+
+namespace App.Patching
+{
+	internal static partial class ArchiveRewriter2
+	{
+		private static byte[] RewriteVersionedTable(byte[] data)
+		{
+			if (!HasLegacyIndex || data == null || data.Length < 36)
+			{
+				return data;
+			}
+			int num = BitConverter.ToInt32(data, 4);
+			if (num < 1 || num > 64)
+			{
+				return data;
+			}
+			// Table layout: a 20-byte header with the section count at offset 4, count+1 ascending
+			// end offsets from offset 20, then count section ids, then the section bodies.
+			// Example: 3 sections put the ids at 36 and the data at 48.
+			int num2 = 20 + 4 * (num + 1);
+			int num3 = num2 + 4 * num;
+			if (num3 > data.Length)
+			{
+				return data;
+			}
+			int[] array = new int[num + 1];
+			int[] array2 = new int[num];
+			for (int i = 0; i <= num; i++)
+			{
+				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				// Offsets must stay inside the data and never decrease, and the first and last
+				// must bound the body exactly; otherwise the input is returned unchanged.
+				if (array[i] < num3 || array[i] > data.Length || (i > 0 && array[i] < array[i - 1]))
+				{
+					return data;
+				}
+			}
+			if (array[0] != num3 || array[num] != data.Length)
+			{
+				return data;
+			}
+			int num4 = -1;
+			for (int j = 0; j < num; j++)
+			{
+				array2[j] = BitConverter.ToInt32(data, num2 + j * 4);
+				int num5 = array[j + 1] - array[j];
+				if (num5 >= 49)
+				{
+					uint num6 = BitConverter.ToUInt32(data, array[j]);
+					// A point table whose size is exactly a 4-byte count plus 9 bytes per point.
+					// Example: 5 points take 49 bytes, which is where the 49-byte minimum comes
+					// from.
+					if (num6 >= 5u && num6 <= 100000u && 4 + num6 * 9 == num5)
+					{
+						// Two candidate sections make the target ambiguous, so nothing is changed.
+						if (num4 >= 0)
+						{
+							return data;
+						}
+						num4 = j;
+					}
+				}
+			}
+			if (num4 < 0)
+			{
+				return data;
+			}
+			List<byte[]> list = new List<byte[]>(num);
+			for (int k = 0; k < num; k++)
+			{
+				byte[] array3 = CopySegment(data, array[k], array[k + 1] - array[k]);
+				if (k == num4)
+				{
+					// The extra 8 bytes are appended as zeros.
+					Array.Resize(ref array3, array3.Length + 8);
+				}
+				list.Add(array3);
+			}
+			return BuildTable(data, array2, list);
+		}
+
+		private static byte[] RewriteFlaggedTable(byte[] data)
+		{
+			if (!HasLegacyIndex || data == null || data.Length < 80)
+			{
+				return data;
+			}
+			int num = BitConverter.ToInt32(data, 4);
+			if (num < 6 || num > 12)
+			{
+				return data;
+			}
+			int num2 = 20 + 4 * (num + 1);
+			int num3 = num2 + 4 * num;
+			if (num3 > data.Length)
+			{
+				return data;
+			}
+			int[] array = new int[num + 1];
+			int[] array2 = new int[num];
+			bool flag = false;
+			int num4 = -1;
+			for (int i = 0; i <= num; i++)
+			{
+				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				if (array[i] < num3 || array[i] > data.Length || (i > 0 && array[i] < array[i - 1]))
+				{
+					return data;
+				}
+			}
+			if (array[0] != num3 || array[num] != data.Length)
+			{
+				return data;
+			}
+			for (int j = 0; j < num; j++)
+			{
+				array2[j] = BitConverter.ToInt32(data, num2 + j * 4);
+				// Id 40070 must be present somewhere before any section is replaced.
+				flag |= array2[j] == 40070;
+				int num5 = array[j + 1] - array[j];
+				if ((array2[j] != 12000 && array2[j] != 40001) || num5 != 24)
+				{
+					continue;
+				}
+				bool flag2 = true;
+				// A 24-byte section of id 12000 or 40001 qualifies only if everything after its
+				// first two words is zero.
+				for (int k = array[j] + 8; k < array[j + 1]; k++)
+				{
+					flag2 &= data[k] == 0;
+				}
+				if (flag2)
+				{
+					if (num4 >= 0)
+					{
+						return data;
+					}
+					num4 = j;
+				}
+			}
+			if (!(flag && num4 >= 0))
+			{
+				return data;
+			}
+			int num6 = array[num4];
+			// Its two non-zero leading words are each written twice into the 57-byte replacement
+			// at offsets 12/20 and 24/32.
+			uint num7 = BitConverter.ToUInt32(data, num6);
+			uint num8 = BitConverter.ToUInt32(data, num6 + 4);
+			if (num7 == 0 || num8 == 0)
+			{
+				return data;
+			}
+			byte[] array3 = new byte[57];
+			array3[0] = 5;
+			Buffer.BlockCopy(BitConverter.GetBytes(num7), 0, array3, 12, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(num7), 0, array3, 20, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(num8), 0, array3, 24, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(num8), 0, array3, 32, 4);
+			array3[44] = 12;
+			array3[45] = 68;
+			array3[46] = 68;
+			array3[47] = 68;
+			array3[48] = 72;
+			List<byte[]> list = new List<byte[]>(num);
+			for (int l = 0; l < num; l++)
+			{
+				list.Add((l == num4) ? array3 : CopySegment(data, array[l], array[l + 1] - array[l]));
+			}
+			byte[] array4 = BuildTable(data, array2, list);
+			// Overwrites header offset 16 after rebuilding, so BuildTable's copy of that field is
+			// replaced.
+			Buffer.BlockCopy(BitConverter.GetBytes(3), 0, array4, 16, 4);
+			return array4;
+		}
+
+		private static byte[] RewriteOrderedTable(byte[] data)
+		{
+			if (data == null || data.Length < 36)
+			{
+				return data;
+			}
+			int num = BitConverter.ToInt32(data, 4);
+			if (num < 1 || num > 64)
+			{
+				return data;
+			}
+			int num2 = 20 + 4 * (num + 1);
+			int num3 = num2 + 4 * num;
+			if (num3 > data.Length)
+			{
+				return data;
+			}
+			int[] array = new int[num + 1];
+			int[] array2 = new int[num];
+			for (int i = 0; i <= num; i++)
+			{
+				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
+			}
+			if (array[0] != num3 || array[num] != data.Length)
+			{
+				return data;
+			}
+			int num4 = -1;
+			for (int j = 0; j < num; j++)
+			{
+				if (array[j] > array[j + 1])
+				{
+					return data;
+				}
+				array2[j] = BitConverter.ToInt32(data, num2 + j * 4);
+				int num5 = array[j + 1] - array[j];
+				// When several sections match, the last one wins, unlike the stricter methods that
+				// reject duplicates.
+				if (array2[j] == 30 && (num5 == 22 || num5 == 49))
+				{
+					num4 = j;
+				}
+			}
+			if (num4 < 0)
+			{
+				return data;
+			}
+			List<byte[]> list = new List<byte[]>();
+			for (int k = 0; k < num; k++)
+			{
+				byte[] array3 = CopySegment(data, array[k], array[k + 1] - array[k]);
+				if (k == num4)
+				{
+					Array.Resize(ref array3, array3.Length + 8);
+				}
+				list.Add(array3);
+			}
+			return BuildTable(data, array2, list);
+		}
+
+		/// <summary>
+		/// Writes a fresh table: the header is copied from data with total size, count and the
+		/// id-array offset refreshed, then cumulative end offsets, ids and bodies. Sections must
+		/// line up one-to-one with sectionIds.
+		/// </summary>
+		private static byte[] BuildTable(byte[] data, int[] sectionIds, List<byte[]> sections)
+		{
+			int num = sectionIds.Length;
+			int num2 = 20 + 4 * (num + 1) + 4 * num;
+			int num3 = num2;
+			foreach (byte[] item in sections)
+			{
+				num3 += item.Length;
+			}
+			using (MemoryStream memoryStream = new MemoryStream())
+			{
+				byte[] array = new byte[20];
+				Buffer.BlockCopy(data, 0, array, 0, 20);
+				Buffer.BlockCopy(BitConverter.GetBytes(num3), 0, array, 0, 4);
+				Buffer.BlockCopy(BitConverter.GetBytes(num), 0, array, 4, 4);
+				Buffer.BlockCopy(BitConverter.GetBytes(20 + 4 * (num + 1)), 0, array, 12, 4);
+				memoryStream.Write(array, 0, array.Length);
+				int num4 = num2;
+				WriteUInt32(memoryStream, (uint)num4);
+				foreach (byte[] item2 in sections)
+				{
+					num4 += item2.Length;
+					WriteUInt32(memoryStream, (uint)num4);
+				}
+				foreach (int num5 in sectionIds)
+				{
+					WriteUInt32(memoryStream, (uint)num5);
+				}
+				foreach (byte[] item3 in sections)
+				{
+					memoryStream.Write(item3, 0, item3.Length);
+				}
+				return memoryStream.ToArray();
+			}
+		}
+
+		/// <summary>
+		/// Fills missing samples in place, in three passes: a cubic estimate for isolated gaps,
+		/// linear fill for gap runs, then interpolation or extrapolation for what remains. The
+		/// layout is a 4-byte count, then 8 bytes per point. The first and last points are never
+		/// filled by the first two passes.
+		/// </summary>
+		private static void SmoothCurveValues(byte[] data)
+		{
+			if (data == null || data.Length < 31)
+			{
+				return;
+			}
+			int num = BitConverter.ToInt32(data, 0);
+			if (num < 5 || num > 100000 || data.Length < 4 + num * 9)
+			{
+				return;
+			}
+			byte[] array = (byte[])data.Clone();
+			for (int i = 2; i < num - 2; i++)
+			{
+				for (int j = 0; j < 2; j++)
+				{
+					int num2 = 4 + i * 8 + j * 4;
+					// The value 2 marks a missing sample; each point holds two 4-byte channels, so
+					// the same channel of the next point is 8 bytes on.
+					if (BitConverter.ToInt32(array, num2) != 2)
+					{
+						continue;
+					}
+					int num3 = BitConverter.ToInt32(array, num2 - 16);
+					int num4 = BitConverter.ToInt32(array, num2 - 8);
+					int num5 = BitConverter.ToInt32(array, num2 + 8);
+					int num6 = BitConverter.ToInt32(array, num2 + 16);
+					// Only a sample whose four neighbours are all real values is replaced; any
+					// neighbour equal to 2 leaves it for the gap passes below.
+					if (num3 != 2 && num4 != 2 && num5 != 2 && num6 != 2)
+					{
+						// Four-point midpoint estimate (-a + 9b + 9c - d) / 16 from the values two
+						// and one slot away on each side. Reads come from the clone so earlier
+						// writes in this pass never feed later estimates.
+						long num7 = (-(long)num3 + 9 * (long)num4 + 9 * (long)num5 - num6) / 16;
+						if (num7 >= int.MinValue && num7 <= int.MaxValue)
+						{
+							Buffer.BlockCopy(BitConverter.GetBytes((int)num7), 0, data, num2, 4);
+						}
+					}
+				}
+			}
+			for (int k = 0; k < 2; k++)
+			{
+				int i = 1;
+				while (i < num - 1)
+				{
+					int num8 = 4 + i * 8 + k * 4;
+					if (BitConverter.ToInt32(data, num8) != 2)
+					{
+						i++;
+						continue;
+					}
+					int num9 = i;
+					for (; i < num - 1; i++)
+					{
+						num8 = 4 + i * 8 + k * 4;
+						if (BitConverter.ToInt32(data, num8) != 2)
+						{
+							break;
+						}
+					}
+					int num10 = i - 1;
+					// Runs of one sample are skipped here and left to the single-point pass below.
+					if (num9 == num10)
+					{
+						continue;
+					}
+					int num11 = 4 + (num9 - 1) * 8 + k * 4;
+					int num12 = 4 + (num10 + 1) * 8 + k * 4;
+					int num13 = BitConverter.ToInt32(data, num11);
+					int num14 = BitConverter.ToInt32(data, num12);
+					if (num13 != 2 && num14 != 2)
+					{
+						// Linear fill across a run of missing samples between two known ends.
+						// Example: ends 10 and 40 with two gaps give divisor 3, so the gaps become
+						// 20 and 30.
+						int num15 = num10 - num9 + 2;
+						for (int l = num9; l <= num10; l++)
+						{
+							long num16 = (long)num13 + ((long)num14 - (long)num13) * (l - num9 + 1) / num15;
+							int num17 = 4 + l * 8 + k * 4;
+							Buffer.BlockCopy(BitConverter.GetBytes((int)num16), 0, data, num17, 4);
+						}
+					}
+				}
+			}
+			for (int m = 0; m < 2; m++)
+			{
+				for (int n = 0; n < num; n++)
+				{
+					int num18 = 4 + n * 8 + m * 4;
+					if (BitConverter.ToInt32(data, num18) != 2)
+					{
+						continue;
+					}
+					int num19 = -1;
+					int num20 = -1;
+					// Looks up to 8 points away on each side for the nearest known sample on the
+					// same channel.
+					for (int num21 = 1; num21 <= 8; num21++)
+					{
+						if (num19 < 0 && n - num21 >= 0 && BitConverter.ToInt32(data, 4 + (n - num21) * 8 + m * 4) != 2)
+						{
+							num19 = n - num21;
+						}
+						if (num20 < 0 && n + num21 < num && BitConverter.ToInt32(data, 4 + (n + num21) * 8 + m * 4) != 2)
+						{
+							num20 = n + num21;
+						}
+					}
+					long num22;
+					if (num19 >= 0 && num20 >= 0)
+					{
+						int num23 = BitConverter.ToInt32(data, 4 + num19 * 8 + m * 4);
+						int num24 = BitConverter.ToInt32(data, 4 + num20 * 8 + m * 4);
+						num22 = (long)num23 + ((long)num24 - (long)num23) * (n - num19) / (num20 - num19);
+					}
+					else if (num20 >= 0 && num20 + 1 < num)
+					{
+						int num25 = BitConverter.ToInt32(data, 4 + num20 * 8 + m * 4);
+						int num26 = BitConverter.ToInt32(data, 4 + (num20 + 1) * 8 + m * 4);
+						if (num26 == 2)
+						{
+							continue;
+						}
+						// With no known value before, extrapolates backwards from the slope
+						// between the next two known points. Example: 50 then 60, two slots back,
+						// gives 50 - 10*2 = 30.
+						num22 = (long)num25 - (long)(num26 - num25) * (long)(num20 - n);
+					}
+					else
+					{
+						if (num19 <= 0)
+						{
+							continue;
+						}
+						int num27 = BitConverter.ToInt32(data, 4 + num19 * 8 + m * 4);
+						int num28 = BitConverter.ToInt32(data, 4 + (num19 - 1) * 8 + m * 4);
+						if (num28 == 2)
+						{
+							continue;
+						}
+						// With no known value after, extrapolates forwards from the last two
+						// points. A left neighbour at index 0 has no earlier point, so it is
+						// skipped.
+						num22 = (long)num27 + (long)(num27 - num28) * (long)(n - num19);
+					}
+					// Results outside the int range are dropped and the marker stays in place.
+					if (num22 >= int.MinValue && num22 <= int.MaxValue)
+					{
+						Buffer.BlockCopy(BitConverter.GetBytes((int)num22), 0, data, num18, 4);
+					}
+				}
+			}
+		}
+
+		private static byte[] RebuildHintTable(byte[] data)
+		{
+			if (data == null || data.Length < 36)
+			{
+				return data;
+			}
+			int num = BitConverter.ToInt32(data, 4);
+			if (num < 1 || num > 64)
+			{
+				return data;
+			}
+			int num2 = 20 + 4 * (num + 1);
+			int num3 = num2 + 4 * num;
+			if (num3 > data.Length)
+			{
+				return data;
+			}
+			int[] array = new int[num + 1];
+			int[] array2 = new int[num];
+			int num4 = -1;
+			bool flag = false;
+			for (int i = 0; i <= num; i++)
+			{
+				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				if (array[i] < num3 || array[i] > data.Length || (i > 0 && array[i] < array[i - 1]))
+				{
+					return data;
+				}
+			}
+			for (int j = 0; j < num; j++)
+			{
+				array2[j] = BitConverter.ToInt32(data, num2 + j * 4);
+				if (array2[j] == 100)
+				{
+					num4 = j;
+				}
+				if (array2[j] == 14001)
+				{
+					flag = true;
+				}
+			}
+			if (!flag || num4 < 0)
+			{
+				return data;
+			}
+			// Proceeds only on the exact six-section id sequence; the earlier id-100 and 14001
+			// checks are implied by it.
+			if (!(num == 6 && array2[0] == 10 && array2[1] == 20 && array2[2] == 30 && array2[3] == 100 && array2[4] == 12000 && array2[5] == 14001))
+			{
+				return data;
+			}
+			List<byte[]> list = new List<byte[]>();
+			for (int k = 0; k < num; k++)
+			{
+				int num5 = array[k + 1] - array[k];
+				byte[] array3 = new byte[num5];
+				Buffer.BlockCopy(data, array[k], array3, 0, num5);
+				if (k == num4)
+				{
+					Array.Resize(ref array3, array3.Length + 8);
+				}
+				if (array2[k] == 30 && array3.Length >= 4)
+				{
+					uint num6 = BitConverter.ToUInt32(array3, 0);
+					if (num6 != 0)
+					{
+						// In the id-30 section, decrements a non-zero leading counter by one; zero
+						// stays zero.
+						Buffer.BlockCopy(BitConverter.GetBytes(num6 - 1), 0, array3, 0, 4);
+					}
+				}
+				list.Add(array3);
+			}
+			using (MemoryStream memoryStream = new MemoryStream())
+			{
+				byte[] array4 = new byte[20];
+				Buffer.BlockCopy(data, 0, array4, 0, 20);
+				// The rebuild matches BuildTable except that header offsets 4 and 12 are kept as
+				// copied, which holds only because the count does not change.
+				int num7 = 20 + 4 * (num + 1) + 4 * num;
+				foreach (byte[] item in list)
+				{
+					num7 += item.Length;
+				}
+				Buffer.BlockCopy(BitConverter.GetBytes(num7), 0, array4, 0, 4);
+				memoryStream.Write(array4, 0, array4.Length);
+				int num8 = 20 + 4 * (num + 1) + 4 * num;
+				WriteUInt32(memoryStream, (uint)num8);
+				foreach (byte[] item2 in list)
+				{
+					num8 += item2.Length;
+					WriteUInt32(memoryStream, (uint)num8);
+				}
+				foreach (int num9 in array2)
+				{
+					WriteUInt32(memoryStream, (uint)num9);
+				}
+				foreach (byte[] item3 in list)
+				{
+					memoryStream.Write(item3, 0, item3.Length);
+				}
+				return memoryStream.ToArray();
+			}
+		}
+
+		private static byte[] BuildFixedHeaderTable(byte[] data)
+		{
+			if (data == null || data.Length < 80)
+			{
+				return data;
+			}
+			int num = BitConverter.ToInt32(data, 4);
+			if (num != 5)
+			{
+				return data;
+			}
+			int num2 = 44;
+			int[] array = new int[num];
+			int[] array2 = new int[num + 1];
+			for (int i = 0; i <= num; i++)
+			{
+				array2[i] = BitConverter.ToInt32(data, 20 + i * 4);
+			}
+			for (int j = 0; j < num; j++)
+			{
+				array[j] = BitConverter.ToInt32(data, num2 + j * 4);
+			}
+			// A five-section layout ending in 16015 gets a four-byte zero section inserted as the
+			// second entry and becomes six sections. Note that the id list given puts 12000 fifth
+			// while the zero body is second.
+			int[] array3 = new int[5] { 10, 20, 30, 100, 16015 };
+			int[] array4 = new int[5] { 4, 4, 8, 4, 4 };
+			bool flag = true;
+			for (int k = 0; k < num; k++)
+			{
+				if (array[k] != array3[k] || array2[k + 1] - array2[k] != array4[k])
+				{
+					flag = false;
+				}
+			}
+			if (flag)
+			{
+				return BuildTable(data, new int[6] { 10, 20, 30, 100, 12000, 16015 }, new List<byte[]>
+				{
+					CopySegment(data, array2[0], 4),
+					new byte[4],
+					CopySegment(data, array2[1], 4),
+					CopySegment(data, array2[2], 8),
+					CopySegment(data, array2[3], 4),
+					CopySegment(data, array2[4], 4)
+				});
+			}
+			int[] array5 = new int[5] { 10, 20, 30, 100, 12000 };
+			int[] array6 = new int[5] { 4, 4, 8, 4, 4 };
+			for (int l = 0; l < num; l++)
+			{
+				if (array[l] != array5[l] || array2[l + 1] - array2[l] != array6[l])
+				{
+					return data;
+				}
+			}
+			// The other accepted layout keeps only the first and fifth bodies; zero bodies take
+			// their places and a new last section holds the value 3.
+			List<byte[]> list = new List<byte[]>
+			{
+				CopySegment(data, array2[0], 4),
+				new byte[4],
+				new byte[4],
+				new byte[8],
+				CopySegment(data, array2[4], 4),
+				BitConverter.GetBytes(3)
+			};
+			int[] array7 = new int[6] { 10, 20, 30, 100, 12000, 16015 };
+			int num3 = array7.Length;
+			int num4 = 20 + 4 * (num3 + 1) + 4 * num3;
+			using (MemoryStream memoryStream = new MemoryStream())
+			{
+				byte[] array8 = CopySegment(data, 0, 20);
+				int num5 = num4;
+				foreach (byte[] item in list)
+				{
+					num5 += item.Length;
+				}
+				Buffer.BlockCopy(BitConverter.GetBytes(num5), 0, array8, 0, 4);
+				Buffer.BlockCopy(BitConverter.GetBytes(num3), 0, array8, 4, 4);
+				Buffer.BlockCopy(BitConverter.GetBytes(20 + 4 * (num3 + 1)), 0, array8, 12, 4);
+				memoryStream.Write(array8, 0, array8.Length);
+				int num6 = num4;
+				WriteUInt32(memoryStream, (uint)num6);
+				foreach (byte[] item2 in list)
+				{
+					num6 += item2.Length;
+					WriteUInt32(memoryStream, (uint)num6);
+				}
+				foreach (int num7 in array7)
+				{
+					WriteUInt32(memoryStream, (uint)num7);
+				}
+				foreach (byte[] item3 in list)
+				{
+					memoryStream.Write(item3, 0, item3.Length);
+				}
+				return memoryStream.ToArray();
+			}
+		}
+
+		private static byte[] BuildCompactHeader(byte[] data)
+		{
+			if (data == null || data.Length != 78 || BitConverter.ToInt32(data, 4) != 3)
+			{
+				return data;
+			}
+			int[] array = new int[4];
+			for (int i = 0; i < array.Length; i++)
+			{
+				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
+			}
+			int num = 36;
+			int[] array2 = new int[3];
+			for (int j = 0; j < array2.Length; j++)
+			{
+				array2[j] = BitConverter.ToInt32(data, num + j * 4);
+			}
+			// Only an exact 78-byte, three-section layout with ids 201, 12000 and 19130 and body
+			// sizes 16, 4 and 10 is rebuilt. The result is a fixed 60-byte two-section table: the
+			// 16-byte body plus four zero bytes.
+			if (array2[0] != 201 || array2[1] != 12000 || array2[2] != 19130 || array[1] - array[0] != 16 || array[2] - array[1] != 4 || array[3] - array[2] != 10)
+			{
+				return data;
+			}
+			byte[] array3 = CopySegment(data, array[0], 16);
+			byte[] array4 = CopySegment(data, 0, 20);
+			Buffer.BlockCopy(BitConverter.GetBytes(60), 0, array4, 0, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(2), 0, array4, 4, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(32), 0, array4, 12, 4);
+			using (MemoryStream memoryStream = new MemoryStream())
+			{
+				memoryStream.Write(array4, 0, array4.Length);
+				WriteUInt32(memoryStream, 40u);
+				WriteUInt32(memoryStream, 56u);
+				WriteUInt32(memoryStream, 60u);
+				WriteUInt32(memoryStream, 12000u);
+				WriteUInt32(memoryStream, 19130u);
+				memoryStream.Write(array3, 0, array3.Length);
+				memoryStream.Write(new byte[4], 0, 4);
+				return memoryStream.ToArray();
+			}
+		}
+
+		private static byte[] AdjustTableValues(byte[] data)
+		{
+			if (FormatVersion <= 16 || data == null || data.Length < 44)
+			{
+				return data;
+			}
+			int num = BitConverter.ToInt32(data, 4);
+			if (num < 5 || num > 10)
+			{
+				return data;
+			}
+			int num2 = 20 + 4 * (num + 1);
+			int num3 = num2 + 4 * num;
+			if (num3 > data.Length)
+			{
+				return data;
+			}
+			int[] array = new int[num + 1];
+			int[] array2 = new int[num];
+			for (int i = 0; i <= num; i++)
+			{
+				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				if (array[i] < num3 || array[i] > data.Length || (i != 0 && array[i] < array[i - 1]))
+				{
+					return data;
+				}
+			}
+			if (array[0] != num3 || array[num] != data.Length)
+			{
+				return data;
+			}
+			int num4 = -1;
+			int num5 = -1;
+			int num6 = -1;
+			bool flag = false;
+			for (int j = 0; j < num; j++)
+			{
+				array2[j] = BitConverter.ToInt32(data, num2 + j * 4);
+				switch (array2[j])
+				{
+				case 30:
+					num4 = j;
+					break;
+				case 100:
+					num5 = j;
+					break;
+				case 12000:
+					num6 = j;
+					break;
+				case 40001:
+					flag = true;
+					break;
+				}
+			}
+			if (num4 < 0 || num5 < 0 || num6 < 0)
+			{
+				return data;
+			}
+			int num7 = array[num4 + 1] - array[num4];
+			// Edits a copy, so the caller's array is left untouched even when nothing changes.
+			byte[] array3 = (byte[])data.Clone();
+			if (num == 5 && num7 == 92)
+			{
+				int num8 = array[0];
+				if (array[1] - num8 == 4 && BitConverter.ToUInt32(array3, num8) == 1)
+				{
+					Buffer.BlockCopy(BitConverter.GetBytes(0), 0, array3, num8, 4);
+				}
+				return array3;
+			}
+			if (num == 5 && num7 == 125)
+			{
+				int num9 = array[num4] + 48;
+				uint num10 = BitConverter.ToUInt32(array3, num9);
+				if (num10 != 0 && (num10 & 1) != 0)
+				{
+					// Maps an odd counter n to (n-1)/2, for example 7 becomes 3. Even values are
+					// left unchanged.
+					Buffer.BlockCopy(BitConverter.GetBytes((num10 - 1) / 2), 0, array3, num9, 4);
+				}
+				int num11 = array[num5];
+				if (BitConverter.ToUInt32(array3, num11) == 2)
+				{
+					Buffer.BlockCopy(BitConverter.GetBytes(1), 0, array3, num11, 4);
+				}
+				int num12 = array[num6];
+				uint num13 = BitConverter.ToUInt32(array3, num12);
+				if (num13 == 1 || num13 == 2)
+				{
+					// Swaps 1 and 2; other values stay as they are.
+					Buffer.BlockCopy(BitConverter.GetBytes(3 - num13), 0, array3, num12, 4);
+				}
+				return array3;
+			}
+			if (flag && num7 == 4)
+			{
+				int num14 = array[num6];
+				if (BitConverter.ToUInt32(array3, num14) == 2)
+				{
+					Buffer.BlockCopy(BitConverter.GetBytes(1), 0, array3, num14, 4);
+				}
+			}
+			return array3;
+		}
+
+		private static byte[] NormalizeEntryCount(byte[] data)
+		{
+			if (FormatVersion <= 16 || data == null || data.Length < 12)
+			{
+				return data;
+			}
+			if (HasLegacyIndex)
+			{
+				return data;
+			}
+			uint num = BitConverter.ToUInt32(data, 0);
+			if (num == 0 || (num & 1) == 0 || BitConverter.ToUInt32(data, 4) != 1)
+			{
+				return data;
+			}
+			byte[] array = (byte[])data.Clone();
+			// Same odd-count halving as above, applied only when the second word is 1 and the
+			// table is not a legacy index.
+			Buffer.BlockCopy(BitConverter.GetBytes((num - 1) / 2), 0, array, 0, 4);
+			return array;
+		}
+
+		private static byte[] CopySegment(byte[] source, int offset, int count)
+		{
+			byte[] array = new byte[count];
+			Buffer.BlockCopy(source, offset, array, 0, count);
+			return array;
+		}
+
+		private static IList<ItemRecord> ParseRecords(byte[] data)
+		{
+			if (data == null || data.Length < 49 || data[20] != 12)
+			{
+				return null;
+			}
+			try
+			{
+				int num = 41;
+				uint num2 = BitConverter.ToUInt32(data, 0);
+				uint num3 = ReadCount(data, ref num);
+				for (uint num4 = 0u; num4 < num3; num4++)
+				{
+					CheckRange(data, num, 56);
+					num += 52;
+					uint num5 = BitConverter.ToUInt32(data, num);
+					// A flag word of 1 means a 48-byte block follows, otherwise an 8-byte one.
+					num += 4 + ((num5 == 1) ? 48 : 8);
+					CheckRange(data, num, 0);
+					if (num2 == 0)
+					{
+						CheckRange(data, num, 20);
+						num += 16;
+						uint num6 = ReadCount(data, ref num);
+						num = checked((int)((long)num + (long)((ulong)num6 * 2uL)));
+						CheckRange(data, num, 0);
+					}
+				}
+				uint num7 = ReadCount(data, ref num);
+				List<ItemRecord> list = new List<ItemRecord>();
+				JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer
+				{
+					MaxJsonLength = int.MaxValue
+				};
+				for (uint num8 = 0u; num8 < num7; num8++)
+				{
+					CheckRange(data, num, 5);
+					uint num9 = BitConverter.ToUInt32(data, num);
+					num += 5;
+					// A non-zero first header word means each record carries one more byte after
+					// its id and a one-byte field.
+					if (num2 != 0)
+					{
+						num++;
+					}
+					int num10 = checked((int)(ReadCount(data, ref num) * 2));
+					CheckRange(data, num, num10);
+					string json = Encoding.Unicode.GetString(data, num, num10);
+					num += num10;
+					CheckRange(data, num, 0);
+					uint num11 = ReadCount(data, ref num);
+					ItemRecord record = new ItemRecord
+					{
+						Id = num9
+					};
+					try
+					{
+						IDictionary<string, object> dict = javaScriptSerializer.DeserializeObject(json) as IDictionary<string, object>;
+						record.Attributes = GetDictionaryValue(dict, StringTable.GetString71());
+					}
+					catch
+					{
+					}
+					for (uint num12 = 0u; num12 < num11; num12++)
+					{
+						CheckRange(data, num, 6);
+						RecordEntry entry = new RecordEntry
+						{
+							Length = BitConverter.ToUInt16(data, num),
+							Style = BitConverter.ToUInt16(data, num + 2),
+							Flags = BitConverter.ToUInt16(data, num + 4),
+							Name = string.Empty,
+							ByteSize = 6
+						};
+						num += 6;
+						if ((entry.Flags & 4) != 0)
+						{
+							int num13 = checked((int)(ReadCount(data, ref num) * 2));
+							CheckRange(data, num, num13);
+							entry.Name = Encoding.Unicode.GetString(data, num, num13);
+							num += num13;
+							entry.ByteSize += 4 + num13;
+						}
+						if ((entry.Flags & 8) != 0)
+						{
+							CheckRange(data, num, 8);
+							num += 8;
+							entry.ByteSize += 8;
+						}
+						if (entry.Style != 0 || (entry.Flags & 4) != 0)
+						{
+							int num14 = checked((int)(ReadCount(data, ref num) * 2));
+							CheckRange(data, num, num14);
+							string entryJson = Encoding.Unicode.GetString(data, num, num14);
+							num += num14;
+							try
+							{
+								IDictionary<string, object> dict2 = javaScriptSerializer.DeserializeObject(entryJson) as IDictionary<string, object>;
+								entry.Attributes = GetDictionaryValue(dict2, StringTable.GetString71());
+							}
+							catch
+							{
+							}
+						}
+						record.Entries.Add(entry);
+					}
+					uint num15 = ReadCount(data, ref num);
+					int runByteCount = checked((int)(num15 * 8));
+					CheckRange(data, num, runByteCount);
+					record.Runs = CopySegment(data, num, runByteCount);
+					num += runByteCount;
+					CheckRange(data, num, 0);
+					uint num16 = ReadCount(data, ref num);
+					record.TextByteLength = num16;
+					CheckRange(data, num, checked((int)num16));
+					bool flag = true;
+					for (int j = 0; j < num16; j++)
+					{
+						byte b = data[num + j];
+						if (b >= 128 || (b < 32 && b != 9 && b != 10 && b != 13))
+						{
+							flag = false;
+							break;
+						}
+					}
+					string text;
+					bool flag2;
+					// Text is taken as UTF-16 when its size is two bytes per run, and as code page
+					// 1252 when it is one byte per run and every byte is printable ASCII or a tab
+					// or line break. Otherwise it is decoded per run using the entry names as
+					// hints.
+					if (num16 == num15 * 2)
+					{
+						text = Encoding.Unicode.GetString(data, num, (int)num16);
+						flag2 = true;
+					}
+					else if (num16 == num15 && flag)
+					{
+						text = Encoding.GetEncoding(1252).GetString(data, num, (int)num16);
+						flag2 = true;
+					}
+					else
+					{
+						string[] array = new string[(int)num15];
+						for (int k = 0; k < array.Length; k++)
+						{
+							uint num17 = BitConverter.ToUInt32(record.Runs, k * 8);
+							// Run words map to an entry index as ((w >> 16) | (w & 1)) >> 1.
+							// Out-of-range indices give an empty hint or mark nothing.
+							int num18 = (int)((num17 >> 16) | (num17 & 1)) >> 1;
+							array[k] = ((num18 >= 0 && num18 < record.Entries.Count) ? record.Entries[num18].Name : string.Empty);
+						}
+						text = DecodeText(data, num, (int)num16, (int)num15, array);
+						flag2 = text != null;
+						if (text == null)
+						{
+							// When decoding fails, the fallback uses an even/odd byte count to
+							// choose UTF-16 or 1252, and the entries stay unresolved.
+							text = ((num16 % 2 == 0) ? Encoding.Unicode.GetString(data, num, (int)num16) : Encoding.GetEncoding(1252).GetString(data, num, (int)num16));
+						}
+					}
+					bool flag3 = false;
+					if (flag2)
+					{
+						foreach (RecordEntry item in record.Entries)
+						{
+							item.TextResolved = true;
+						}
+					}
+					int num19 = Math.Min((int)num15, text.Length);
+					for (int l = 0; l < num19; l++)
+					{
+						uint num20 = BitConverter.ToUInt32(record.Runs, l * 8);
+						int num21 = (int)((num20 >> 16) | (num20 & 1)) >> 1;
+						if (num21 >= 0 && num21 < record.Entries.Count)
+						{
+							flag3 = true;
+							if (IsWideCharacter(text[l]))
+							{
+								record.Entries[num21].ContainsWideCharacters = true;
+							}
+						}
+					}
+					// When no run maps to an entry, text positions are shared out in entry order
+					// by each entry's Length.
+					if (!flag3)
+					{
+						int num22 = 0;
+						foreach (RecordEntry item2 in record.Entries)
+						{
+							int num23 = Math.Min(item2.Length, Math.Max(0, text.Length - num22));
+							for (int m = 0; m < num23; m++)
+							{
+								if (IsWideCharacter(text[num22 + m]))
+								{
+									item2.ContainsWideCharacters = true;
+									break;
+								}
+							}
+							num22 += num23;
+						}
+					}
+					// Skips one trailing byte after the text.
+					num = checked((int)((long)num + ((long)num16 + 1L)));
+					CheckRange(data, num, 0);
+					list.Add(record);
+				}
+				// Any range failure, overflow or leftover byte makes the whole parse return null
+				// instead of a partial list.
+				return (num == data.Length) ? list : null;
+			}
+			catch
+			{
+				return null;
+			}
+		}
+
+		private static bool IsWideCharacter(char c)
+		{
+			if ((c < '⺀' || c > '鿿') && (c < '豈' || c > '﫿'))
+			{
+				return c >= '＀' && c <= '￯';
+			}
+			return true;
+		}
+	}
+}
