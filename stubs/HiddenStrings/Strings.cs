@@ -1,0 +1,90 @@
+// Stand-in for the project's hidden string store (not the real one): every member the code
+// calls exists and returns a neutral token, its own member name. No original text, no decoder.
+namespace a
+{
+    internal static class Strings
+    {
+        public static string BlobRefError() => "BlobRefError";
+        public static string ChunkSizeError() => "ChunkSizeError";
+        public static string ConfigKeyFour() => "ConfigKeyFour";
+        public static string ConfigKeyOne() => "ConfigKeyOne";
+        public static string ConfigKeyThree() => "ConfigKeyThree";
+        public static string ConfigKeyTwo() => "ConfigKeyTwo";
+        public static string ConfigTag() => "ConfigTag";
+        public static string ContainerTag() => "ContainerTag";
+        public static string CountErrorEnd() => "CountErrorEnd";
+        public static string CountErrorOffset() => "CountErrorOffset";
+        public static string CountErrorStart() => "CountErrorStart";
+        public static string GroupTag() => "GroupTag";
+        public static string HeaderMarker() => "HeaderMarker";
+        public static string ImageTag() => "ImageTag";
+        public static string InlineSizeError() => "InlineSizeError";
+        public static string ListTag() => "ListTag";
+        public static string PrimaryHashedTag() => "PrimaryHashedTag";
+        public static string RangeErrorEnd() => "RangeErrorEnd";
+        public static string RangeErrorLength() => "RangeErrorLength";
+        public static string RangeErrorSize() => "RangeErrorSize";
+        public static string RangeErrorStart() => "RangeErrorStart";
+        public static string ResourceTag() => "ResourceTag";
+        public static string SecondaryHashedTag() => "SecondaryHashedTag";
+        public static string VersionMarker() => "VersionMarker";
+        public static string ti() => "ti";
+        public static string tu() => "tu";
+        public static string uo() => "uo";
+        public static string up() => "up";
+        public static string vw() => "vw";
+        public static string vy() => "vy";
+        public static string vz() => "vz";
+        public static string wa() => "wa";
+        public static string we() => "we";
+        public static string wj() => "wj";
+        public static string wk() => "wk";
+        public static string wl() => "wl";
+        public static string wm() => "wm";
+        public static string wn() => "wn";
+        public static string wo() => "wo";
+        public static string wp() => "wp";
+        public static string wq() => "wq";
+        public static string wr() => "wr";
+        public static string ws() => "ws";
+        public static string wt() => "wt";
+        public static string wu() => "wu";
+        public static string wv() => "wv";
+        public static string ww() => "ww";
+        public static string wx() => "wx";
+        public static string wy() => "wy";
+        public static string wz() => "wz";
+        public static string xa() => "xa";
+        public static string xb() => "xb";
+        public static string xc() => "xc";
+        public static string xd() => "xd";
+        public static string xe() => "xe";
+        public static string xf() => "xf";
+        public static string xg() => "xg";
+        public static string xh() => "xh";
+        public static string xi() => "xi";
+        public static string xj() => "xj";
+        public static string xk() => "xk";
+        public static string xl() => "xl";
+        public static string xm() => "xm";
+        public static string xn() => "xn";
+        public static string xo() => "xo";
+        public static string xp() => "xp";
+        public static string xq() => "xq";
+        public static string xr() => "xr";
+        public static string xs() => "xs";
+        public static string xt() => "xt";
+        public static string xu() => "xu";
+        public static string xv() => "xv";
+        public static string xw() => "xw";
+        public static string xx() => "xx";
+        public static string xy() => "xy";
+        public static string xz() => "xz";
+        public static string ya() => "ya";
+        public static string yb() => "yb";
+        public static string yc() => "yc";
+        public static string yd() => "yd";
+        public static string ye() => "ye";
+        public static string yf() => "yf";
+    }
+}
