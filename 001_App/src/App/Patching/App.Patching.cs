@@ -190,4 +190,40 @@ namespace App.Patching
             set { label = value; }
         }
     }
+
+    /// <summary>
+    /// Three values carried together through a query.
+    /// </summary>
+    internal sealed class Triple<A, B, C>
+    {
+        public Triple(A first, B second, C third)
+        {
+            First = first;
+            Second = second;
+            Third = third;
+        }
+
+        public A First { get; }
+        public B Second { get; }
+        public C Third { get; }
+    }
+
+    /// <summary>
+    /// Four values carried together through a query.
+    /// </summary>
+    internal sealed class Quad<A, B, C, D>
+    {
+        public Quad(A first, B second, C third, D fourth)
+        {
+            First = first;
+            Second = second;
+            Third = third;
+            Fourth = fourth;
+        }
+
+        public A First { get; }
+        public B Second { get; }
+        public C Third { get; }
+        public D Fourth { get; }
+    }
 }

@@ -341,6 +341,15 @@ namespace App.Patching
             // lengths is filled in pre-order: each node reserves its slot before its children do.
             // That slot index is what gets written into the tree in place of a length.
             byte[] body = WriteNodes(nodes, lengths, hasMarker, primaryMap, secondaryMap, OrderIndex(nodes), new Dictionary<byte, byte>(), new int[1], level, rewriteRecords, skipTables, isShipSave, keepPayloads | hasLegacyLayout, keepPayloads, hasLinkableObjects, forWriting, forWriting);
+            return WrapSection(body, lengths);
+        }
+
+        /// <summary>
+        /// Wraps a node tree and its length table as one chunk: the tree compressed with a trailer,
+        /// the table compressed, behind a header that records both sizes of each.
+        /// </summary>
+        internal static byte[] WrapSection(byte[] body, List<uint> lengths)
+        {
             byte[] lengthTable = new byte[lengths.Count * 4];
             for (int index = 0; index < lengths.Count; index++) WriteUInt32(lengthTable, index * 4, lengths[index]);
 
@@ -925,7 +934,7 @@ namespace App.Patching
             {
                 if (node.ChildNodes != null) ReorderSecondaryNodes(node.ChildNodes, map);
             }
-            List<TripleValue<ResourceNode, ResourceNode, int>> pairs = nodes.Select((node, index) => new TripleValue<ResourceNode, ResourceNode, int>(node, FindPayloadNode(node, StringTable.GetString139()), index)).Where(p => p.Second != null).ToList();
+            List<Triple<ResourceNode, ResourceNode, int>> pairs = nodes.Select((node, index) => new Triple<ResourceNode, ResourceNode, int>(node, FindPayloadNode(node, StringTable.GetString139()), index)).Where(p => p.Second != null).ToList();
             // Only a group of exactly eight secondary nodes is reordered, and only in one of two
             // recognized matching-pair layouts.
             if (pairs.Count != 8) return;
@@ -948,7 +957,7 @@ namespace App.Patching
             {
                 return;
             }
-            List<TripleValue<ResourceNode, ResourceNode, int>> ordered = order.Select(index => pairs[index]).ToList();
+            List<Triple<ResourceNode, ResourceNode, int>> ordered = order.Select(index => pairs[index]).ToList();
             for (int index = 0; index < pairs.Count; index++)
             {
                 uint oldId = ReadUInt32(pairs[index].Second.NodePayload, 0);
@@ -2949,7 +2958,7 @@ namespace App.Patching
         private static void WriteUInt32(byte[] data, int index, uint value) { data[index] = (byte)value; data[index + 1] = (byte)(value >> 8); data[index + 2] = (byte)(value >> 16); data[index + 3] = (byte)(value >> 24); }
         private static void WriteUInt16(byte[] data, int index, ushort value) { data[index] = (byte)value; data[index + 1] = (byte)(value >> 8); }
         private static void WriteTag(byte[] bytes, int index, string value) { Buffer.BlockCopy(Encoding.ASCII.GetBytes(value), 0, bytes, index, value.Length); }
-        private static void WriteUInt32(Stream stream, uint value) { stream.WriteByte((byte)value); stream.WriteByte((byte)(value >> 8)); stream.WriteByte((byte)(value >> 16)); stream.WriteByte((byte)(value >> 24)); }
+        internal static void WriteUInt32(Stream stream, uint value) { stream.WriteByte((byte)value); stream.WriteByte((byte)(value >> 8)); stream.WriteByte((byte)(value >> 16)); stream.WriteByte((byte)(value >> 24)); }
 
         private sealed class ArchiveEntry
         {
