@@ -3,10 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using a;
 
-namespace App.Limits
+namespace App.Patching
 {
-    internal static partial class BinaryRemapper
+    internal static partial class ArchiveRewriter2
     {
         private static uint ReadCount(byte[] data, ref int offset)
         {
@@ -53,7 +54,7 @@ namespace App.Limits
                     // the rest is walked as chunks.
                     if ((tag == Strings.ListTag() || tag == Strings.GroupTag()) && size >= checked(4 * 1))
                     {
-                        byte[] inner = ProcessChunks(data, checked(bodyStart + 4 * 1), bodyEnd, blobs, sizes);
+                        byte[] inner = RebuildChunks(data, checked(bodyStart + 4 * 1), bodyEnd, blobs, sizes);
                         payload = new byte[checked(4 * 1 + inner.Length)];
                         System.Buffer.BlockCopy(data, bodyStart, payload, 0, 4 * 1);
                         System.Buffer.BlockCopy(inner, 0, payload, 4 * 1, inner.Length);
@@ -110,33 +111,33 @@ namespace App.Limits
                             converted = InsertPlaceholderChunk(converted);
                             converted = NormalizeContainer(converted);
                         }
-                        converted = ConvertContainer(converted);
-                        converted = AdjustContainerTypes(converted);
+                        converted = RewriteVersionedTable(converted);
+                        converted = RewriteFlaggedTable(converted);
                         if (!tagged)
-                            converted = ExpandContainer(converted);
-                        payload = (tagged ? converted : CompactContainer(converted));
-                        payload = RemapContainerIds(payload);
-                        payload = FixContainerOffsets(payload);
-                        if (!HasExtendedData)
-                            payload = PatchStandardContainer(payload);
+                            converted = RewriteOrderedTable(converted);
+                        payload = (tagged ? converted : RebuildHintTable(converted));
+                        payload = BuildFixedHeaderTable(payload);
+                        payload = BuildCompactHeader(payload);
+                        if (!HasLegacyIndex)
+                            payload = AdjustTableValues(payload);
                     }
                     else if (tag == Strings.ImageTag())
                     {
                         // Sources at version 22 or later get both normalizations, the extended one
                         // first.
                         if (SourceVersion >= 22)
-                            payload = ImageParser.NormalizeExtended(payload);
+                            payload = Upgrader.RestoreRecords(payload);
                         if (SourceVersion >= 17)
-                            payload = ImageParser.NormalizeBasic(payload);
+                            payload = Upgrader.RewriteRecordTypes(payload);
                         payload = PatchImageData(payload);
                     }
                     else if (tag == Strings.PrimaryHashedTag() || tag == Strings.SecondaryHashedTag())
                         payload = AddChecksumHeader(tag, payload);
                     else if (tag == Strings.ResourceTag())
-                        payload = PatchResourceData(payload);
+                        payload = NormalizeEntryCount(payload);
                     sizes[sizeIndex] = (uint)payload.Length;
                     WriteTag(output, outputTag);
-                    WriteUInt32(output, (uint)sizeIndex);
+                    ArchiveRewriter.WriteUInt32(output, (uint)sizeIndex);
                     output.Write(payload, 0, payload.Length);
                     // Output chunks are padded to an even length. The pad byte is not counted in
                     // the stored size.
@@ -190,17 +191,17 @@ namespace App.Limits
             }
             if (taggedIndex < 0 && count == 2 && types[0] == 100 && types[1] == 3000 && checked(offsets[1] - offsets[0]) >= 40 && checked(offsets[2] - offsets[1]) == 4 && System.BitConverter.ToUInt32(data, offsets[0]) == 2200 && System.BitConverter.ToUInt32(data, checked(offsets[0] + 4 * 4)) == 125)
             {
-                byte[] source = CopyRange(data, offsets[0], checked(offsets[1] - offsets[0]));
+                byte[] source = CopySegment(data, offsets[0], checked(offsets[1] - offsets[0]));
                 byte[] trimmed = new byte[checked(source.Length - 8)];
                 // Keeps bytes 0–31 and drops bytes 32–35 and the last 4 bytes. For example, a
                 // 48-byte part becomes 40 bytes.
                 System.Buffer.BlockCopy(source, 0, trimmed, 0, 32);
                 System.Buffer.BlockCopy(source, checked(20 + 4 * 4), trimmed, 32, checked(source.Length - checked(20 + 4 * 5)));
                 System.Buffer.BlockCopy(System.BitConverter.GetBytes(1300), 0, trimmed, 0, 4);
-                IsBlobLoaded = true;
+                HasHeader = true;
                 // The old type-100 part becomes 4 zero bytes, its trimmed data is typed 3000, and
                 // the old 4-byte part is typed 12000.
-                return BuildContainer(data, new int[]
+                return BuildTable(data, new int[]
                 {
                     100,
                     3000,
@@ -209,7 +210,7 @@ namespace App.Limits
                 {
                     new byte[4],
                     trimmed,
-                    CopyRange(data, offsets[1], 4)
+                    CopySegment(data, offsets[1], 4)
                 });
             }
             if (taggedIndex < 0)
@@ -217,14 +218,14 @@ namespace App.Limits
             // The config part is replaced by 4 zero bytes. The 201 part keeps its data but becomes
             // type 12000.
             if (count == 2 && types[0] == 100 && types[1] == 201 && LooksLikeConfigData(data, offsets[0], offsets[1]))
-                return BuildContainer(data, new int[]
+                return BuildTable(data, new int[]
                 {
                     100,
                     12000
                 }, new List<byte[]>
                 {
                     new byte[4],
-                    CopyRange(data, offsets[1], checked(offsets[2] - offsets[1]))
+                    CopySegment(data, offsets[1], checked(offsets[2] - offsets[1]))
                 });
             // Part 3 must be exactly 128 bytes.
             if (count == 6 && types[0] == 10 && types[1] == 20 && types[2] == 30 && types[3] == 100 && types[4] == 201 && types[5] == 40001 && LooksLikeConfigData(data, offsets[1], offsets[2]) && checked(offsets[4] - offsets[3]) == 4 * 32)
@@ -232,9 +233,9 @@ namespace App.Limits
                 var marker = new byte[4];
                 // The config part becomes a 4-byte marker, which is zero unless all three
                 // conditions hold.
-                if (legacyMode && HasExtendedData && HasLegacyMarker(data, offsets[1], offsets[2]))
+                if (UseCompression && HasLegacyIndex && HasLegacyMarker(data, offsets[1], offsets[2]))
                     System.Buffer.BlockCopy(System.BitConverter.GetBytes(877807171U), 0, marker, 0, 4);
-                return BuildContainer(data, new int[]
+                return BuildTable(data, new int[]
                 {
                     10,
                     20,
@@ -244,12 +245,12 @@ namespace App.Limits
                     40001
                 }, new List<byte[]>
                 {
-                    CopyRange(data, offsets[0], checked(offsets[1] - offsets[0])),
+                    CopySegment(data, offsets[0], checked(offsets[1] - offsets[0])),
                     marker,
-                    CopyRange(data, offsets[2], checked(offsets[3] - offsets[2])),
-                    CopyRange(data, offsets[3], checked(offsets[4] - offsets[3])),
-                    CopyRange(data, offsets[4], checked(offsets[5] - offsets[4])),
-                    CopyRange(data, offsets[5], checked(offsets[6] - offsets[5]))
+                    CopySegment(data, offsets[2], checked(offsets[3] - offsets[2])),
+                    CopySegment(data, offsets[3], checked(offsets[4] - offsets[3])),
+                    CopySegment(data, offsets[4], checked(offsets[5] - offsets[4])),
+                    CopySegment(data, offsets[5], checked(offsets[6] - offsets[5]))
                 });
             }
             int configIndex = -1;
@@ -268,7 +269,7 @@ namespace App.Limits
                 List<int> newTypes = new List<int>(types);
                 List<byte[]> parts = new List<byte[]>();
                 bool hasPlaceholder = Array.IndexOf(types, 12000) >= 0;
-                if (HasExtendedData && !hasPlaceholder)
+                if (HasLegacyIndex && !hasPlaceholder)
                 {
                     // The 201 type is dropped but its data stays. Type 12000 goes before the first
                     // larger type, or last.
@@ -285,7 +286,7 @@ namespace App.Limits
                     for (int index = 0; index < count; index++)
                     {
                         if (index != configIndex)
-                            parts.Add(CopyRange(data, offsets[index], checked(offsets[checked(index + 1)] - offsets[index])));
+                            parts.Add(CopySegment(data, offsets[index], checked(offsets[checked(index + 1)] - offsets[index])));
                     }
                     // The placeholder takes the config part's place, adjusted for the removed type
                     // and clamped into the list.
@@ -295,21 +296,21 @@ namespace App.Limits
                     if (placeholderAt > parts.Count)
                         placeholderAt = parts.Count;
                     parts.Insert(placeholderAt, new byte[4]);
-                    return BuildContainer(data, newTypes.ToArray(), parts);
+                    return BuildTable(data, newTypes.ToArray(), parts);
                 }
                 // Config first and 201 last: the config data becomes 4 zero bytes in place and the
                 // 201 type is renamed 12000.
                 if (configIndex == 0 && taggedIndex == count - 1)
                 {
                     for (int index = 0; index < count; index++)
-                        parts.Add(index == configIndex ? new byte[4] : CopyRange(data, offsets[index], checked(offsets[index + 1] - offsets[index])));
+                        parts.Add(index == configIndex ? new byte[4] : CopySegment(data, offsets[index], checked(offsets[index + 1] - offsets[index])));
                     newTypes[taggedIndex] = 12000;
-                    return BuildContainer(data, newTypes.ToArray(), parts);
+                    return BuildTable(data, newTypes.ToArray(), parts);
                 }
                 for (int index = 0; index < count; index++)
                 {
                     if (index != configIndex)
-                        parts.Add(CopyRange(data, offsets[index], checked(offsets[index + 1] - offsets[index])));
+                        parts.Add(CopySegment(data, offsets[index], checked(offsets[index + 1] - offsets[index])));
                 }
                 // The config part and the 201 type are removed at their own positions. After that,
                 // parts pair with types by list position.
@@ -339,7 +340,7 @@ namespace App.Limits
                         parts[index] = grown;
                     }
                 }
-                return BuildContainer(data, newTypes.ToArray(), parts);
+                return BuildTable(data, newTypes.ToArray(), parts);
             }
             // Needs the version marker in part 2, a 4-byte part 3 and an 8-byte part 4.
             if (count == 7 && types[0] == 10 && types[1] == 20 && types[2] == 30 && types[3] == 100 && types[4] == 201 && types[5] == 12000 && types[6] == 16015 && ContainsText(data, offsets[2], offsets[3], Strings.VersionMarker()) && checked(offsets[4] - offsets[3]) == 4 && checked(offsets[5] - offsets[4]) == 8)
@@ -350,7 +351,7 @@ namespace App.Limits
                 // of wrapping.
                 if (firstValue == 0 || secondValue == 0)
                     return data;
-                byte[] lastPart = CopyRange(data, offsets[6], checked(offsets[7] - offsets[6]));
+                byte[] lastPart = CopySegment(data, offsets[6], checked(offsets[7] - offsets[6]));
                 // A leading 4 in the last part becomes 1.
                 if (lastPart.Length >= 4 * 1 && System.BitConverter.ToUInt32(lastPart, 0) == 4 * 1)
                     System.Buffer.BlockCopy(System.BitConverter.GetBytes(1), 0, lastPart, 0, 4);
@@ -358,7 +359,7 @@ namespace App.Limits
                 // The version-text part and the 201 part are dropped. Type 30 gets firstValue - 1,
                 // so 5 gives bytes 04 00 00 00. Type 100 gets 4 zero bytes followed by secondValue
                 // - 1.
-                return BuildContainer(data, new int[]
+                return BuildTable(data, new int[]
                 {
                     10,
                     20,
@@ -368,8 +369,8 @@ namespace App.Limits
                     16015
                 }, new List<byte[]>
                 {
-                    CopyRange(data, offsets[0], checked(offsets[1] - offsets[0])),
-                    CopyRange(data, offsets[1], checked(offsets[2] - offsets[1])),
+                    CopySegment(data, offsets[0], checked(offsets[1] - offsets[0])),
+                    CopySegment(data, offsets[1], checked(offsets[2] - offsets[1])),
                     System.BitConverter.GetBytes(checked(firstValue - 1)),
                     new byte[]
                     {
@@ -382,16 +383,16 @@ namespace App.Limits
                         (byte)(decremented >> 16 & 255),
                         (byte)(decremented >> 24 & 255)
                     },
-                    CopyRange(data, offsets[5], checked(offsets[6] - offsets[5])),
+                    CopySegment(data, offsets[5], checked(offsets[6] - offsets[5])),
                     lastPart
                 });
             }
             if (count == 7 && types[0] == 10 && types[1] == 20 && types[2] == 30 && types[3] == 100 && types[4] == 201 && types[5] == 12000 && types[6] == 14001 && ContainsText(data, offsets[2], offsets[3], Strings.VersionMarker()))
             {
                 var parts = new List<byte[]>();
-                parts.Add(CopyRange(data, offsets[0], checked(offsets[1] - offsets[0])));
-                parts.Add(CopyRange(data, offsets[1], checked(offsets[2] - offsets[1])));
-                byte[] counterPart = CopyRange(data, offsets[3], checked(offsets[4] - offsets[3]));
+                parts.Add(CopySegment(data, offsets[0], checked(offsets[1] - offsets[0])));
+                parts.Add(CopySegment(data, offsets[1], checked(offsets[2] - offsets[1])));
+                byte[] counterPart = CopySegment(data, offsets[3], checked(offsets[4] - offsets[3]));
                 if (counterPart.Length < 4 * 1)
                     return data;
                 uint counter = System.BitConverter.ToUInt32(counterPart, 0);
@@ -399,7 +400,7 @@ namespace App.Limits
                     return data;
                 // counter - 1 takes the type-30 slot in place of the version text.
                 parts.Add(System.BitConverter.GetBytes(checked(counter - 1)));
-                byte[] entryBlock = CopyRange(data, offsets[4], checked(offsets[5] - offsets[4]));
+                byte[] entryBlock = CopySegment(data, offsets[4], checked(offsets[5] - offsets[4]));
                 PatchEntryBlock(entryBlock);
                 // The patched 201 block is followed by the counter part minus its first 4 bytes.
                 // For example, a 12-byte block and an 8-byte counter part give 16 bytes, typed
@@ -408,8 +409,8 @@ namespace App.Limits
                 System.Buffer.BlockCopy(entryBlock, 0, merged, 0, entryBlock.Length);
                 System.Buffer.BlockCopy(counterPart, 4 * 1, merged, entryBlock.Length, checked(counterPart.Length - 4 * 1));
                 parts.Add(merged);
-                byte[] sixthPart = CopyRange(data, offsets[5], checked(offsets[6] - offsets[5]));
-                byte[] seventhPart = CopyRange(data, offsets[6], checked(offsets[7] - offsets[6]));
+                byte[] sixthPart = CopySegment(data, offsets[5], checked(offsets[6] - offsets[5]));
+                byte[] seventhPart = CopySegment(data, offsets[6], checked(offsets[7] - offsets[6]));
                 // A leading 7 in the 12000 and 14001 parts becomes 6.
                 if (sixthPart.Length >= 4 * 1 && System.BitConverter.ToUInt32(sixthPart, 0) == 4 * 1 + 3)
                     System.Buffer.BlockCopy(System.BitConverter.GetBytes(4 * 1 + 2), 0, sixthPart, 0, 4);
@@ -417,7 +418,7 @@ namespace App.Limits
                     System.Buffer.BlockCopy(System.BitConverter.GetBytes(4 * 1 + 2), 0, seventhPart, 0, 4);
                 parts.Add(sixthPart);
                 parts.Add(seventhPart);
-                return BuildContainer(data, new int[]
+                return BuildTable(data, new int[]
                 {
                     10,
                     20,
@@ -496,21 +497,21 @@ namespace App.Limits
                 System.Buffer.BlockCopy(System.BitConverter.GetBytes(checked(20 + 4 * (keptCount + 1))), 0, header, checked(4 * 3), 4);
                 output.Write(header, 0, header.Length);
                 foreach (int offset in keptOffsets)
-                    WriteUInt32(output, (uint)offset);
+                    ArchiveRewriter.WriteUInt32(output, (uint)offset);
                 foreach (int type in keptTypes)
-                    WriteUInt32(output, (uint)type);
+                    ArchiveRewriter.WriteUInt32(output, (uint)type);
                 foreach (byte[] part in keptParts)
                     output.Write(part, 0, part.Length);
                 return output.ToArray();
             }
         }
         /// <summary>
-        /// True only with HasExtendedData, a valid layout, at least one 201 type and exactly one
+        /// True only with HasLegacyIndex, a valid layout, at least one 201 type and exactly one
         /// config-like part.
         /// </summary>
         private static bool HasOneTaggedChunk(byte[] data)
         {
-            if (!HasExtendedData || data == null || data.Length < checked(4 * 9))
+            if (!HasLegacyIndex || data == null || data.Length < checked(4 * 9))
                 return false;
             int count = System.BitConverter.ToInt32(data, checked(4 * 1));
             if (count < 2 || count > 64)
@@ -563,7 +564,7 @@ namespace App.Limits
             if (data.Length >= 4 * 7 && System.BitConverter.ToInt32(data, checked(4 * 1)) == kind && System.BitConverter.ToInt32(data, checked(4 * 2)) == 16)
                 return data;
             // The hash covers every byte after the first 4 of the input.
-            byte[] body = CopyRange(data, checked(4 * 1), checked(data.Length - 4 * 1));
+            byte[] body = CopySegment(data, checked(4 * 1), checked(data.Length - 4 * 1));
             byte[] hash;
             using (HashAlgorithm hasher = MD5.Create())
                 hash = hasher.ComputeHash(body);
@@ -623,9 +624,9 @@ namespace App.Limits
             // These layouts place the zero part away from its type. For example, with a single
             // type-100 part, the new type 12000 is second but the zero part comes first.
             int partSlot = typeSlot;
-            if (HasExtendedData && count == 1 && types[0] == 19130)
+            if (HasLegacyIndex && count == 1 && types[0] == 19130)
                 partSlot = 1;
-            else if (HasExtendedData && count == 1 && types[0] == 100)
+            else if (HasLegacyIndex && count == 1 && types[0] == 100)
                 partSlot = 0;
             else if (count == 3 && types[0] == 1000 && types[1] == 2000 && types[2] == 40050)
                 partSlot = typeSlot - 1;
@@ -644,14 +645,14 @@ namespace App.Limits
                 System.Buffer.BlockCopy(System.BitConverter.GetBytes(checked(20 + 4 * (newCount + 1))), 0, header, checked(4 * 3), 4);
                 output.Write(header, 0, header.Length);
                 int offset = newDataStart;
-                WriteUInt32(output, (uint)offset);
+                ArchiveRewriter.WriteUInt32(output, (uint)offset);
                 foreach (byte[] part in parts)
                 {
                     offset += part.Length;
-                    WriteUInt32(output, (uint)offset);
+                    ArchiveRewriter.WriteUInt32(output, (uint)offset);
                 }
                 for (int index = 0; index < newCount; index++)
-                    WriteUInt32(output, (uint)(index == typeSlot ? 12000 : types[index < typeSlot ? index : checked(index - 1)]));
+                    ArchiveRewriter.WriteUInt32(output, (uint)(index == typeSlot ? 12000 : types[index < typeSlot ? index : checked(index - 1)]));
                 foreach (byte[] part in parts)
                     output.Write(part, 0, part.Length);
                 return output.ToArray();
@@ -687,6 +688,86 @@ namespace App.Limits
                 return false;
             string wideText = System.Text.Encoding.Unicode.GetString(data, start, length);
             return wideText.IndexOf('{') >= 0 && wideText.IndexOf('}') >= 0 && (wideText.IndexOf(Strings.ConfigKeyOne(), System.StringComparison.Ordinal) >= 0 || wideText.IndexOf(Strings.ConfigKeyTwo(), System.StringComparison.Ordinal) >= 0 || wideText.IndexOf(Strings.ConfigKeyThree(), System.StringComparison.Ordinal) >= 0 || wideText.IndexOf(Strings.ConfigKeyFour(), System.StringComparison.Ordinal) >= 0);
+        }
+        /// <summary>
+        /// True when text occurs in data[start, end), read as UTF-8 or, for an even byte count,
+        /// as UTF-16 (the two forms LooksLikeConfigData accepts).
+        /// </summary>
+        private static bool ContainsText(byte[] data, int start, int end, string text)
+        {
+            if (data == null || string.IsNullOrEmpty(text) || start < 0 || end <= start || end > data.Length)
+                return false;
+            int length = checked(end - start);
+            if (System.Text.Encoding.UTF8.GetString(data, start, length).IndexOf(text, System.StringComparison.Ordinal) >= 0)
+                return true;
+            return (length & 1) == 0 && System.Text.Encoding.Unicode.GetString(data, start, length).IndexOf(text, System.StringComparison.Ordinal) >= 0;
+        }
+        private static bool ContainsChar(byte[] data, int start, int end, char value)
+        {
+            if (data == null || value > 127 || start < 0 || end > data.Length)
+                return false;
+            for (int index = start; index < end; index++)
+            {
+                if (data[index] == value)
+                    return true;
+            }
+            return false;
+        }
+        /// <summary>
+        /// Looks for the UTF-16LE form of value at even distances from start.
+        /// </summary>
+        private static bool ContainsWideChar(byte[] data, int start, int end, char value)
+        {
+            if (data == null || start < 0 || end > data.Length)
+                return false;
+            for (int index = start; index + 1 < end; index += 2)
+            {
+                if (data[index] == (byte)value && data[index + 1] == (byte)(value >> 8))
+                    return true;
+            }
+            return false;
+        }
+        /// <summary>
+        /// The config slice gets the marker only where ArchiveRewriter would set it itself
+        /// (MarkLinkableTable): a template section whose text holds the template table. The
+        /// 15-to-14 pass then finds and clears it.
+        /// </summary>
+        private static bool HasLegacyMarker(byte[] data, int start, int end)
+        {
+            if (data == null || start < 0 || end <= start || end > data.Length)
+                return false;
+            return ArchiveRewriter.IsTemplateSection(data, start, end) && ArchiveRewriter.IsTemplateTable(CopySegment(data, start, checked(end - start)));
+        }
+        /// <summary>
+        /// The 201 block becomes the head of the type-100 part, as in the 16015 layout: its first
+        /// word is cleared and its second word goes down by one. A zero second word is left as it
+        /// is instead of wrapping.
+        /// </summary>
+        private static void PatchEntryBlock(byte[] block)
+        {
+            if (block == null || block.Length < 4 * 2)
+                return;
+            System.Array.Clear(block, 0, 4);
+            uint value = System.BitConverter.ToUInt32(block, 4);
+            if (value != 0)
+                System.Buffer.BlockCopy(System.BitConverter.GetBytes(value - 1), 0, block, 4, 4);
+        }
+        /// <summary>
+        /// The rest of TransformBlob's record branch for RebuildChunks, without the legacy
+        /// header restore and the retry: convert, carry the legacy fields, remap the entries,
+        /// renumber, then validate against DefaultId.
+        /// </summary>
+        private static byte[] PatchImageData(byte[] data)
+        {
+            bool ownEntries = HasManifestEntries(data);
+            byte[] converted = ConvertRecords(data);
+            if (HasLegacyIndex)
+                converted = PreserveFields(data, converted);
+            converted = RemapEntries(converted, ownEntries ? MainId : 0u);
+            if (FormatVersion >= 21 && NeedsRebuild && converted != null)
+                converted = ExpandRecords(converted);
+            ValidateRecords(converted, DefaultId);
+            return converted;
         }
     }
 }

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-namespace App.Limits
+namespace App.Patching
 {
-    internal static partial class BinaryRemapper
+    internal static partial class ArchiveRewriter2
     {
         private static byte[] RebuildBinary(byte[] data)
         {
@@ -18,7 +18,7 @@ namespace App.Limits
             var hasHeader = data.Length >= 8 && Encoding.ASCII.GetString(data, 0, 4) == a.Strings.vw();
             if (hasHeader)
             {
-                body = CopyRange(data, 4, data.Length - 4);
+                body = CopySegment(data, 4, data.Length - 4);
                 if (body.Length < 4)
                 {
                     return null;
@@ -262,7 +262,7 @@ namespace App.Limits
                             for (int fieldOffset = 24; fieldOffset <= 32; fieldOffset += 4)
                             {
                                 uint value = BitConverter.ToUInt32(copy, fieldOffset);
-                                if (idMap == null || !idMap.TryGetValue(value, out uint mapped))
+                                if (idRemap == null || !idRemap.TryGetValue(value, out uint mapped))
                                 {
                                     continue;
                                 }
@@ -281,7 +281,7 @@ namespace App.Limits
 
                 foreach (var section in sections)
                 {
-                    var sectionData = CopyRange(body, section.ho, section.hp - section.ho);
+                    var sectionData = CopySegment(body, section.ho, section.hp - section.ho);
                     for (int slot = 0; slot < section.hq.Length; slot++)
                     {
                         if (sectionData.Length < section.hq[slot] - section.ho + 4)
@@ -310,10 +310,10 @@ namespace App.Limits
                 }
 
                 IList<RecordSection> outputSections = sections;
-                // Reordering happens only when ResolvedIds has exactly one entry per record and
+                // Reordering happens only when PendingIds has exactly one entry per record and
                 // every id names a parsed section. Otherwise the original order is written. Slots
                 // are still renumbered, but header bytes 4 and 8 keep their old values.
-                if (ResolvedIds != null && ResolvedIds.Count == recordCount)
+                if (PendingIds != null && PendingIds.Count == recordCount)
                 {
                     var sectionsById = new Dictionary<uint, RecordSection>();
                     foreach (var section in sections)
@@ -328,16 +328,16 @@ namespace App.Limits
 
                     var orderById = new Dictionary<uint, uint>();
                     bool allFound = true;
-                    for (int i = 0; i < ResolvedIds.Count; i++)
+                    for (int i = 0; i < PendingIds.Count; i++)
                     {
-                        uint id = ResolvedIds[i];
+                        uint id = PendingIds[i];
                         if (!sectionsById.ContainsKey(id))
                         {
                             allFound = false;
                             break;
                         }
 
-                        // When an id repeats in ResolvedIds, its first position is the order
+                        // When an id repeats in PendingIds, its first position is the order
                         // number that parents resolve to.
                         if (!orderById.ContainsKey(id))
                         {
@@ -348,16 +348,16 @@ namespace App.Limits
                     if (allFound && orderById.Count != 0)
                     {
                         var ordered = new List<RecordSection>(recordCount);
-                        var pendingIds = HasExtendedData ? new List<uint>(recordCount) : null;
-                        var pendingRecords = HasExtendedData ? new List<ItemSummary>(recordCount) : null;
-                        for (int i = 0; i < ResolvedIds.Count; i++)
+                        var pendingIds = HasLegacyIndex ? new List<uint>(recordCount) : null;
+                        var pendingRecords = HasLegacyIndex ? new List<ItemSummary>(recordCount) : null;
+                        for (int i = 0; i < PendingIds.Count; i++)
                         {
-                            var section = sectionsById[ResolvedIds[i]];
-                            if (ResolvedItems != null && i < ResolvedItems.Count)
+                            var section = sectionsById[PendingIds[i]];
+                            if (PendingRefs != null && i < PendingRefs.Count)
                             {
                                 // This may substitute a better-matching section. The id recorded
                                 // in pendingIds is the substitute's.
-                                section = FindMatchingSection(section, ResolvedItems[i], sections, rebuiltTables);
+                                section = FindMatchingSection(section, PendingRefs[i], sections, rebuiltTables);
                             }
 
                             pendingIds?.Add(section.hn);
@@ -373,9 +373,9 @@ namespace App.Limits
                                 Buffer.BlockCopy(BitConverter.GetBytes(newParent), 0, sectionData, 8, 4);
                             }
 
-                            if (ResolvedItems != null && i < ResolvedItems.Count)
+                            if (PendingRefs != null && i < PendingRefs.Count)
                             {
-                                PatchSectionFields(sectionData, section, ResolvedItems[i], rebuiltTables);
+                                PatchSectionFields(sectionData, section, PendingRefs[i], rebuiltTables);
                             }
 
                             // The temporary section carries ho and hq because slot reads use
@@ -392,14 +392,14 @@ namespace App.Limits
                         }
 
                         outputSections = ordered;
-                        IsResolving = true;
-                        // When HasExtendedData is set, the count always equals recordCount. The
-                        // pending state is then replaced and PendingCount restarts at 0.
+                        NeedsRebuild = true;
+                        // When HasLegacyIndex is set, the count always equals recordCount. The
+                        // pending state is then replaced and ItemCount restarts at 0.
                         if (pendingIds != null && pendingIds.Count == recordCount)
                         {
-                            PendingIds = pendingIds;
-                            PendingCount = 0;
-                            PendingRecords = pendingRecords;
+                            ResolvedIds = pendingIds;
+                            ItemCount = 0;
+                            Tables = pendingRecords;
                         }
                     }
                 }
@@ -514,7 +514,7 @@ namespace App.Limits
             return -1;
         }
 
-        private static RecordSection FindMatchingSection(RecordSection current, RecordFilter filter,
+        private static RecordSection FindMatchingSection(RecordSection current, ReferenceEntry filter,
             IList<RecordSection> sections, IList<byte[][]> tables)
         {
             // tables.Count must exceed 8 because MatchesCriteria reads table 8.
@@ -576,7 +576,7 @@ namespace App.Limits
             return best ?? current;
         }
 
-        private static bool MatchesCriteria(RecordSection section, RecordFilter filter, IList<byte[][]> tables)
+        private static bool MatchesCriteria(RecordSection section, ReferenceEntry filter, IList<byte[][]> tables)
         {
             // Without filter.ip every section passes. With it, a section needs kind 3 or more and
             // at least 10 slots, since slot 9 is read.
@@ -719,7 +719,7 @@ namespace App.Limits
             return false;
         }
 
-        private static void PatchSectionFields(byte[] data, RecordSection section, RecordFilter filter,
+        private static void PatchSectionFields(byte[] data, RecordSection section, ReferenceEntry filter,
             IList<byte[][]> tables)
         {
             if (data == null || section == null || filter == null || section.hq == null || tables == null)
@@ -728,7 +728,7 @@ namespace App.Limits
             }
 
             // Patches go in this order: slot 2 from the filter, slot 0 from the name, slot 1 from
-            // RootId. Each is written only when its lookup returns non-zero.
+            // MainId. Each is written only when its lookup returns non-zero.
             if (section.hm > 1 && section.hq.Length > 2 && tables.Count > 2)
             {
                 uint matchId = FindMatchingId(filter, tables[2]);
@@ -747,19 +747,19 @@ namespace App.Limits
                 }
             }
 
-            if (!filter.io || RootId == 0 || tables.Count <= 1)
+            if (!filter.io || MainId == 0 || tables.Count <= 1)
             {
                 return;
             }
 
-            uint rootRef = FindIdByReference(tables[1], RootId);
+            uint rootRef = FindIdByReference(tables[1], MainId);
             if (rootRef != 0)
             {
                 WriteSectionValue(data, section, 1, rootRef);
             }
         }
 
-        private static uint FindMatchingId(RecordFilter filter, byte[][] rows)
+        private static uint FindMatchingId(ReferenceEntry filter, byte[][] rows)
         {
             if (filter == null || filter.ht == 0 || rows == null)
             {
@@ -832,9 +832,9 @@ namespace App.Limits
         private static ushort LookupNameIndex(string name)
         {
             ushort index = 0;
-            if (!string.IsNullOrWhiteSpace(name) && NameToIndex != null)
+            if (!string.IsNullOrWhiteSpace(name) && NameToOrdinal != null)
             {
-                NameToIndex.TryGetValue(name, out index);
+                NameToOrdinal.TryGetValue(name, out index);
             }
 
             return index;
@@ -930,8 +930,8 @@ namespace App.Limits
 
         private static uint ResolveTypeId(uint id, string typeName)
         {
-            // An explicit idMap entry wins over the name-based rules below.
-            if (idMap != null && idMap.TryGetValue(id, out uint mapped))
+            // An explicit idRemap entry wins over the name-based rules below.
+            if (idRemap != null && idRemap.TryGetValue(id, out uint mapped))
             {
                 return mapped;
             }
@@ -995,7 +995,7 @@ namespace App.Limits
 
         private static byte[] RemapEntries(byte[] data, uint ownerId)
         {
-            if (data == null || data.Length < 45 || idMap == null || idMap.Count == 0)
+            if (data == null || data.Length < 45 || idRemap == null || idRemap.Count == 0)
             {
                 return data;
             }
@@ -1026,8 +1026,8 @@ namespace App.Limits
                 for (uint e = 0; e < entryCount; e++)
                 {
                     CheckRange(result, offset, 5);
-                    // When NextId is 1, the first 4 bytes of each entry are set to 1.
-                    if (NextId == 1)
+                    // When DefaultId is 1, the first 4 bytes of each entry are set to 1.
+                    if (DefaultId == 1)
                     {
                         Buffer.BlockCopy(BitConverter.GetBytes(1), 0, result, offset, 4);
                     }
@@ -1227,7 +1227,7 @@ namespace App.Limits
 
         private static void RegisterContentId(byte[] data)
         {
-            if (data == null || data.Length < 5 || IdAliases == null || OrdinalNameToId == null)
+            if (data == null || data.Length < 5 || IdAlias == null || OrdinalNames == null)
             {
                 return;
             }
@@ -1237,13 +1237,13 @@ namespace App.Limits
             // therefore share one canonical id: the first id seen with that payload. For example,
             // ids 5 and 9 with equal payloads both alias to 5.
             string key = Convert.ToBase64String(data, 4, data.Length - 4);
-            if (!OrdinalNameToId.TryGetValue(key, out uint canonical))
+            if (!OrdinalNames.TryGetValue(key, out uint canonical))
             {
                 canonical = id;
-                OrdinalNameToId[key] = canonical;
+                OrdinalNames[key] = canonical;
             }
 
-            IdAliases[id] = canonical;
+            IdAlias[id] = canonical;
         }
     }
 }

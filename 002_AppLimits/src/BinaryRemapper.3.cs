@@ -1,8 +1,9 @@
 using System.Collections.Generic;
+using a;
 
-namespace App.Limits
+namespace App.Patching
 {
-    internal static partial class BinaryRemapper
+    internal static partial class ArchiveRewriter2
     {
         /// <summary>
         /// Rewrites the slot field of 8-byte entries so that each slot holds as many entries as
@@ -76,7 +77,7 @@ namespace App.Limits
         }
         private static byte[] RemapEntryIds(byte[] data)
         {
-            if (data == null || data.Length < 100 || idMap == null || idMap.Count == 0)
+            if (data == null || data.Length < 100 || idRemap == null || idRemap.Count == 0)
                 return data;
 
             // An optional 4-byte container tag shifts the whole layout by 4.
@@ -113,7 +114,7 @@ namespace App.Limits
                     for (int field = checked(24); field <= 32; field += 4)
                     {
                         uint oldId = System.BitConverter.ToUInt32(result, recordStart + field);
-                        if (idMap.TryGetValue(oldId, out uint newId))
+                        if (idRemap.TryGetValue(oldId, out uint newId))
                             System.Buffer.BlockCopy(System.BitConverter.GetBytes(newId), 0, result, recordStart + field, 4);
                     }
                 }
@@ -128,7 +129,7 @@ namespace App.Limits
         {
             // Compares only the low 16 bits of each key. The first match in enumeration order
             // wins.
-            foreach (var pair in idMap)
+            foreach (var pair in idRemap)
             {
                 if ((ushort)pair.Key != value)
                     continue;

@@ -3,15 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using a;
-namespace App.Limits {
-internal static partial class BinaryRemapper {
+namespace App.Patching {
+internal static partial class ArchiveRewriter2 {
         /// <summary>
         /// Walks the same layout as ValidateStructure. Each record id must equal the next entry of
-        /// ResolvedIds and is renumbered to its 1-based position there. Works on a clone, so the
+        /// PendingIds and is renumbered to its 1-based position there. Works on a clone, so the
         /// input is untouched when this throws.
         /// </summary>
         private static byte[] RewriteIdTable(byte[] data) {
-            if (data == null || data.Length < 45 || ResolvedIds == null) {
+            if (data == null || data.Length < 45 || PendingIds == null) {
                 return data;
             }
             byte[] buffer = (byte[])data.Clone();
@@ -33,22 +33,22 @@ internal static partial class BinaryRemapper {
                 }
                 uint recordCount = ReadCount(buffer, ref offset);
                 // The count must fit an int, and enough resolved ids must remain. For example,
-                // with ResolvedIndex 8 of 10 ids at most 2 records are allowed. Subtracting avoids
-                // overflowing ResolvedIndex + count.
-                if (recordCount > 2147483647u || ResolvedIndex > ResolvedIds.Count - (int)recordCount) {
+                // with PendingIndex 8 of 10 ids at most 2 records are allowed. Subtracting avoids
+                // overflowing PendingIndex + count.
+                if (recordCount > 2147483647u || PendingIndex > PendingIds.Count - (int)recordCount) {
                     throw new InvalidDataException(Strings.wj());
                 }
                 uint record = 0u;
                 while (record < recordCount) {
                     CheckRange(buffer, offset, 5);
-                    uint expectedId = ResolvedIds[ResolvedIndex];
+                    uint expectedId = PendingIds[PendingIndex];
                     if (BitConverter.ToUInt32(buffer, offset) != expectedId) {
                         throw new InvalidDataException(Strings.wk());
                     }
-                    // The first resolved id becomes 1, the second 2, and so on. ResolvedIndex
+                    // The first resolved id becomes 1, the second 2, and so on. PendingIndex
                     // persists across calls, so numbering continues from block to block.
-                    Buffer.BlockCopy(BitConverter.GetBytes((uint)(ResolvedIndex + 1)), 0, buffer, offset, 4);
-                    ResolvedIndex++;
+                    Buffer.BlockCopy(BitConverter.GetBytes((uint)(PendingIndex + 1)), 0, buffer, offset, 4);
+                    PendingIndex++;
                     offset += 5;
                     // A non-zero header adds one byte per record. Both walkers must skip it
                     // identically, or the final length check fails.
@@ -135,7 +135,7 @@ internal static partial class BinaryRemapper {
             if (count < 0 || count > 100000) {
                 return;
             }
-            if (!IsRewritten) {
+            if (!ReplaceCache) {
                 BuildIdMap(data, count);
             }
             int offset = 12;
@@ -151,61 +151,10 @@ internal static partial class BinaryRemapper {
                 }
                 uint id = BitConverter.ToUInt32(data, body);
                 string name = ReadUnicodeString(data, body + 22);
-                uint mapped = IsRewritten ? id : ResolveTypeId(id, name);
-                idMap[id] = mapped;
+                uint mapped = ReplaceCache ? id : ResolveTypeId(id, name);
+                idRemap[id] = mapped;
                 RegisterNameId(name, mapped);
                 offset = body + size;
-            }
-        }
-
-        /// <summary>
-        /// Fills idMap only while it is empty. Every entry named wn must share the same low 16 bits
-        /// (the anchor), and all low halves are shifted by 9 minus the anchor. For example, anchor
-        /// 7 gives shift 2, so 0x00030005 becomes 0x00030007.
-        /// </summary>
-        private static void BuildIdMap(byte[] data, int count) {
-            if (idMap == null || idMap.Count != 0) {
-                return;
-            }
-            List<uint> ids = new List<uint>(count);
-            ushort anchor = 0;
-            int offset = 12;
-            for (int i = 0; i < count; i++) {
-                if (offset > data.Length - 8) {
-                    return;
-                }
-                int size = BitConverter.ToInt32(data, offset + 4);
-                int body = offset + 8;
-                if (size < 26 || body > data.Length - size) {
-                    return;
-                }
-                uint id = BitConverter.ToUInt32(data, body);
-                ids.Add(id);
-                if (string.Equals(ReadUnicodeString(data, body + 22), Strings.wn(), StringComparison.OrdinalIgnoreCase)) {
-                    ushort low = (ushort)id;
-                    // An anchor of 0 means none seen yet.
-                    if (anchor == 0) {
-                        anchor = low;
-                    } else if (anchor != low) {
-                        return;
-                    }
-                }
-                offset = body + size;
-            }
-            int shift = 9 - (int)anchor;
-            if (anchor == 0 || shift == 0 || shift < -3 || shift > 3) {
-                return;
-            }
-            // Every shifted id is checked before any write, so idMap ends up either fully shifted
-            // or still empty.
-            foreach (uint id in ids) {
-                int shifted = (int)((ushort)id + shift);
-                if (shifted <= 0 || shifted > 65535) {
-                    return;
-                }
-            }
-            foreach (uint id in ids) {
-                idMap[id] = ((id & 4294901760u) | (uint)((ushort)id + shift));
             }
         }
 
@@ -214,7 +163,7 @@ internal static partial class BinaryRemapper {
         /// malformed entry returns the original data and discards the partial output.
         /// </summary>
         private static byte[] RebuildWithOverrides(byte[] data) {
-            if (data == null || data.Length < 20 || idMap == null || idMap.Count == 0) {
+            if (data == null || data.Length < 20 || idRemap == null || idRemap.Count == 0) {
                 return data;
             }
             int count = BitConverter.ToInt32(data, 8);
@@ -235,16 +184,16 @@ internal static partial class BinaryRemapper {
                     }
                     uint key = BitConverter.ToUInt32(data, body);
                     byte[] cached;
-                    // A cached body replaces the entry whole and takes precedence over idMap. It
+                    // A cached body replaces the entry whole and takes precedence over idRemap. It
                     // needs the same 26-byte minimum as an entry.
-                    if (BlobCache != null && BlobCache.TryGetValue(key, out cached) && cached != null && cached.Length >= 26) {
+                    if (ChunkData != null && ChunkData.TryGetValue(key, out cached) && cached != null && cached.Length >= 26) {
                         output.Write(data, offset, 4);
                         output.Write(BitConverter.GetBytes(cached.Length), 0, 4);
                         output.Write(cached, 0, cached.Length);
                     } else {
-                        byte[] entry = CopyRange(data, body, size);
+                        byte[] entry = CopySegment(data, body, size);
                         uint mapped;
-                        if (idMap.TryGetValue(key, out mapped)) {
+                        if (idRemap.TryGetValue(key, out mapped)) {
                             Buffer.BlockCopy(BitConverter.GetBytes(mapped), 0, entry, 0, 4);
                         }
                         output.Write(data, offset, 4);
@@ -257,27 +206,14 @@ internal static partial class BinaryRemapper {
             }
         }
 
-        private static Dictionary<uint, byte[]> BuildPackage(IDictionary<uint, byte[]> source) {
-            if (source == null) {
-                return null;
-            }
-            Dictionary<uint, byte[]> dictionary = new Dictionary<uint, byte[]>();
-            foreach (KeyValuePair<uint, byte[]> current in source) {
-                // Arrays are cloned, so later changes to the source arrays do not reach the
-                // package. Null values stay null.
-                dictionary[current.Key] = ((current.Value == null) ? null : ((byte[])current.Value.Clone()));
-            }
-            return dictionary;
-        }
-
         private static void RegisterNameId(string name, uint id) {
-            if (NameToIndex == null || string.IsNullOrWhiteSpace(name)) {
+            if (NameToOrdinal == null || string.IsNullOrWhiteSpace(name)) {
                 return;
             }
             // Only the low 16 bits are kept, and the first id registered for a name wins.
             ushort value = (ushort)id;
-            if (!NameToIndex.ContainsKey(name)) {
-                NameToIndex[name] = value;
+            if (!NameToOrdinal.ContainsKey(name)) {
+                NameToOrdinal[name] = value;
             }
         }
 
@@ -326,108 +262,12 @@ internal static partial class BinaryRemapper {
         }
 
         /// <summary>
-        /// Re-emits a chunk tree. Each input chunk is a 4-byte ASCII tag, a 4-byte length and a
-        /// body padded to even length. In the output, each length field holds a sequential index
-        /// into sizes instead, and the real size goes in sizes[index].
-        /// </summary>
-        private static void WriteChunks(byte[] data, int start, int end, byte[][] blocks, IList<uint> sizes, MemoryStream output) {
-            int offset = start;
-            while (offset + 8 <= end) {
-                string tag = Encoding.ASCII.GetString(data, offset, 4);
-                int length = BitConverter.ToInt32(data, offset + 4);
-                int body = offset + 8;
-                // Checked arithmetic makes an oversized length throw OverflowException rather than
-                // wrap.
-                int next = checked(body + length);
-                if (length < 0 || next > end) {
-                    throw new InvalidDataException(Strings.vy());
-                }
-                // With extended data, containers whose list type is wv or ww are dropped along
-                // with their contents and consume no index.
-                if (HasExtendedData && tag == Strings.up() && length >= 4) {
-                    string listType = Encoding.ASCII.GetString(data, body, 4);
-                    if (listType == Strings.wv() || listType == Strings.ww()) {
-                        offset = next + (length & 1);
-                        continue;
-                    }
-                }
-                // The index is reserved before any recursion, so numbering is pre-order: a
-                // container always gets a lower index than its children. Its size is filled in
-                // once the children are written.
-                int index = sizes.Count;
-                sizes.Add(0u);
-                if ((tag == Strings.up() || tag == Strings.uo()) && length >= 4) {
-                    WriteTag(output, tag);
-                    WriteUInt32(output, (uint)index);
-                    long position = output.Position;
-                    output.Write(data, body, 4);
-                    WriteChunks(data, body + 4, next, blocks, sizes, output);
-                    // The written size covers the 4-byte list type plus every child's header, body
-                    // and padding. It excludes this container's own pad byte.
-                    int written = checked((int)(output.Position - position));
-                    sizes[index] = (uint)written;
-                    if ((written & 1) != 0) {
-                        output.WriteByte(0);
-                    }
-                } else {
-                    byte[] payload;
-                    // Every leaf with a 16-byte body is read as a block reference, not copied.
-                    // Index uint.MaxValue means up to 8 inline bytes starting at body+8; any other
-                    // index selects a slice of blocks.
-                    if (length == 16) {
-                        uint blockIndex = BitConverter.ToUInt32(data, body);
-                        int blockLength = BitConverter.ToInt32(data, body + 4);
-                        int blockOffset = BitConverter.ToInt32(data, body + 8);
-                        if (blockIndex == uint.MaxValue) {
-                            if (blockLength < 0 || blockLength > 8) {
-                                throw new InvalidDataException(Strings.wx());
-                            }
-                            payload = new byte[blockLength];
-                            Buffer.BlockCopy(data, body + 8, payload, 0, payload.Length);
-                        } else {
-                            if (blockIndex >= (uint)blocks.Length || blockLength < 0 || blockOffset < 0 || blockOffset + blockLength > blocks[(int)blockIndex].Length) {
-                                throw new InvalidDataException(Strings.wy());
-                            }
-                            payload = new byte[blockLength];
-                            Buffer.BlockCopy(blocks[(int)blockIndex], blockOffset, payload, 0, payload.Length);
-                        }
-                    } else {
-                        payload = new byte[length];
-                        Buffer.BlockCopy(data, body, payload, 0, payload.Length);
-                    }
-                    string outputTag = tag;
-                    // A vw leaf is re-emitted under the up tag, with vw moved into the first 4
-                    // payload bytes. TransformByKind still receives the original tag.
-                    if (tag == Strings.vw()) {
-                        byte[] wrapped = new byte[payload.Length + 4];
-                        Buffer.BlockCopy(Encoding.ASCII.GetBytes(Strings.vw()), 0, wrapped, 0, 4);
-                        Buffer.BlockCopy(payload, 0, wrapped, 4, payload.Length);
-                        payload = wrapped;
-                        outputTag = Strings.up();
-                    }
-                    payload = TransformByKind(tag, payload);
-                    // The size is recorded after the transform, because the transform may change
-                    // the payload length.
-                    sizes[index] = (uint)payload.Length;
-                    WriteTag(output, outputTag);
-                    WriteUInt32(output, (uint)index);
-                    output.Write(payload, 0, payload.Length);
-                    if ((payload.Length & 1) != 0) {
-                        output.WriteByte(0);
-                    }
-                }
-                // An odd-length body is followed by one pad byte in the input.
-                offset = next + (length & 1);
-            }
-        }
-
-        /// <summary>
         /// Dispatches on the original chunk tag. A vw payload that was already rewritten only
-        /// updates NextId.
+        /// updates DefaultId.
         /// </summary>
         private static byte[] TransformByKind(string kind, byte[] data) {
             if (kind == Strings.vw()) {
-                if (IsRewritten && data != null && data.Length >= 8 && Encoding.ASCII.GetString(data, 0, 4) == Strings.vw()) {
+                if (ReplaceCache && data != null && data.Length >= 8 && Encoding.ASCII.GetString(data, 0, 4) == Strings.vw()) {
                     ReadRecordLimit(data);
                     return data;
                 }
@@ -436,7 +276,7 @@ internal static partial class BinaryRemapper {
                 if (converted != null) {
                     // Set only when the legacy conversion succeeds. It enables RewriteIdTable for
                     // targets 21 and up.
-                    IsResolving = true;
+                    NeedsRebuild = true;
                     ReadRecordLimit(converted);
                     return converted;
                 }
@@ -457,54 +297,54 @@ internal static partial class BinaryRemapper {
                     container = InsertPlaceholderChunk(container);
                     container = NormalizeContainer(container);
                 }
-                container = ConvertChunkHeaders(container);
-                container = ConvertChunkFlags(container);
+                container = RewriteVersionedTable(container);
+                container = RewriteFlaggedTable(container);
                 if (!tagged) {
-                    container = TagUntaggedChunks(container);
+                    container = RewriteOrderedTable(container);
                 }
-                data = (tagged ? container : WrapChunkList(container));
-                data = RemapChunkIds(data);
-                data = RemapChunkReferences(data);
-                if (!HasExtendedData) {
-                    data = StripExtendedChunks(data);
+                data = (tagged ? container : RebuildHintTable(container));
+                data = BuildFixedHeaderTable(data);
+                data = BuildCompactHeader(data);
+                if (!HasLegacyIndex) {
+                    data = AdjustTableValues(data);
                 }
             } else if (kind == Strings.we()) {
                 // The index advances even when conversion fails. It names the dump files and
                 // appears in the error message.
-                int index = PendingIndex++;
+                int index = TableCount++;
                 uint savedFirst = (data != null && data.Length >= 16) ? BitConverter.ToUInt32(data, 0) : 0u;
                 uint savedSecond = (data != null && data.Length >= 16) ? BitConverter.ToUInt32(data, 4) : 0u;
                 uint savedFourth = (data != null && data.Length >= 16) ? BitConverter.ToUInt32(data, 12) : 0u;
                 // Header words 0, 4 and 12 are saved before conversion and written back at the end
                 // when extended data is present. Bytes 8..11 are not restored.
-                bool restoreHeader = HasExtendedData && data != null && data.Length >= 16;
+                bool restoreHeader = HasLegacyIndex && data != null && data.Length >= 16;
                 bool keepPagedTable = restoreHeader && savedSecond != uint.MaxValue && savedFourth != uint.MaxValue;
                 bool hasManifest = HasManifestEntries(data);
                 // A source at version 22 or later goes through both conversions, the v22 one
                 // first.
                 if (SourceVersion >= 22) {
-                    data = ImageParser.ConvertFromV22(data);
+                    data = Upgrader.RestoreRecords(data);
                 }
                 if (SourceVersion >= 17) {
-                    data = ImageParser.ConvertFromV17(data);
+                    data = Upgrader.RewriteRecordTypes(data);
                 }
                 byte[] original = data;
                 // Snapshot of the counters that ConvertRecords and RewriteIdTable advance. Each
                 // failed validation rolls back to these values.
-                int savedPending = PendingCount;
-                int savedResolved = ResolvedIndex;
+                int savedPending = ItemCount;
+                int savedResolved = PendingIndex;
                 data = ConvertRecords(data);
-                if (HasExtendedData) {
-                    data = MergeExtendedData(original, data);
+                if (HasLegacyIndex) {
+                    data = PreserveFields(original, data);
                 }
-                data = RemapEntries(data, hasManifest ? RootId : 0u);
-                if (HasExtendedData) {
-                    data = RestorePagedTable(data, original, savedPending, keepPagedTable);
+                data = RemapEntries(data, hasManifest ? MainId : 0u);
+                if (HasLegacyIndex) {
+                    data = MergeWithSource(data, original, savedPending, keepPagedTable);
                 }
-                if (HasExtendedData && TargetVersion == 22 && Environment.GetEnvironmentVariable(Strings.xa()) == Strings.xb()) {
-                    data = ApplyRecordOverride(original, data, index, savedPending);
+                if (HasLegacyIndex && FormatVersion == 22 && Environment.GetEnvironmentVariable(Strings.xa()) == Strings.xb()) {
+                    data = PatchFromSource(original, data, index, savedPending);
                 }
-                if (TargetVersion >= 21 && IsResolving && data != null) {
+                if (FormatVersion >= 21 && NeedsRebuild && data != null) {
                     data = RewriteIdTable(data);
                 }
                 // The restore runs after every rewrite. ValidateStructure reads word 0 to choose
@@ -515,32 +355,32 @@ internal static partial class BinaryRemapper {
                     Buffer.BlockCopy(BitConverter.GetBytes(savedFourth), 0, data, 12, 4);
                 }
                 try {
-                    ValidateStructure(data, NextId);
+                    ValidateStructure(data, DefaultId);
                 } catch (InvalidDataException error) {
-                    PendingCount = savedPending;
-                    ResolvedIndex = savedResolved;
+                    ItemCount = savedPending;
+                    PendingIndex = savedResolved;
                     string detail = Strings.xc();
                     // The retry passes true to ConvertRecords. If it returns the same array, there
                     // is no alternative and the retry is skipped. The retry pipeline omits
-                    // RestorePagedTable, the override and the header restore.
+                    // MergeWithSource, the override and the header restore.
                     byte[] retry = ConvertRecords(original, true);
                     if (retry != original) {
-                        if (HasExtendedData) {
-                            retry = MergeExtendedData(original, retry);
+                        if (HasLegacyIndex) {
+                            retry = PreserveFields(original, retry);
                         }
-                        retry = RemapEntries(retry, hasManifest ? RootId : 0u);
-                        if (TargetVersion >= 21 && IsResolving) {
+                        retry = RemapEntries(retry, hasManifest ? MainId : 0u);
+                        if (FormatVersion >= 21 && NeedsRebuild) {
                             retry = RewriteIdTable(retry);
                         }
                         try {
-                            ValidateStructure(retry, NextId);
-                            if (legacyMode && TargetVersion <= 17) {
-                                RequiresTempCopy = true;
+                            ValidateStructure(retry, DefaultId);
+                            if (UseCompression && FormatVersion <= 17) {
+                                NeedsTempCopy = true;
                             }
                             return retry;
                         } catch (InvalidDataException) {
-                            PendingCount = savedPending;
-                            ResolvedIndex = savedResolved;
+                            ItemCount = savedPending;
+                            PendingIndex = savedResolved;
                         }
                     }
                     if (retry == null) {
@@ -551,7 +391,7 @@ internal static partial class BinaryRemapper {
                         // Validation again, only to capture the retry's own error message for the
                         // report.
                         try {
-                            ValidateStructure(retry, NextId);
+                            ValidateStructure(retry, DefaultId);
                         } catch (InvalidDataException retryError) {
                             detail = retryError.Message;
                         }
@@ -573,17 +413,17 @@ internal static partial class BinaryRemapper {
                     }
                     // xm is the suffix of ValidateStructure's trailing-bytes message. In legacy
                     // mode that error alone is tolerated, and the first-pass output is kept.
-                    if (legacyMode && data != null && error.Message.IndexOf(Strings.xm(), StringComparison.Ordinal) >= 0) {
+                    if (UseCompression && data != null && error.Message.IndexOf(Strings.xm(), StringComparison.Ordinal) >= 0) {
                         return data;
                     }
                     throw new InvalidDataException(Strings.xn() + index.ToString() + Strings.xo() + error.Message + Strings.xp() + detail + Strings.xq(), error);
                 }
-            } else if (kind == Strings.xr() && TargetVersion >= 21) {
+            } else if (kind == Strings.xr() && FormatVersion >= 21) {
                 if (!IsMarkedBlob(data)) {
-                    data = ImageParser.ConvertImageBlock(data);
+                    data = Upgrader.BuildCompactHeader(data);
                 }
-            } else if (kind == Strings.ti() && data != null && data.Length > 28 && (TargetVersion >= 21 || (data[24] == 204 && data[25] == 6 && data[28] == 56))) {
-                if (HasExtendedData) {
+            } else if (kind == Strings.ti() && data != null && data.Length > 28 && (FormatVersion >= 21 || (data[24] == 204 && data[25] == 6 && data[28] == 56))) {
+                if (HasLegacyIndex) {
                     data = StripMarkers(data);
                 } else {
                     data = (byte[])data.Clone();
@@ -591,14 +431,14 @@ internal static partial class BinaryRemapper {
                     data[25] = 5;
                     data[28] = 0;
                 }
-            } else if (kind == Strings.tu() && TargetVersion >= 21 && data != null && data.Length >= 20) {
+            } else if (kind == Strings.tu() && FormatVersion >= 21 && data != null && data.Length >= 20) {
                 uint id = BitConverter.ToUInt32(data, 0);
                 uint mapped = ResolveTypeId(id, ReadUnicodeString(data, 18));
-                // idMap is updated even when the cached copy is returned. The cache is cloned so
+                // idRemap is updated even when the cached copy is returned. The cache is cloned so
                 // it stays unchanged.
-                idMap[id] = mapped;
+                idRemap[id] = mapped;
                 byte[] cached;
-                if (BlobCache != null && BlobCache.TryGetValue(id, out cached) && cached != null && cached.Length >= 20) {
+                if (ChunkData != null && ChunkData.TryGetValue(id, out cached) && cached != null && cached.Length >= 20) {
                     return (byte[])cached.Clone();
                 }
                 if (mapped != id) {
@@ -606,19 +446,19 @@ internal static partial class BinaryRemapper {
                     Buffer.BlockCopy(BitConverter.GetBytes(mapped), 0, data, 0, 4);
                 }
             } else if (kind == Strings.vz() || kind == Strings.wa()) {
-                if (!legacyMode) {
+                if (!UseCompression) {
                     data = AddChecksumHeader(kind, data);
                 }
-                // RootId comes from the first qualifying wa chunk, read after AddChecksumHeader
+                // MainId comes from the first qualifying wa chunk, read after AddChecksumHeader
                 // has run.
-                if (kind == Strings.wa() && RootId == 0u && HasFlaggedTerminalChunk(data)) {
-                    RootId = BitConverter.ToUInt32(data, 0);
+                if (kind == Strings.wa() && MainId == 0u && HasFlaggedTerminalChunk(data)) {
+                    MainId = BitConverter.ToUInt32(data, 0);
                 }
                 if (kind == Strings.wa()) {
                     RegisterContentId(data);
                 }
             } else if (kind == Strings.xs()) {
-                data = ConvertTrailerBlock(data);
+                data = NormalizeEntryCount(data);
             }
             return data;
         }
@@ -628,13 +468,13 @@ internal static partial class BinaryRemapper {
         }
 
         /// <summary>
-        /// CachedBlob and IsBlobLoaded are cleared on entry, so each affects only the next call.
+        /// CachedBlob and HasHeader are cleared on entry, so each affects only the next call.
         /// </summary>
         private static byte[] StripMarkers(byte[] data) {
             byte[] cached = CachedBlob;
             CachedBlob = null;
-            bool loaded = IsBlobLoaded;
-            IsBlobLoaded = false;
+            bool loaded = HasHeader;
+            HasHeader = false;
             if (data.Length >= 29 && data[24] == 204 && data[25] == 6 && data[26] == 0 && data[27] == 0) {
                 byte[] result = (byte[])data.Clone();
                 result[24] = 20;
@@ -707,9 +547,9 @@ internal static partial class BinaryRemapper {
                 return;
             }
             uint limit = BitConverter.ToUInt32(data, offset);
-            // Values above 100000 are ignored, leaving NextId unchanged.
+            // Values above 100000 are ignored, leaving DefaultId unchanged.
             if (limit <= 100000u) {
-                NextId = limit;
+                DefaultId = limit;
             }
         }
 
@@ -816,7 +656,7 @@ internal static partial class BinaryRemapper {
             if (data == null || data.Length != 3064 || Encoding.ASCII.GetString(data, 0, 4) != Strings.vw()) {
                 return null;
             }
-            byte[] source = CopyRange(data, 4, data.Length - 4);
+            byte[] source = CopySegment(data, 4, data.Length - 4);
             if (BitConverter.ToUInt32(source, 0) != 46u || BitConverter.ToUInt32(source, 4) != 2u || BitConverter.ToUInt32(source, 128) != 2u || BitConverter.ToUInt32(source, 156) != 3u || BitConverter.ToUInt32(source, 340) != 2u || BitConverter.ToUInt32(source, 368) != 2u || BitConverter.ToUInt32(source, 476) != 1u) {
                 return null;
             }

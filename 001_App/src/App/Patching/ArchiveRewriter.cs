@@ -2301,7 +2301,7 @@ namespace App.Patching
             return result;
         }
 
-        private static bool IsTemplateTable(byte[] data)
+        internal static bool IsTemplateTable(byte[] data)
         {
             if (data == null || data.Length < 32) return false;
             string text = DecodeTemplateText(data);
@@ -2442,7 +2442,7 @@ namespace App.Patching
             return IsTemplateSection(data, 0, data.Length);
         }
 
-        private static bool IsTemplateSection(byte[] data, int start, int end)
+        internal static bool IsTemplateSection(byte[] data, int start, int end)
         {
             if (data == null || start < 0 || end <= start || end > data.Length) return false;
             int length = end - start;

@@ -72,7 +72,7 @@ namespace App.Patching
             int entries = BitConverter.ToInt32(source, 8);
             if (entries < 0 || entries > 100000) return;
             // The offset-shift map is tried first, when the cache is not being replaced, so that
-            // MapIdxToken and the later writes can overwrite individual tokens.
+            // ResolveTypeId and the later writes can overwrite individual tokens.
             if (!ReplaceCache) BuildIdMap(source, entries);
             int p = 12;
             for (int i = 0; i < entries; i++)
@@ -82,8 +82,8 @@ namespace App.Patching
                 int nameStart = p + 8;
                 if (length < 26 || nameStart > source.Length - length) return;
                 uint sourceToken = BitConverter.ToUInt32(source, nameStart);
-                string name = ReadIdxString(source, nameStart + 22);
-                uint v8Token = ReplaceCache ? sourceToken : MapIdxToken(sourceToken, name);
+                string name = ReadUnicodeString(source, nameStart + 22);
+                uint v8Token = ReplaceCache ? sourceToken : ResolveTypeId(sourceToken, name);
                 idRemap[sourceToken] = v8Token;
                 RegisterName(name, v8Token);
                 p = nameStart + length;
@@ -110,7 +110,7 @@ namespace App.Patching
                 if (length < 26 || nameStart > source.Length - length) return;
                 uint sourceToken = BitConverter.ToUInt32(source, nameStart);
                 tokens.Add(sourceToken);
-                string name = ReadIdxString(source, nameStart + 22);
+                string name = ReadUnicodeString(source, nameStart + 22);
                 if (string.Equals(name, StringTable.GetString152(), StringComparison.OrdinalIgnoreCase))
                 {
                     ushort offset = (ushort)sourceToken;
@@ -245,7 +245,7 @@ namespace App.Patching
                 int ex = serials.Count; serials.Add(0);
                 if ((tag == StringTable.GetString102() || tag == StringTable.GetString101()) && len >= 4)
                 {
-                    W32(output, tag); W32(output, (uint)ex); long bs = output.Position; output.Write(data, body, 4);
+                    WriteTag(output, tag); ArchiveRewriter.WriteUInt32(output, (uint)ex); long bs = output.Position; output.Write(data, body, 4);
                     WriteChunks(data, body + 4, next, chunks, serials, output);
                     // The length covers the 4-byte type plus all child output. An odd length gets
                     // a pad byte, just as the input reading skips one.
@@ -277,7 +277,7 @@ namespace App.Patching
                     // This tag's body gains its own tag as a 4-byte prefix and is written under
                     // the container tag.
                     if (tag == StringTable.GetString135()) { byte[] withLength = new byte[raw.Length + 4]; System.Buffer.BlockCopy(Encoding.ASCII.GetBytes(StringTable.GetString135()), 0, withLength, 0, 4); System.Buffer.BlockCopy(raw, 0, withLength, 4, raw.Length); raw = withLength; outTag = StringTable.GetString102(); }
-                    raw = TransformBlob(tag, raw); serials[ex] = (uint)raw.Length; W32(output, outTag); W32(output, (uint)ex); output.Write(raw, 0, raw.Length); if ((raw.Length & 1) != 0) output.WriteByte(0);
+                    raw = TransformBlob(tag, raw); serials[ex] = (uint)raw.Length; WriteTag(output, outTag); ArchiveRewriter.WriteUInt32(output, (uint)ex); output.Write(raw, 0, raw.Length); if ((raw.Length & 1) != 0) output.WriteByte(0);
                 }
                 // Chunks are word-aligned, so an odd length is followed by one pad byte.
                 p = next + (len & 1);
@@ -291,23 +291,23 @@ namespace App.Patching
                 // With cache replacement, a body that already has its tag prefix is taken as
                 // already converted and only its check value is read.
                 if (ReplaceCache && bytes != null && bytes.Length >= 8 && Encoding.ASCII.GetString(bytes, 0, 4) == StringTable.GetString135()) { ReadCheckValue(bytes); return bytes; }
-                bytes = ApplyIdRemap(bytes);
+                bytes = RemapEntryIds(bytes);
                 byte[] x4Asset = ConvertLegacyImage(bytes);
                 if (x4Asset != null) { NeedsRebuild = true; ReadCheckValue(x4Asset); return x4Asset; }
-                byte[] directAsset = ConvertDirectImage(bytes);
+                byte[] directAsset = RebuildBinary(bytes);
                 if (directAsset != null) { ReadCheckValue(directAsset); return directAsset; }
                 ReadCheckValue(bytes);
             }
-            if (tag == StringTable.GetString164()) { bool sparse = HasSingleMarkedEntry(bytes); byte[] asset = RewriteSectionTable(bytes); if (ReferenceEquals(asset, bytes)) { asset = InsertPlaceholderEntry(asset); asset = RewriteSectionTable(asset); } asset = RewriteVersionedTable(asset); asset = RewriteFlaggedTable(asset); if (!sparse) asset = RewriteOrderedTable(asset); bytes = sparse ? asset : RebuildHintTable(asset); bytes = BuildFixedHeaderTable(bytes); bytes = BuildCompactHeader(bytes); if (!HasLegacyIndex) bytes = AdjustTableValues(bytes); }
+            if (tag == StringTable.GetString164()) { bool sparse = HasOneTaggedChunk(bytes); byte[] asset = NormalizeContainer(bytes); if (ReferenceEquals(asset, bytes)) { asset = InsertPlaceholderChunk(asset); asset = NormalizeContainer(asset); } asset = RewriteVersionedTable(asset); asset = RewriteFlaggedTable(asset); if (!sparse) asset = RewriteOrderedTable(asset); bytes = sparse ? asset : RebuildHintTable(asset); bytes = BuildFixedHeaderTable(bytes); bytes = BuildCompactHeader(bytes); if (!HasLegacyIndex) bytes = AdjustTableValues(bytes); }
             else if (tag == StringTable.GetString143())
             {
                 // Header words 0, 4 and 12 are captured before conversion. In legacy mode they are
                 // copied back afterward, because the rewrite steps may change them.
-                int index = TableCount++; uint formatMarker = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 0) : 0, widthPrefix = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 4) : 0, asymmetricMargin = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 12) : 0; bool packedRowVersions = HasLegacyIndex && bytes != null && bytes.Length >= 16; bool appendSingletonWidth = packedRowVersions && widthPrefix != uint.MaxValue && asymmetricMargin != uint.MaxValue; bool keepSingletonWidth = HasSizeHint(bytes);
+                int index = TableCount++; uint formatMarker = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 0) : 0, widthPrefix = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 4) : 0, asymmetricMargin = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 12) : 0; bool packedRowVersions = HasLegacyIndex && bytes != null && bytes.Length >= 16; bool appendSingletonWidth = packedRowVersions && widthPrefix != uint.MaxValue && asymmetricMargin != uint.MaxValue; bool keepSingletonWidth = HasManifestEntries(bytes);
                 // ItemCount and PendingIndex are snapshotted so that a failed attempt can be
                 // undone before the fallback conversion runs.
-                if (SourceVersion >= 22) bytes = Upgrader.RestoreRecords(bytes); if (SourceVersion >= 17) bytes = Upgrader.RewriteRecordTypes(bytes); byte[] preCreateParent = bytes; int preCreateWidth = ItemCount, preCreateSerial = PendingIndex; bytes = ConvertItems(bytes); if (HasLegacyIndex) bytes = PreserveFields(preCreateParent, bytes);
-                bytes = ApplySizeLimit(bytes, keepSingletonWidth ? MainId : 0u);
+                if (SourceVersion >= 22) bytes = Upgrader.RestoreRecords(bytes); if (SourceVersion >= 17) bytes = Upgrader.RewriteRecordTypes(bytes); byte[] preCreateParent = bytes; int preCreateWidth = ItemCount, preCreateSerial = PendingIndex; bytes = ConvertRecords(bytes); if (HasLegacyIndex) bytes = PreserveFields(preCreateParent, bytes);
+                bytes = RemapEntries(bytes, keepSingletonWidth ? MainId : 0u);
                 if (HasLegacyIndex) bytes = MergeWithSource(bytes, preCreateParent, preCreateWidth, appendSingletonWidth);
                 if (HasLegacyIndex && FormatVersion == 22 && Environment.GetEnvironmentVariable(StringTable.GetString165()) == StringTable.GetString166()) bytes = PatchFromSource(preCreateParent, bytes, index, preCreateWidth); if (FormatVersion >= 21 && NeedsRebuild && bytes != null) bytes = ExpandRecords(bytes); if (packedRowVersions && bytes != null && bytes.Length >= 16) { System.Buffer.BlockCopy(BitConverter.GetBytes(formatMarker), 0, bytes, 0, 4); System.Buffer.BlockCopy(BitConverter.GetBytes(widthPrefix), 0, bytes, 4, 4); System.Buffer.BlockCopy(BitConverter.GetBytes(asymmetricMargin), 0, bytes, 12, 4); }
                 try { ValidateRecords(bytes, DefaultId); }
@@ -316,11 +316,11 @@ namespace App.Patching
                     // The counters are restored so that the fallback assigns the same ids the
                     // first attempt started from.
                     ItemCount = preCreateWidth; PendingIndex = preCreateSerial;
-                    string fallbackValidation = StringTable.GetString167(); byte[] fallback = RebuildItems(preCreateParent, true);
+                    string fallbackValidation = StringTable.GetString167(); byte[] fallback = ConvertRecords(preCreateParent, true);
                     if (!ReferenceEquals(fallback, preCreateParent))
                     {
                         if (HasLegacyIndex) fallback = PreserveFields(preCreateParent, fallback);
-                        fallback = ApplySizeLimit(fallback, keepSingletonWidth ? MainId : 0u);
+                        fallback = RemapEntries(fallback, keepSingletonWidth ? MainId : 0u);
                         if (FormatVersion >= 21 && NeedsRebuild) fallback = ExpandRecords(fallback);
                         try { ValidateRecords(fallback, DefaultId); if (UseCompression && FormatVersion <= 17) NeedsTempCopy = true; return fallback; }
                         catch (InvalidDataException) { ItemCount = preCreateWidth; PendingIndex = preCreateSerial; }
@@ -355,7 +355,7 @@ namespace App.Patching
             else if (tag == StringTable.GetString81() && FormatVersion >= 21 && bytes != null && bytes.Length >= 20)
             {
                 uint originalToken = BitConverter.ToUInt32(bytes, 0);
-                uint mappedToken = MapIdxToken(originalToken, ReadIdxString(bytes, 18));
+                uint mappedToken = ResolveTypeId(originalToken, ReadUnicodeString(bytes, 18));
                 idRemap[originalToken] = mappedToken;
                 byte[] replacement;
                 // A stored replacement is returned as a clone, so the cache entry cannot be
@@ -363,9 +363,207 @@ namespace App.Patching
                 if (ChunkData != null && ChunkData.TryGetValue(originalToken, out replacement) && replacement != null && replacement.Length >= 20) return (byte[])replacement.Clone();
                 if (mappedToken != originalToken) { bytes = (byte[])bytes.Clone(); System.Buffer.BlockCopy(BitConverter.GetBytes(mappedToken), 0, bytes, 0, 4); }
             }
-            else if (tag == StringTable.GetString138() || tag == StringTable.GetString139()) { if (!UseCompression) bytes = WrapWithMd5Header(tag, bytes); if (tag == StringTable.GetString139() && MainId == 0 && HasMainId(bytes)) MainId = BitConverter.ToUInt32(bytes, 0); if (tag == StringTable.GetString139()) RecordItemIds(bytes); }
+            else if (tag == StringTable.GetString138() || tag == StringTable.GetString139()) { if (!UseCompression) bytes = AddChecksumHeader(tag, bytes); if (tag == StringTable.GetString139() && MainId == 0 && HasFlaggedTerminalChunk(bytes)) MainId = BitConverter.ToUInt32(bytes, 0); if (tag == StringTable.GetString139()) RegisterContentId(bytes); }
             else if (tag == StringTable.GetString183()) { bytes = NormalizeEntryCount(bytes); }
             return bytes;
+        }
+
+        /// <summary>
+        /// Converts a record blob from the layout ParseRecords reads (byte 20 is 12, counts from
+        /// 41, JSON texts) to the one ParseIndex and ValidateRecords walk (counts from 37, byte 20
+        /// is 11). Header bytes 37 to 40 are dropped, and nonzero ids at 0, 4 and 12 become
+        /// 0xFFFFFFFF as in the 15-to-14 rewriter; legacy mode puts the originals back later.
+        /// Group tails are written blank (40 bytes when word 0 is zero, else 4) and every JSON text
+        /// is dropped. Each entry becomes a property of the same length: its 8-byte block fills the
+        /// fields of mask bits 1 and 2, its name the text of extended bit 8. Runs become the pairs
+        /// and the text is copied with its trailing byte. When Tables holds image summaries, one is
+        /// taken per item from ItemCount on, and its three name indexes fill the mask-bit-0 field
+        /// of the first three properties. The retry converts without the summaries; with none
+        /// there is no alternative and data itself is returned. Input in any other layout, or one
+        /// that does not walk to its end, is returned as it is and ItemCount does not move.
+        /// </summary>
+        private static byte[] ConvertRecords(byte[] data, bool retry = false)
+        {
+            if (data == null || data.Length < 49 || data[20] != 12 || (retry && Tables == null)) return data;
+            int taken = 0;
+            try
+            {
+                using (MemoryStream output = new MemoryStream())
+                {
+                    uint layout = BitConverter.ToUInt32(data, 0);
+                    byte[] header = CopySegment(data, 0, 37);
+                    header[20] = 11;
+                    foreach (int position in new int[] { 0, 4, 12 }) if (BitConverter.ToUInt32(header, position) != 0u) System.Buffer.BlockCopy(BitConverter.GetBytes(uint.MaxValue), 0, header, position, 4);
+                    output.Write(header, 0, header.Length);
+                    int p = 41;
+                    uint groupCount = ReadCount(data, ref p); ArchiveRewriter.WriteUInt32(output, groupCount);
+                    for (uint group = 0; group < groupCount; group++)
+                    {
+                        CheckRange(data, p, 56); int groupStart = p; p += 52; p += 4 + (BitConverter.ToUInt32(data, p) == 1 ? 48 : 8); CheckRange(data, p, 0);
+                        output.Write(data, groupStart, p - groupStart);
+                        if (layout == 0) { CheckRange(data, p, 20); p += 16; uint chars = ReadCount(data, ref p); p = checked(p + (int)chars * 2); CheckRange(data, p, 0); output.Write(new byte[40], 0, 40); }
+                        else output.Write(new byte[4], 0, 4);
+                    }
+                    uint itemCount = ReadCount(data, ref p); ArchiveRewriter.WriteUInt32(output, itemCount);
+                    for (uint item = 0; item < itemCount; item++)
+                    {
+                        int head = layout != 0 ? 6 : 5; CheckRange(data, p, head); output.Write(data, p, head); p += head;
+                        int attributeBytes = checked((int)ReadCount(data, ref p) * 2); CheckRange(data, p, attributeBytes); p += attributeBytes;
+                        ItemSummary summary = null;
+                        if (Tables != null) { if (!retry && ItemCount + taken < Tables.Count) summary = Tables[ItemCount + taken]; taken++; }
+                        uint entryCount = ReadCount(data, ref p); ArchiveRewriter.WriteUInt32(output, entryCount);
+                        for (uint entry = 0; entry < entryCount; entry++)
+                        {
+                            CheckRange(data, p, 6); ushort length = BitConverter.ToUInt16(data, p), style = BitConverter.ToUInt16(data, p + 2), flags = BitConverter.ToUInt16(data, p + 4); p += 6;
+                            int nameStart = -1, nameChars = 0, blockStart = -1;
+                            if ((flags & 4) != 0) { nameChars = checked((int)ReadCount(data, ref p)); CheckRange(data, p, checked(nameChars * 2)); nameStart = p; p += nameChars * 2; }
+                            if ((flags & 8) != 0) { CheckRange(data, p, 8); blockStart = p; p += 8; }
+                            if (style != 0 || (flags & 4) != 0) { int styleBytes = checked((int)ReadCount(data, ref p) * 2); CheckRange(data, p, styleBytes); p += styleBytes; }
+                            ushort nameIndex = summary == null || entry > 2 ? (ushort)0 : entry == 0 ? summary.iu : entry == 1 ? summary.iv : summary.iw;
+                            Write(output, length); output.WriteByte((byte)((nameIndex != 0 ? 1 : 0) | (blockStart >= 0 ? 6 : 0))); output.WriteByte((byte)(nameStart >= 0 ? 8 : 0));
+                            if (nameIndex != 0) { Write(output, nameIndex); Write(output, (ushort)0); }
+                            if (blockStart >= 0) output.Write(data, blockStart, 8);
+                            if (nameStart >= 0) { ArchiveRewriter.WriteUInt32(output, (uint)nameChars); output.Write(data, nameStart, nameChars * 2); }
+                        }
+                        uint runCount = ReadCount(data, ref p); int runBytes = checked((int)runCount * 8); CheckRange(data, p, runBytes);
+                        ArchiveRewriter.WriteUInt32(output, runCount); output.Write(data, p, runBytes); p += runBytes;
+                        uint textLength = ReadCount(data, ref p); int textBytes = checked((int)textLength + 1); CheckRange(data, p, textBytes);
+                        ArchiveRewriter.WriteUInt32(output, textLength); output.Write(data, p, textBytes); p += textBytes;
+                    }
+                    if (p != data.Length) return data;
+                    ItemCount += taken;
+                    return output.ToArray();
+                }
+            }
+            catch (InvalidDataException) { return data; }
+            catch (OverflowException) { return data; }
+        }
+
+        /// <summary>
+        /// Legacy mode: carries back what ConvertRecords leaves blank, the 16 leading bytes of each
+        /// group tail (layout word 0 zero), from the original into the converted blob. Blobs that
+        /// do not walk in step return converted as it is.
+        /// </summary>
+        private static byte[] PreserveFields(byte[] original, byte[] converted)
+        {
+            if (original == null || converted == null || ReferenceEquals(original, converted) || original.Length < 49 || original[20] != 12 || converted.Length < 45 || BitConverter.ToUInt32(original, 0) != 0u) return converted;
+            byte[] result = (byte[])converted.Clone();
+            try
+            {
+                int source = 41, target = 37;
+                uint groupCount = ReadCount(original, ref source);
+                if (ReadCount(result, ref target) != groupCount) return converted;
+                for (uint group = 0; group < groupCount; group++)
+                {
+                    CheckRange(original, source, 56); source += 52; source += 4 + (BitConverter.ToUInt32(original, source) == 1 ? 48 : 8);
+                    CheckRange(result, target, 56); target += 52; target += 4 + (BitConverter.ToUInt32(result, target) == 1 ? 48 : 8);
+                    CheckRange(original, source, 20); CheckRange(result, target, 40);
+                    System.Buffer.BlockCopy(original, source, result, target, 16);
+                    source += 16; uint chars = ReadCount(original, ref source); source = checked(source + (int)chars * 2); target += 40;
+                }
+                return result;
+            }
+            catch (InvalidDataException) { return converted; }
+            catch (OverflowException) { return converted; }
+        }
+
+        /// <summary>
+        /// Legacy mode: when keep is set (the header references at 4 and 12 are real), the pair
+        /// table of every item that got no image summary (its index savedCount + item lies past
+        /// Tables) is restored from the original run words, undoing the slot reordering of
+        /// RemapEntries where no renumbered section stands behind the item.
+        /// </summary>
+        private static byte[] MergeWithSource(byte[] converted, byte[] original, int savedCount, bool keep)
+        {
+            if (!keep || converted == null) return converted;
+            return RestorePairTables(converted, original, item => Tables == null || savedCount + item >= Tables.Count) ?? converted;
+        }
+
+        /// <summary>
+        /// Debug override (target 22, switched on by the environment): the items that did get an
+        /// image summary take their original run words as well, so every pair table is the
+        /// source's. Blobs that do not walk in step are reported with their index.
+        /// </summary>
+        private static byte[] PatchFromSource(byte[] original, byte[] converted, int index, int savedCount)
+        {
+            if (converted == null) return null;
+            byte[] result = RestorePairTables(converted, original, item => Tables != null && savedCount + item < Tables.Count);
+            if (result == null) throw new InvalidDataException(StringTable.GetString178() + index.ToString() + StringTable.GetString179());
+            return result;
+        }
+
+        /// <summary>
+        /// Copies the run table of each selected item of original (ParseRecords layout) over the
+        /// pair table of the same item in converted (ParseIndex layout). Null when the blobs do not
+        /// walk or their items or table sizes differ.
+        /// </summary>
+        private static byte[] RestorePairTables(byte[] converted, byte[] original, Func<int, bool> selected)
+        {
+            List<int> runs = FindPairTables(original, false), pairs = FindPairTables(converted, true);
+            if (runs == null || pairs == null || runs.Count != pairs.Count) return null;
+            byte[] result = (byte[])converted.Clone();
+            for (int item = 0; item < runs.Count; item++)
+            {
+                uint count = BitConverter.ToUInt32(original, runs[item]);
+                if (count != BitConverter.ToUInt32(result, pairs[item])) return null;
+                if (selected(item)) System.Buffer.BlockCopy(original, runs[item] + 4, result, pairs[item] + 4, checked((int)count * 8));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The offset of each item's pair (run) count, walking the ParseIndex layout when converted
+        /// is set and the ParseRecords layout otherwise. Null when the walk fails.
+        /// </summary>
+        private static List<int> FindPairTables(byte[] data, bool converted)
+        {
+            if (data == null || data.Length < 45 || (!converted && (data.Length < 49 || data[20] != 12))) return null;
+            List<int> tables = new List<int>();
+            try
+            {
+                uint layout = BitConverter.ToUInt32(data, 0);
+                int p = converted ? 37 : 41;
+                uint groupCount = ReadCount(data, ref p);
+                for (uint group = 0; group < groupCount; group++)
+                {
+                    CheckRange(data, p, 56); p += 52; p += 4 + (BitConverter.ToUInt32(data, p) == 1 ? 48 : 8);
+                    if (converted) p += layout == 0 ? 40 : 4;
+                    else if (layout == 0) { CheckRange(data, p, 20); p += 16; uint chars = ReadCount(data, ref p); p = checked(p + (int)chars * 2); }
+                    CheckRange(data, p, 0);
+                }
+                uint itemCount = ReadCount(data, ref p);
+                for (uint item = 0; item < itemCount; item++)
+                {
+                    CheckRange(data, p, 5); p += layout != 0 ? 6 : 5;
+                    if (!converted) { int attributeBytes = checked((int)ReadCount(data, ref p) * 2); p = checked(p + attributeBytes); }
+                    uint entryCount = ReadCount(data, ref p);
+                    for (uint entry = 0; entry < entryCount; entry++)
+                    {
+                        if (converted)
+                        {
+                            CheckRange(data, p, 4); p += 2; byte mask = data[p++], extended = data[p++];
+                            for (int bit = 1; bit < 256; bit <<= 1) if ((mask & bit) != 0) p += bit == 64 ? 52 : 4;
+                            if ((extended & 8) != 0) { uint chars = ReadCount(data, ref p); p = checked(p + (int)chars * 2); }
+                            if ((extended & 32) != 0) { CheckRange(data, p, 1); if (data[p] != 0) p += 52; }
+                        }
+                        else
+                        {
+                            CheckRange(data, p, 6); ushort style = BitConverter.ToUInt16(data, p + 2), flags = BitConverter.ToUInt16(data, p + 4); p += 6;
+                            if ((flags & 4) != 0) { uint chars = ReadCount(data, ref p); p = checked(p + (int)chars * 2); }
+                            if ((flags & 8) != 0) p += 8;
+                            if (style != 0 || (flags & 4) != 0) { uint chars = ReadCount(data, ref p); p = checked(p + (int)chars * 2); }
+                        }
+                        CheckRange(data, p, 0);
+                    }
+                    tables.Add(p);
+                    uint pairCount = ReadCount(data, ref p); p = checked(p + (int)pairCount * 8);
+                    uint textLength = ReadCount(data, ref p); p = checked(p + (int)textLength + 1);
+                    CheckRange(data, p, 0);
+                }
+                return p == data.Length ? tables : null;
+            }
+            catch (InvalidDataException) { return null; }
+            catch (OverflowException) { return null; }
         }
 
         private static bool IsCanonicalHeader(byte[] before)
@@ -374,14 +572,14 @@ namespace App.Patching
         }
 
         /// <summary>
-        /// State moves between calls through Buffer and HasHeader. Both are read and cleared on
-        /// entry, and Buffer is set again at the end from this header's trailing 56-byte block.
+        /// State moves between calls through CachedBlob and HasHeader. Both are read and cleared on
+        /// entry, and CachedBlob is set again at the end from this header's trailing 56-byte block.
         /// Calls therefore depend on their order.
         /// </summary>
         private static byte[] NormalizeHeader(byte[] stripped)
         {
-            byte[] numericWidthsSource = Buffer;
-            Buffer = null;
+            byte[] numericWidthsSource = CachedBlob;
+            CachedBlob = null;
             bool numericWidths = HasHeader;
             HasHeader = false;
             if (stripped.Length >= 29 && stripped[24] == 0xcc && stripped[25] == 6 && stripped[26] == 0 && stripped[27] == 0)
@@ -423,7 +621,7 @@ namespace App.Patching
                 // Together with the loop increment, this skips the whole 8-byte node head.
                 node += 7;
             }
-            Buffer = savedWidths;
+            CachedBlob = savedWidths;
             return result ?? stripped;
         }
 

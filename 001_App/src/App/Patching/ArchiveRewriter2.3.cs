@@ -268,15 +268,15 @@ namespace App.Patching
 				Buffer.BlockCopy(BitConverter.GetBytes(20 + 4 * (num + 1)), 0, array, 12, 4);
 				memoryStream.Write(array, 0, array.Length);
 				int num4 = num2;
-				WriteUInt32(memoryStream, (uint)num4);
+				ArchiveRewriter.WriteUInt32(memoryStream, (uint)num4);
 				foreach (byte[] item2 in sections)
 				{
 					num4 += item2.Length;
-					WriteUInt32(memoryStream, (uint)num4);
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num4);
 				}
 				foreach (int num5 in sectionIds)
 				{
-					WriteUInt32(memoryStream, (uint)num5);
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num5);
 				}
 				foreach (byte[] item3 in sections)
 				{
@@ -536,15 +536,15 @@ namespace App.Patching
 				Buffer.BlockCopy(BitConverter.GetBytes(num7), 0, array4, 0, 4);
 				memoryStream.Write(array4, 0, array4.Length);
 				int num8 = 20 + 4 * (num + 1) + 4 * num;
-				WriteUInt32(memoryStream, (uint)num8);
+				ArchiveRewriter.WriteUInt32(memoryStream, (uint)num8);
 				foreach (byte[] item2 in list)
 				{
 					num8 += item2.Length;
-					WriteUInt32(memoryStream, (uint)num8);
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num8);
 				}
 				foreach (int num9 in array2)
 				{
-					WriteUInt32(memoryStream, (uint)num9);
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num9);
 				}
 				foreach (byte[] item3 in list)
 				{
@@ -637,15 +637,15 @@ namespace App.Patching
 				Buffer.BlockCopy(BitConverter.GetBytes(20 + 4 * (num3 + 1)), 0, array8, 12, 4);
 				memoryStream.Write(array8, 0, array8.Length);
 				int num6 = num4;
-				WriteUInt32(memoryStream, (uint)num6);
+				ArchiveRewriter.WriteUInt32(memoryStream, (uint)num6);
 				foreach (byte[] item2 in list)
 				{
 					num6 += item2.Length;
-					WriteUInt32(memoryStream, (uint)num6);
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num6);
 				}
 				foreach (int num7 in array7)
 				{
-					WriteUInt32(memoryStream, (uint)num7);
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num7);
 				}
 				foreach (byte[] item3 in list)
 				{
@@ -687,11 +687,11 @@ namespace App.Patching
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
 				memoryStream.Write(array4, 0, array4.Length);
-				WriteUInt32(memoryStream, 40u);
-				WriteUInt32(memoryStream, 56u);
-				WriteUInt32(memoryStream, 60u);
-				WriteUInt32(memoryStream, 12000u);
-				WriteUInt32(memoryStream, 19130u);
+				ArchiveRewriter.WriteUInt32(memoryStream, 40u);
+				ArchiveRewriter.WriteUInt32(memoryStream, 56u);
+				ArchiveRewriter.WriteUInt32(memoryStream, 60u);
+				ArchiveRewriter.WriteUInt32(memoryStream, 12000u);
+				ArchiveRewriter.WriteUInt32(memoryStream, 19130u);
 				memoryStream.Write(array3, 0, array3.Length);
 				memoryStream.Write(new byte[4], 0, 4);
 				return memoryStream.ToArray();
@@ -890,7 +890,7 @@ namespace App.Patching
 					try
 					{
 						IDictionary<string, object> dict = javaScriptSerializer.DeserializeObject(json) as IDictionary<string, object>;
-						record.Attributes = GetDictionaryValue(dict, StringTable.GetString71());
+						record.Attributes = Upgrader.GetChild(dict, StringTable.GetString71());
 					}
 					catch
 					{
@@ -930,7 +930,7 @@ namespace App.Patching
 							try
 							{
 								IDictionary<string, object> dict2 = javaScriptSerializer.DeserializeObject(entryJson) as IDictionary<string, object>;
-								entry.Attributes = GetDictionaryValue(dict2, StringTable.GetString71());
+								entry.Attributes = Upgrader.GetChild(dict2, StringTable.GetString71());
 							}
 							catch
 							{
@@ -1047,6 +1047,127 @@ namespace App.Patching
 			{
 				return null;
 			}
+		}
+
+		/// <summary>
+		/// One reference per parsed record, in record order, for FindMatchingSection. The values
+		/// come from the record's source settings (the GetString78 or GetString79 child of its
+		/// attributes, the object whose four keys Upgrader.AdjustJsonBlock copies): the name under
+		/// GetString81 and the value under GetString82. When three or more entries carry such
+		/// settings, the first three give the three criteria (name, GetString82 and GetString83
+		/// values). A record without settings gives a reference that matches nothing (ht 0).
+		/// </summary>
+		private static IList<ReferenceEntry> ToReferences(IList<ItemRecord> records)
+		{
+			List<ReferenceEntry> list = new List<ReferenceEntry>();
+			if (records == null)
+			{
+				return list;
+			}
+			foreach (ItemRecord record in records)
+			{
+				IDictionary<string, object> settings = Upgrader.GetChild(record.Attributes, StringTable.GetString78()) ?? Upgrader.GetChild(record.Attributes, StringTable.GetString79());
+				ReferenceEntry reference = new ReferenceEntry
+				{
+					hs = GetText(settings, StringTable.GetString81()),
+					ht = (uint)Upgrader.GetInt(settings, StringTable.GetString82())
+				};
+				List<IDictionary<string, object>> criteria = new List<IDictionary<string, object>>();
+				foreach (RecordEntry entry in record.Entries)
+				{
+					IDictionary<string, object> entrySettings = Upgrader.GetChild(entry.Attributes, StringTable.GetString78()) ?? Upgrader.GetChild(entry.Attributes, StringTable.GetString79());
+					if (entrySettings != null)
+					{
+						criteria.Add(entrySettings);
+					}
+				}
+				if (criteria.Count >= 3)
+				{
+					reference.id = true;
+					reference.hu = GetText(criteria[0], StringTable.GetString81());
+					reference.hv = (uint)Upgrader.GetInt(criteria[0], StringTable.GetString82());
+					reference.hw = (uint)Upgrader.GetInt(criteria[0], StringTable.GetString83());
+					reference.hx = GetText(criteria[1], StringTable.GetString81());
+					reference.hy = (uint)Upgrader.GetInt(criteria[1], StringTable.GetString82());
+					reference.hz = (uint)Upgrader.GetInt(criteria[1], StringTable.GetString83());
+					reference.ia = GetText(criteria[2], StringTable.GetString81());
+					reference.ib = (uint)Upgrader.GetInt(criteria[2], StringTable.GetString82());
+					reference.ic = (uint)Upgrader.GetInt(criteria[2], StringTable.GetString83());
+				}
+				list.Add(reference);
+			}
+			return list;
+		}
+
+		private static string GetText(IDictionary<string, object> values, string key)
+		{
+			object value;
+			return values != null && values.TryGetValue(key, out value) ? value as string : null;
+		}
+
+		/// <summary>
+		/// Decodes text whose byte length fits neither one nor two bytes per run. Each run is one
+		/// character of one or two bytes, and runs with the same entry name (hint) share a width:
+		/// the names whose run counts add up to the byteLength - runCount two-byte characters are
+		/// read as UTF-16, the others as code page 1252. Null when no set of names fits.
+		/// </summary>
+		private static string DecodeText(byte[] data, int offset, int byteLength, int runCount, string[] hints)
+		{
+			int wide = byteLength - runCount;
+			if (data == null || hints == null || hints.Length != runCount || wide < 0 || wide > runCount || offset < 0 || offset > data.Length - byteLength)
+			{
+				return null;
+			}
+			List<string> names = new List<string>();
+			List<int> counts = new List<int>();
+			foreach (string hint in hints)
+			{
+				int index = names.IndexOf(hint ?? string.Empty);
+				if (index < 0)
+				{
+					names.Add(hint ?? string.Empty);
+					counts.Add(1);
+				}
+				else
+				{
+					counts[index]++;
+				}
+			}
+			// reach[n][s]: some choice among the first n names gives s two-byte runs.
+			bool[][] reach = new bool[names.Count + 1][];
+			reach[0] = new bool[wide + 1];
+			reach[0][0] = true;
+			for (int n = 0; n < names.Count; n++)
+			{
+				reach[n + 1] = (bool[])reach[n].Clone();
+				for (int s = counts[n]; s <= wide; s++)
+				{
+					reach[n + 1][s] |= reach[n][s - counts[n]];
+				}
+			}
+			if (!reach[names.Count][wide])
+			{
+				return null;
+			}
+			HashSet<string> wideNames = new HashSet<string>();
+			for (int n = names.Count, s = wide; n > 0; n--)
+			{
+				if (!reach[n - 1][s])
+				{
+					wideNames.Add(names[n - 1]);
+					s -= counts[n - 1];
+				}
+			}
+			StringBuilder text = new StringBuilder(runCount);
+			Encoding narrow = Encoding.GetEncoding(1252);
+			int position = offset;
+			for (int k = 0; k < runCount; k++)
+			{
+				int width = wideNames.Contains(hints[k] ?? string.Empty) ? 2 : 1;
+				text.Append(width == 2 ? Encoding.Unicode.GetString(data, position, 2) : narrow.GetString(data, position, 1));
+				position += width;
+			}
+			return text.ToString();
 		}
 
 		private static bool IsWideCharacter(char c)

@@ -28,7 +28,7 @@ namespace App.Patching
         private static bool HasLegacyIndex;
 
         [ThreadStatic]
-        private static byte[] Buffer;
+        private static byte[] CachedBlob;
 
         [ThreadStatic]
         private static bool HasHeader;
@@ -40,7 +40,7 @@ namespace App.Patching
         private static int ItemCount;
 
         [ThreadStatic]
-        private static List<TableEntry> Tables;
+        private static List<ItemSummary> Tables;
 
         [ThreadStatic]
         private static int TableCount;
@@ -157,11 +157,11 @@ namespace App.Patching
             bool savedNeedsTempCopy = NeedsTempCopy;
             bool savedReplaceCache = ReplaceCache;
             bool savedHasLegacyIndex = HasLegacyIndex;
-            byte[] savedBuffer = Buffer;
+            byte[] savedBuffer = CachedBlob;
             bool savedHasHeader = HasHeader;
             List<uint> savedResolvedIds = ResolvedIds;
             int savedItemCount = ItemCount;
-            List<TableEntry> savedTables = Tables;
+            List<ItemSummary> savedTables = Tables;
             int savedTableCount = TableCount;
             bool savedNeedsRebuild = NeedsRebuild;
             List<uint> savedPendingIds = PendingIds;
@@ -184,7 +184,7 @@ namespace App.Patching
             NeedsTempCopy = false;
             ReplaceCache = false;
             HasLegacyIndex = false;
-            Buffer = null;
+            CachedBlob = null;
             HasHeader = false;
             ResolvedIds = null;
             ItemCount = 0;
@@ -294,7 +294,7 @@ namespace App.Patching
                             AddEntry(output, StringTable.GetString117(), RemapTable(remapEntry), CompressionLevel.Optimal);
                         }
 
-                        AddEntry(output, StringTable.GetString59(), BuildVersionEntry(targetVersion), CompressionLevel.Optimal);
+                        AddEntry(output, StringTable.GetString59(), BuildVersionEntry(entries, targetVersion), CompressionLevel.Optimal);
 
                         byte[] extraEntry;
                         if (entries.TryGetValue(StringTable.GetString124(), out extraEntry))
@@ -361,7 +361,7 @@ namespace App.Patching
                 NeedsTempCopy = savedNeedsTempCopy;
                 ReplaceCache = savedReplaceCache;
                 HasLegacyIndex = savedHasLegacyIndex;
-                Buffer = savedBuffer;
+                CachedBlob = savedBuffer;
                 HasHeader = savedHasHeader;
                 ResolvedIds = savedResolvedIds;
                 ItemCount = savedItemCount;
@@ -382,6 +382,97 @@ namespace App.Patching
                 OrdinalNames = savedOrdinalNames;
                 DefaultId = savedDefaultId;
             }
+        }
+
+        /// <summary>
+        /// The part names used when the package has no manifest entry, the same three that
+        /// Upgrader.GetPartNames falls back to.
+        /// </summary>
+        private static readonly string[] ManifestNames = { StringTable.GetString95(), StringTable.GetString96(), StringTable.GetString97() };
+
+        private static void AddEntry(ZipArchive archive, string name, byte[] data, CompressionLevel level)
+        {
+            using (Stream stream = archive.CreateEntry(name, level).Open())
+            {
+                stream.Write(data, 0, data.Length);
+            }
+        }
+
+        /// <summary>
+        /// The version document of the output is the source's own one (the entry that
+        /// Upgrader.ReadPackageVersion reads first), with its version value set to version.
+        /// </summary>
+        private static byte[] BuildVersionEntry(IDictionary<string, byte[]> entries, int version)
+        {
+            byte[] document;
+            if (!entries.TryGetValue(StringTable.GetString58(), out document) && !entries.TryGetValue(StringTable.GetString59(), out document))
+            {
+                throw new InvalidDataException(StringTable.GetString60());
+            }
+
+            return SetVersionValue(document, version);
+        }
+
+        /// <summary>
+        /// Rewrites the version documents inside the finished archive, so that ReadPackageVersion
+        /// reads version back from whichever of the two entries it finds first. An entry without
+        /// the version pattern throws, and the archive is not used.
+        /// </summary>
+        private static void StampVersion(string path, int version)
+        {
+            using (ZipArchive archive = ZipFile.Open(path, ZipArchiveMode.Update))
+            {
+                foreach (string name in new[] { StringTable.GetString58(), StringTable.GetString59() })
+                {
+                    ZipArchiveEntry entry = archive.GetEntry(name);
+                    if (entry == null)
+                    {
+                        continue;
+                    }
+
+                    using (Stream stream = entry.Open())
+                    {
+                        byte[] document;
+                        using (MemoryStream memory = new MemoryStream())
+                        {
+                            stream.CopyTo(memory);
+                            document = memory.ToArray();
+                        }
+
+                        byte[] stamped = SetVersionValue(document, version);
+                        stream.SetLength(0);
+                        stream.Write(stamped, 0, stamped.Length);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Replaces the value that ReadPackageVersion's pattern captures (the version times 100)
+        /// and leaves the rest of the document as it is.
+        /// </summary>
+        private static byte[] SetVersionValue(byte[] document, int version)
+        {
+            string text = Encoding.UTF8.GetString(document);
+            System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(text, StringTable.GetString61());
+            if (!match.Success)
+            {
+                throw new InvalidDataException(StringTable.GetString62());
+            }
+
+            System.Text.RegularExpressions.Group value = match.Groups[1];
+            return new UTF8Encoding(false).GetBytes(text.Substring(0, value.Index) + version + text.Substring(value.Index + value.Length));
+        }
+
+        private static void WriteTag(Stream stream, string tag)
+        {
+            stream.Write(Encoding.ASCII.GetBytes(tag), 0, 4);
+        }
+
+        private static void Write(Stream stream, ushort value)
+        {
+            stream.WriteByte((byte)value);
+            stream.WriteByte((byte)(value >> 8));
         }
 
         private static byte[] BuildPackage(IDictionary<string, byte[]> entries)
@@ -463,27 +554,27 @@ namespace App.Patching
                 otherData = other.ToArray();
             }
 
-            byte[] otherSection = WrapSection(otherData, otherIds);
+            byte[] otherSection = ArchiveRewriter.WrapSection(otherData, otherIds);
             // The primary section is written into the body before the other section, whatever
             // order the chunks had in main.
-            byte[] primarySection = WrapSection(primaryData, primaryIds);
+            byte[] primarySection = ArchiveRewriter.WrapSection(primaryData, primaryIds);
             using (MemoryStream body = new MemoryStream())
             {
-                Write(body, StringTable.GetString134());
-                Write(body, StringTable.GetString107());
+                WriteTag(body, StringTable.GetString134());
+                WriteTag(body, StringTable.GetString107());
                 // The body header is written in a fixed order: two tags, then the value 2, then
                 // the version number 1500.
-                Write(body, 2u);
+                ArchiveRewriter.WriteUInt32(body, 2u);
                 Write(body, (ushort)1500);
                 body.Write(primarySection, 0, primarySection.Length);
                 body.Write(otherSection, 0, otherSection.Length);
                 byte[] content = body.ToArray();
                 using (MemoryStream result = new MemoryStream())
                 {
-                    Write(result, StringTable.GetString101());
+                    WriteTag(result, StringTable.GetString101());
                     // The length written in the outer header counts only the content bytes. It
                     // does not include this 8-byte chunk header.
-                    Write(result, (uint)content.Length);
+                    ArchiveRewriter.WriteUInt32(result, (uint)content.Length);
                     result.Write(content, 0, content.Length);
                     return result.ToArray();
                 }
@@ -844,8 +935,8 @@ namespace App.Patching
                 if (tag == StringTable.GetString81() && body.Length >= 20)
                 {
                     uint oldId = BitConverter.ToUInt32(body, 0);
-                    string name = ReadFixedString(body, 18);
-                    uint newId = ResolveId(oldId, name);
+                    string name = ReadUnicodeString(body, 18);
+                    uint newId = ResolveTypeId(oldId, name);
                     idRemap[oldId] = newId;
                     RegisterName(name, newId);
                 }
@@ -875,14 +966,14 @@ namespace App.Patching
                         }
                     }
                 }
-                else if (tag == StringTable.GetString139() && MainId == 0u && IsMainRecord(body))
+                else if (tag == StringTable.GetString139() && MainId == 0u && HasFlaggedTerminalChunk(body))
                 {
                     MainId = BitConverter.ToUInt32(body, 0);
                 }
 
                 if (tag == StringTable.GetString139())
                 {
-                    RecordAlias(body);
+                    RegisterContentId(body);
                 }
             }
         }
@@ -967,7 +1058,7 @@ namespace App.Patching
 
                 if (tag == StringTable.GetString135())
                 {
-                    return ParseImage(ReadSectionBytes(data, dataStart, size, parts)) != null && ResolvedIds != null;
+                    return RebuildBinary(ReadSectionBytes(data, dataStart, size, parts)) != null && ResolvedIds != null;
                 }
             }
 
@@ -1035,7 +1126,7 @@ namespace App.Patching
                         body = Upgrader.RewriteRecordTypes(body);
                     }
 
-                    IList<ReferenceEntry> found = ToReferences(ReadImageRecords(body));
+                    IList<ReferenceEntry> found = ToReferences(ParseRecords(body));
                     int before = ids.Count;
                     if (HasLegacyIndex)
                     {
@@ -1052,7 +1143,7 @@ namespace App.Patching
                     }
                     else
                     {
-                        body = NormalizeRecords(body);
+                        body = ConvertRecords(body);
                         if (!ParseIndex(body, ids))
                         {
                             throw new InvalidDataException(StringTable.GetString145());
@@ -1208,6 +1299,89 @@ namespace App.Patching
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// One parsed section of an image body (RebuildBinary): kind, key, its byte range in the
+        /// body, the absolute offsets of its slots and, once renumbered, its own bytes.
+        /// </summary>
+        private sealed class RecordSection
+        {
+            public int hm;
+            public uint hn;
+            public int ho;
+            public int hp;
+            public int[] hq;
+            public byte[] hr;
+        }
+
+        /// <summary>
+        /// What a record of the record blob asks of its image section: the criteria names and
+        /// values matched against the rows of table 2 (FindMatchingId), the field values checked
+        /// in tables 3, 4 and 8 (MatchesCriteria), a row name (im) and the switches io and ip.
+        /// </summary>
+        private sealed class ReferenceEntry
+        {
+            public string hs;
+            public uint ht;
+            public string hu;
+            public uint hv;
+            public uint hw;
+            public string hx;
+            public uint hy;
+            public uint hz;
+            public string ia;
+            public uint ib;
+            public uint ic;
+            public bool id;
+            public uint ie;
+            public uint ig;
+            public uint ih;
+            public uint ii;
+            public uint ij;
+            public uint ik;
+            public string im;
+            public bool io;
+            public bool ip;
+        }
+
+        /// <summary>
+        /// The values of one renumbered image section that the record conversion reads back
+        /// (BuildItemSummary): name and reference fields, and the three criteria of its table-2
+        /// row.
+        /// </summary>
+        private sealed class ItemSummary
+        {
+            public uint iq;
+            public uint ir;
+            public uint it;
+            public ushort iu;
+            public ushort iv;
+            public ushort iw;
+            public uint ix;
+            public uint iy;
+            public uint iz;
+        }
+
+        private sealed class ItemRecord
+        {
+            public uint Id;
+            public IDictionary<string, object> Attributes;
+            public List<RecordEntry> Entries = new List<RecordEntry>();
+            public byte[] Runs;
+            public uint TextByteLength;
+        }
+
+        private sealed class RecordEntry
+        {
+            public ushort Length;
+            public ushort Style;
+            public ushort Flags;
+            public string Name;
+            public int ByteSize;
+            public IDictionary<string, object> Attributes;
+            public bool TextResolved;
+            public bool ContainsWideCharacters;
         }
     }
 }

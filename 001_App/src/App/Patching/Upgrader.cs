@@ -993,7 +993,7 @@ namespace App.Patching
             return json;
         }
 
-        private static IDictionary<string, object> GetChild(IDictionary<string, object> values, string key)
+        internal static IDictionary<string, object> GetChild(IDictionary<string, object> values, string key)
         {
             if (values == null)
             {
@@ -1009,7 +1009,7 @@ namespace App.Patching
             return value as IDictionary<string, object>;
         }
 
-        private static int GetInt(IDictionary<string, object> values, string key)
+        internal static int GetInt(IDictionary<string, object> values, string key)
         {
             if (values == null)
             {
