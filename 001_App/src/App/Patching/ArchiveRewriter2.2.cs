@@ -382,7 +382,7 @@ namespace App.Patching
         /// there is no alternative and data itself is returned. Input in any other layout, or one
         /// that does not walk to its end, is returned as it is and ItemCount does not move.
         /// </summary>
-        private static byte[] ConvertRecords(byte[] data, bool retry = false)
+        internal static byte[] ConvertRecords(byte[] data, bool retry = false)
         {
             if (data == null || data.Length < 49 || data[20] != 12 || (retry && Tables == null)) return data;
             int taken = 0;
