@@ -182,7 +182,7 @@ namespace NorlaTec
                     // For example, "plan.cdr" becomes "plan_converted_<profile name>.cdr" in the
                     // same folder. GetUniquePath picks another name if that file already exists,
                     // so no existing file is overwritten.
-                    var convertedFile = LauncherControl.GetUniquePath(Path.Combine(Path.GetDirectoryName(openDialog.FileName), Path.GetFileNameWithoutExtension(openDialog.FileName) + "_converted_" + targetProfile.Name() + ".cdr"));
+                    var convertedFile = LauncherControl.GetUniquePath(Path.Combine(Path.GetDirectoryName(openDialog.FileName), Path.GetFileNameWithoutExtension(openDialog.FileName) + "_converted_" + targetProfile.Name + ".cdr"));
                     // The conversion runs on the thread pool to keep the UI responsive. The
                     // continuation resumes on the WPF dispatcher, so OpenDocument is called on the
                     // UI thread.
