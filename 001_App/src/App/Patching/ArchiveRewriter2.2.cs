@@ -493,66 +493,55 @@ namespace App.Patching
         }
 
         /// <summary>
-        /// Copies the run table of each selected item of original (ParseRecords layout) over the
+        /// Copies the run table of each selected item of original (read by ParseRecords) over the
         /// pair table of the same item in converted (ParseIndex layout). Null when the blobs do not
         /// walk or their items or table sizes differ.
         /// </summary>
         private static byte[] RestorePairTables(byte[] converted, byte[] original, Func<int, bool> selected)
         {
-            List<int> runs = FindPairTables(original, false), pairs = FindPairTables(converted, true);
-            if (runs == null || pairs == null || runs.Count != pairs.Count) return null;
+            IList<ItemRecord> records = ParseRecords(original);
+            List<int> pairs = FindPairTables(converted);
+            if (records == null || pairs == null || records.Count != pairs.Count) return null;
             byte[] result = (byte[])converted.Clone();
-            for (int item = 0; item < runs.Count; item++)
+            for (int item = 0; item < records.Count; item++)
             {
-                uint count = BitConverter.ToUInt32(original, runs[item]);
-                if (count != BitConverter.ToUInt32(result, pairs[item])) return null;
-                if (selected(item)) System.Buffer.BlockCopy(original, runs[item] + 4, result, pairs[item] + 4, checked((int)count * 8));
+                byte[] runs = records[item].Runs;
+                if ((uint)(runs.Length / 8) != BitConverter.ToUInt32(result, pairs[item])) return null;
+                if (selected(item)) System.Buffer.BlockCopy(runs, 0, result, pairs[item] + 4, runs.Length);
             }
             return result;
         }
 
         /// <summary>
-        /// The offset of each item's pair (run) count, walking the ParseIndex layout when converted
-        /// is set and the ParseRecords layout otherwise. Null when the walk fails.
+        /// The offset of each item's pair count in a blob of the ParseIndex layout. Null when the
+        /// walk fails.
         /// </summary>
-        private static List<int> FindPairTables(byte[] data, bool converted)
+        private static List<int> FindPairTables(byte[] data)
         {
-            if (data == null || data.Length < 45 || (!converted && (data.Length < 49 || data[20] != 12))) return null;
+            if (data == null || data.Length < 45) return null;
             List<int> tables = new List<int>();
             try
             {
                 uint layout = BitConverter.ToUInt32(data, 0);
-                int p = converted ? 37 : 41;
+                int p = 37;
                 uint groupCount = ReadCount(data, ref p);
                 for (uint group = 0; group < groupCount; group++)
                 {
                     CheckRange(data, p, 56); p += 52; p += 4 + (BitConverter.ToUInt32(data, p) == 1 ? 48 : 8);
-                    if (converted) p += layout == 0 ? 40 : 4;
-                    else if (layout == 0) { CheckRange(data, p, 20); p += 16; uint chars = ReadCount(data, ref p); p = checked(p + (int)chars * 2); }
+                    p += layout == 0 ? 40 : 4;
                     CheckRange(data, p, 0);
                 }
                 uint itemCount = ReadCount(data, ref p);
                 for (uint item = 0; item < itemCount; item++)
                 {
                     CheckRange(data, p, 5); p += layout != 0 ? 6 : 5;
-                    if (!converted) { int attributeBytes = checked((int)ReadCount(data, ref p) * 2); p = checked(p + attributeBytes); }
                     uint entryCount = ReadCount(data, ref p);
                     for (uint entry = 0; entry < entryCount; entry++)
                     {
-                        if (converted)
-                        {
-                            CheckRange(data, p, 4); p += 2; byte mask = data[p++], extended = data[p++];
-                            for (int bit = 1; bit < 256; bit <<= 1) if ((mask & bit) != 0) p += bit == 64 ? 52 : 4;
-                            if ((extended & 8) != 0) { uint chars = ReadCount(data, ref p); p = checked(p + (int)chars * 2); }
-                            if ((extended & 32) != 0) { CheckRange(data, p, 1); if (data[p] != 0) p += 52; }
-                        }
-                        else
-                        {
-                            CheckRange(data, p, 6); ushort style = BitConverter.ToUInt16(data, p + 2), flags = BitConverter.ToUInt16(data, p + 4); p += 6;
-                            if ((flags & 4) != 0) { uint chars = ReadCount(data, ref p); p = checked(p + (int)chars * 2); }
-                            if ((flags & 8) != 0) p += 8;
-                            if (style != 0 || (flags & 4) != 0) { uint chars = ReadCount(data, ref p); p = checked(p + (int)chars * 2); }
-                        }
+                        CheckRange(data, p, 4); p += 2; byte mask = data[p++], extended = data[p++];
+                        for (int bit = 1; bit < 256; bit <<= 1) if ((mask & bit) != 0) p += bit == 64 ? 52 : 4;
+                        if ((extended & 8) != 0) { uint chars = ReadCount(data, ref p); p = checked(p + (int)chars * 2); }
+                        if ((extended & 32) != 0) { CheckRange(data, p, 1); if (data[p] != 0) p += 52; }
                         CheckRange(data, p, 0);
                     }
                     tables.Add(p);
