@@ -79,20 +79,23 @@ namespace Corel.Interop.VGCore
                 throw new IOException("Not a document of this stand-in: " + FileName);
             }
             doc.FileVersion = int.Parse(lines[0].Substring(StubFile.Header.Length), CultureInfo.InvariantCulture);
+            var pageLines = new List<List<string>>();
             foreach (var line in lines.Skip(1))
             {
                 var f = line.Split('\t');
                 if (f[0] == "page")
                 {
                     doc.AddPage().SetSize(StubFile.D(f[1]), StubFile.D(f[2]));
+                    pageLines.Add(new List<string>());
+                }
+                else if (line.Length > 0)
+                {
+                    pageLines[pageLines.Count - 1].Add(line);
                 }
             }
-            var layers = doc.Pages.Items.Select(p => p.Layer).ToList();
-            int pageIndex = -1;
-            foreach (var line in lines.Skip(1))
+            for (int i = 0; i < pageLines.Count; i++)
             {
-                if (line.StartsWith("page\t", StringComparison.Ordinal)) pageIndex++;
-                else if (line.Length > 0) { StubFile.ReadShapes(new[] { line }, layers[pageIndex]); }
+                StubFile.ReadShapes(pageLines[i], doc.Pages.Items[i].Layer);
             }
             Documents.Items.Add(doc);
             active = doc;
