@@ -433,7 +433,7 @@ namespace App.Patching
             bool headerLayout = count == 6 && types[0] == 10 && types[1] == 20 && types[2] == 30 && types[3] == 100 && types[4] == 201 && types[5] == 12000 && ContainsText(data, offsets[0], offsets[1], Strings.HeaderMarker());
             if (headerLayout)
                 configSlot = 0;
-            for (int slot = 0; configSlot < 0 && slot < count; slot++)
+            for (int slot = 0; !headerLayout && slot < count; slot++)
             {
                 // Otherwise, exactly one type-20 part holding both braces, as bytes or UTF-16,
                 // counts as the config.

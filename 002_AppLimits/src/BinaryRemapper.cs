@@ -224,12 +224,12 @@ internal static partial class ArchiveRewriter2 {
             // When word 8 is 16, fields start 24 bytes later. For example, the kind byte then sits
             // at 51 and the parts at 59..62.
             int baseOffset = (data.Length >= 28 && BitConverter.ToUInt32(data, 8) == 16u) ? 24 : 0;
-            if (data.Length < baseOffset + 39 || BitConverter.ToUInt32(data, baseOffset + 4) != 1300u) {
+            if (data.Length < baseOffset + 38 || BitConverter.ToUInt32(data, baseOffset + 4) != 1300u) {
                 return null;
             }
             byte kind = data[baseOffset + 27];
             // Kind 2 yields four parts from bytes 35..38; kinds 3 and 5 yield three.
-            if (kind == 2) {
+            if (kind == 2 && data.Length >= baseOffset + 39) {
                 return Strings.wo() + data[baseOffset + 35].ToString() + Strings.wp() + data[baseOffset + 36].ToString() + Strings.wp() + data[baseOffset + 37].ToString() + Strings.wp() + data[baseOffset + 38].ToString();
             }
             if ((kind == 3 || kind == 5) && data.Length >= baseOffset + 38) {
@@ -265,7 +265,7 @@ internal static partial class ArchiveRewriter2 {
         /// Dispatches on the original chunk tag. A vw payload that was already rewritten only
         /// updates DefaultId.
         /// </summary>
-        private static byte[] TransformByKind(string kind, byte[] data) {
+        internal static byte[] TransformByKind(string kind, byte[] data) {
             if (kind == Strings.vw()) {
                 if (ReplaceCache && data != null && data.Length >= 8 && Encoding.ASCII.GetString(data, 0, 4) == Strings.vw()) {
                     ReadRecordLimit(data);
@@ -344,17 +344,21 @@ internal static partial class ArchiveRewriter2 {
                 if (HasLegacyIndex && FormatVersion == 22 && Environment.GetEnvironmentVariable(Strings.xa()) == Strings.xb()) {
                     data = PatchFromSource(original, data, index, savedPending);
                 }
-                if (FormatVersion >= 21 && NeedsRebuild && data != null) {
-                    data = RewriteIdTable(data);
-                }
-                // The restore runs after every rewrite. ValidateStructure reads word 0 to choose
-                // the layer and record layout, so it checks the restored header.
-                if (restoreHeader && data != null && data.Length >= 16) {
-                    Buffer.BlockCopy(BitConverter.GetBytes(savedFirst), 0, data, 0, 4);
-                    Buffer.BlockCopy(BitConverter.GetBytes(savedSecond), 0, data, 4, 4);
-                    Buffer.BlockCopy(BitConverter.GetBytes(savedFourth), 0, data, 12, 4);
-                }
+                // The counters as the first-pass output consumed them.
+                int firstPending = ItemCount;
+                int firstResolved = PendingIndex;
                 try {
+                    if (FormatVersion >= 21 && NeedsRebuild && data != null) {
+                        data = RewriteIdTable(data);
+                        firstResolved = PendingIndex;
+                    }
+                    // The restore runs after every rewrite. ValidateStructure reads word 0 to choose
+                    // the layer and record layout, so it checks the restored header.
+                    if (restoreHeader && data != null && data.Length >= 16) {
+                        Buffer.BlockCopy(BitConverter.GetBytes(savedFirst), 0, data, 0, 4);
+                        Buffer.BlockCopy(BitConverter.GetBytes(savedSecond), 0, data, 4, 4);
+                        Buffer.BlockCopy(BitConverter.GetBytes(savedFourth), 0, data, 12, 4);
+                    }
                     ValidateStructure(data, DefaultId);
                 } catch (InvalidDataException error) {
                     ItemCount = savedPending;
@@ -369,10 +373,10 @@ internal static partial class ArchiveRewriter2 {
                             retry = PreserveFields(original, retry);
                         }
                         retry = RemapEntries(retry, hasManifest ? MainId : 0u);
-                        if (FormatVersion >= 21 && NeedsRebuild) {
-                            retry = RewriteIdTable(retry);
-                        }
                         try {
+                            if (FormatVersion >= 21 && NeedsRebuild) {
+                                retry = RewriteIdTable(retry);
+                            }
                             ValidateStructure(retry, DefaultId);
                             if (UseCompression && FormatVersion <= 17) {
                                 NeedsTempCopy = true;
@@ -412,8 +416,11 @@ internal static partial class ArchiveRewriter2 {
                         }
                     }
                     // xm is the suffix of ValidateStructure's trailing-bytes message. In legacy
-                    // mode that error alone is tolerated, and the first-pass output is kept.
+                    // mode that error alone is tolerated, and the first-pass output is kept with the
+                    // counters it consumed.
                     if (UseCompression && data != null && error.Message.IndexOf(Strings.xm(), StringComparison.Ordinal) >= 0) {
+                        ItemCount = firstPending;
+                        PendingIndex = firstResolved;
                         return data;
                     }
                     throw new InvalidDataException(Strings.xn() + index.ToString() + Strings.xo() + error.Message + Strings.xp() + detail + Strings.xq(), error);

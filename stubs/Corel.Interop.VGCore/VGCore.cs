@@ -32,8 +32,6 @@ namespace Corel.Interop.VGCore
 
     public enum cdrTransparencyType { cdrNoTransparency = 0, cdrUniformTransparency = 1 }
 
-    public enum cdrShapeLevel { cdrLevelGroup = 0, cdrLevelPage = 1 }
-
     public enum cdrFilter { cdrAI9 = 1 }
 
     public enum pdfExportRange { pdfWholeDocument = 0, pdfSelection = 3 }
@@ -410,17 +408,6 @@ namespace Corel.Interop.VGCore
             set => Move(0, value - CenterY);
         }
 
-        /// <summary>The next shape behind this one in its layer; with Wrap the back-most wraps to the front-most.</summary>
-        public Shape this[cdrShapeLevel Level, bool EnclosedShapes, bool Wrap]
-        {
-            get
-            {
-                int i = Siblings.IndexOf(this);
-                if (i + 1 < Siblings.Count) return Siblings[i + 1];
-                return Wrap && Siblings.Count > 1 ? Siblings[0] : null;
-            }
-        }
-
         public void ConvertToCurves()
         {
             if (Locked) throw new InvalidOperationException("The shape is locked.");
@@ -430,16 +417,12 @@ namespace Corel.Interop.VGCore
 
         public void CreateSelection() => Layer.Document.Select(new[] { this });
 
+        /// <summary>Moves the shape just in front of the other one, into whatever holds that one.</summary>
         public void OrderFrontOf(Shape Shape)
         {
             Siblings.Remove(this);
-            Siblings.Insert(Shape.Siblings.IndexOf(Shape), this);
-        }
-
-        public void OrderToBack()
-        {
-            Siblings.Remove(this);
-            Siblings.Add(this);
+            SetParent(Shape.Layer, Shape.Siblings);
+            Siblings.Insert(Siblings.IndexOf(Shape), this);
         }
 
         public void Delete()

@@ -74,6 +74,43 @@ namespace X4Addon.Tests
             Assert.Same(source, ArchiveRewriter2.ConvertRecords(source, true));
         }
 
+        // ArchiveRewriter2's record branch (TransformBlob, and its copy TransformByKind): a record
+        // whose id is not the next pending id fails the renumbering in the first pass and again in
+        // the retry. Both failures are caught: the detailed report is raised and the counters are
+        // back where the table started, so the next table is numbered from the same ids.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RecordIdMismatchIsReportedWithCountersRolledBack(bool remapperCopy)
+        {
+            byte[] header = new byte[41];
+            header[20] = 12;
+            byte[] Item(uint id) => Join(U32(id), new byte[1], U32(0), U32(0), U32(0), U32(0), new byte[1]);
+            byte[] blob = Join(header, U32(0), U32(2), Item(7), Item(8));
+            var tables = Field("Tables");
+            try
+            {
+                Field("FormatVersion").SetValue(null, 21);
+                Field("NeedsRebuild").SetValue(null, true);
+                Field("PendingIds").SetValue(null, new System.Collections.Generic.List<uint> { 7, 9 });
+                tables.SetValue(null, Activator.CreateInstance(tables.FieldType));
+                Func<byte[]> transform = remapperCopy
+                    ? (Func<byte[]>)(() => ArchiveRewriter2.TransformByKind(a.Strings.we(), blob))
+                    : () => ArchiveRewriter2.TransformBlob(Resources.StringTable.GetString143(), blob);
+
+                var error = Assert.Throws<InvalidDataException>(transform);
+
+                Assert.StartsWith(remapperCopy ? a.Strings.xn() : Resources.StringTable.GetString178(), error.Message);
+                Assert.Equal(0, Field("PendingIndex").GetValue(null));
+                Assert.Equal(0, Field("ItemCount").GetValue(null));
+            }
+            finally
+            {
+                foreach (var field in new[] { "FormatVersion", "NeedsRebuild", "PendingIds", "Tables", "PendingIndex", "ItemCount", "TableCount" }.Select(Field))
+                    field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+            }
+        }
+
         // ArchiveRewriter (15 to 14): a template section inside a larger table is recognized by a
         // leading 1, a byte count that fits the slice exactly, and braces at both ends. The
         // linkable-table marker (and HasLegacyMarker in ArchiveRewriter2) rests on it.
@@ -88,6 +125,8 @@ namespace X4Addon.Tests
             Assert.False(ArchiveRewriter.IsTemplateSection(table, 3, 3 + section.Length));
         }
 
+        private static System.Reflection.FieldInfo Field(string name) =>
+            typeof(ArchiveRewriter2).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
         private static byte[] Fill(int count, byte value) => Enumerable.Repeat(value, count).ToArray();
         private static byte[] U32(uint value) => BitConverter.GetBytes(value);
         private static byte[] U16(ushort value) => BitConverter.GetBytes(value);

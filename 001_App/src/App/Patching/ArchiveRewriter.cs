@@ -1238,7 +1238,7 @@ namespace App.Patching
                         uint value = ReadUInt32(data, counterPosition);
                         // Kinds 5 and 6 decrement the counter (never below 0). Every other kind
                         // increments it.
-                        WriteUInt32(data, counterPosition, (compactKind == 5u || compactKind == 6u) && value > 0u ? value - 1u : value + 1u);
+                        WriteUInt32(data, counterPosition, compactKind == 5u || compactKind == 6u ? (value > 0u ? value - 1u : 0u) : value + 1u);
                     }
                 }
                 if (section100 >= 0)

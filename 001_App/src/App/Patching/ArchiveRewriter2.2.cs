@@ -203,9 +203,9 @@ namespace App.Patching
             // When the 32-bit word at offset 8 is 16, the fields sit 24 bytes further in. The
             // marker 1300 must appear at offset+4.
             int offset = sample.Length >= 28 && BitConverter.ToUInt32(sample, 8) == 16 ? 24 : 0;
-            if (sample.Length < offset + 39 || BitConverter.ToUInt32(sample, offset + 4) != 1300) return null;
+            if (sample.Length < offset + 38 || BitConverter.ToUInt32(sample, offset + 4) != 1300) return null;
             byte selector = sample[offset + 27];
-            if (selector == 2) return StringTable.GetString153() + sample[offset + 35] + StringTable.GetString154() + sample[offset + 36] + StringTable.GetString154() + sample[offset + 37] + StringTable.GetString154() + sample[offset + 38];
+            if (selector == 2 && sample.Length >= offset + 39) return StringTable.GetString153() + sample[offset + 35] + StringTable.GetString154() + sample[offset + 36] + StringTable.GetString154() + sample[offset + 37] + StringTable.GetString154() + sample[offset + 38];
             // Selectors 3 and 5 use three version bytes, so one byte less of input is needed.
             if ((selector == 3 || selector == 5) && sample.Length >= offset + 38) return StringTable.GetString155() + sample[offset + 35] + StringTable.GetString154() + sample[offset + 36] + StringTable.GetString154() + sample[offset + 37];
             return null;
@@ -284,7 +284,7 @@ namespace App.Patching
             }
         }
 
-        private static byte[] TransformBlob(string tag, byte[] bytes)
+        internal static byte[] TransformBlob(string tag, byte[] bytes)
         {
             if (tag == StringTable.GetString135())
             {
@@ -309,8 +309,8 @@ namespace App.Patching
                 if (SourceVersion >= 22) bytes = Upgrader.RestoreRecords(bytes); if (SourceVersion >= 17) bytes = Upgrader.RewriteRecordTypes(bytes); byte[] preCreateParent = bytes; int preCreateWidth = ItemCount, preCreateSerial = PendingIndex; bytes = ConvertRecords(bytes); if (HasLegacyIndex) bytes = PreserveFields(preCreateParent, bytes);
                 bytes = RemapEntries(bytes, keepSingletonWidth ? MainId : 0u);
                 if (HasLegacyIndex) bytes = MergeWithSource(bytes, preCreateParent, preCreateWidth, appendSingletonWidth);
-                if (HasLegacyIndex && FormatVersion == 22 && Environment.GetEnvironmentVariable(StringTable.GetString165()) == StringTable.GetString166()) bytes = PatchFromSource(preCreateParent, bytes, index, preCreateWidth); if (FormatVersion >= 21 && NeedsRebuild && bytes != null) bytes = ExpandRecords(bytes); if (packedRowVersions && bytes != null && bytes.Length >= 16) { System.Buffer.BlockCopy(BitConverter.GetBytes(formatMarker), 0, bytes, 0, 4); System.Buffer.BlockCopy(BitConverter.GetBytes(widthPrefix), 0, bytes, 4, 4); System.Buffer.BlockCopy(BitConverter.GetBytes(asymmetricMargin), 0, bytes, 12, 4); }
-                try { ValidateRecords(bytes, DefaultId); }
+                if (HasLegacyIndex && FormatVersion == 22 && Environment.GetEnvironmentVariable(StringTable.GetString165()) == StringTable.GetString166()) bytes = PatchFromSource(preCreateParent, bytes, index, preCreateWidth); int firstWidth = ItemCount, firstSerial = PendingIndex;
+                try { if (FormatVersion >= 21 && NeedsRebuild && bytes != null) { bytes = ExpandRecords(bytes); firstSerial = PendingIndex; } if (packedRowVersions && bytes != null && bytes.Length >= 16) { System.Buffer.BlockCopy(BitConverter.GetBytes(formatMarker), 0, bytes, 0, 4); System.Buffer.BlockCopy(BitConverter.GetBytes(widthPrefix), 0, bytes, 4, 4); System.Buffer.BlockCopy(BitConverter.GetBytes(asymmetricMargin), 0, bytes, 12, 4); } ValidateRecords(bytes, DefaultId); }
                 catch (InvalidDataException first)
                 {
                     // The counters are restored so that the fallback assigns the same ids the
@@ -321,8 +321,7 @@ namespace App.Patching
                     {
                         if (HasLegacyIndex) fallback = PreserveFields(preCreateParent, fallback);
                         fallback = RemapEntries(fallback, keepSingletonWidth ? MainId : 0u);
-                        if (FormatVersion >= 21 && NeedsRebuild) fallback = ExpandRecords(fallback);
-                        try { ValidateRecords(fallback, DefaultId); if (UseCompression && FormatVersion <= 17) NeedsTempCopy = true; return fallback; }
+                        try { if (FormatVersion >= 21 && NeedsRebuild) fallback = ExpandRecords(fallback); ValidateRecords(fallback, DefaultId); if (UseCompression && FormatVersion <= 17) NeedsTempCopy = true; return fallback; }
                         catch (InvalidDataException) { ItemCount = preCreateWidth; PendingIndex = preCreateSerial; }
                     }
                     if (fallback == null) fallbackValidation = StringTable.GetString168(); else if (ReferenceEquals(fallback, preCreateParent)) fallbackValidation = StringTable.GetString169(); else try { ValidateRecords(fallback, DefaultId); } catch (InvalidDataException sample) { fallbackValidation = sample.Message; }
@@ -332,8 +331,8 @@ namespace App.Patching
                     // error.
                     if (!string.IsNullOrEmpty(sampleDirectory)) try { Directory.CreateDirectory(sampleDirectory); string path = Path.Combine(sampleDirectory, StringTable.GetString171() + index.ToString(StringTable.GetString172())); File.WriteAllBytes(path + StringTable.GetString173(), preCreateParent ?? new byte[0]); File.WriteAllBytes(path + StringTable.GetString174(), bytes ?? new byte[0]); File.WriteAllBytes(path + StringTable.GetString175(), fallback ?? new byte[0]); File.WriteAllText(path + StringTable.GetString176(), first.Message + Environment.NewLine + fallbackValidation); } catch { }
                     // With compression on, this failure message still lets the converted bytes
-                    // through.
-                    if (UseCompression && bytes != null && first.Message.IndexOf(StringTable.GetString177(), StringComparison.Ordinal) >= 0) return bytes;
+                    // through, together with the counters they consumed.
+                    if (UseCompression && bytes != null && first.Message.IndexOf(StringTable.GetString177(), StringComparison.Ordinal) >= 0) { ItemCount = firstWidth; PendingIndex = firstSerial; return bytes; }
                     throw new InvalidDataException(StringTable.GetString178() + index.ToString() + StringTable.GetString179() + first.Message + StringTable.GetString180() + fallbackValidation + StringTable.GetString181(), first);
                 }
             }

@@ -323,10 +323,10 @@ namespace App.Patching
 					// neighbour equal to 2 leaves it for the gap passes below.
 					if (num3 != 2 && num4 != 2 && num5 != 2 && num6 != 2)
 					{
-						// Four-point midpoint estimate (-a + 9b + 9c - d) / 16 from the values two
-						// and one slot away on each side. Reads come from the clone so earlier
-						// writes in this pass never feed later estimates.
-						long num7 = (-(long)num3 + 9 * (long)num4 + 9 * (long)num5 - num6) / 16;
+						// Cubic estimate (-a + 4b + 4c - d) / 6 from the values two and one slot
+						// away on each side. Reads come from the clone so earlier writes in this
+						// pass never feed later estimates.
+						long num7 = (-(long)num3 + 4 * (long)num4 + 4 * (long)num5 - num6) / 6;
 						if (num7 >= int.MinValue && num7 <= int.MaxValue)
 						{
 							Buffer.BlockCopy(BitConverter.GetBytes((int)num7), 0, data, num2, 4);

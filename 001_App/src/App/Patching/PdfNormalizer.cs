@@ -490,10 +490,6 @@ namespace App.Patching
             {
                 double centerX = shape.CenterX;
                 double centerY = shape.CenterY;
-                // The shape directly behind this one on the page is captured before anything
-                // moves, so the replacement can be put back at the same stacking position; null
-                // means this shape was already at the back.
-                Shape oldBelow = shape[cdrShapeLevel.cdrLevelPage, false, true];
                 Layer layer = shape.Layer;
 
                 try
@@ -555,17 +551,10 @@ namespace App.Patching
                 replacement.CenterX = centerX;
                 replacement.CenterY = centerY;
 
-                // Ordering in front of the captured neighbour restores the original z-order;
-                // without a neighbour the shape was bottom-most, so the replacement goes to the
-                // back.
-                if (oldBelow != null)
-                {
-                    replacement.OrderFrontOf(oldBelow);
-                }
-                else
-                {
-                    replacement.OrderToBack();
-                }
+                // Ordering directly in front of the original, which is still in place, restores
+                // its stacking position inside whatever holds it: the layer, a group or clipped
+                // contents.
+                replacement.OrderFrontOf(shape);
 
                 if (wasLocked)
                 {

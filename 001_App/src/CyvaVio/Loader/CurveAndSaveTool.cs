@@ -122,15 +122,23 @@ namespace CyvaVio.Loader
             }
             // The path is normalized to absolute first so the directory check and CreateDirectory
             // see the same folder the save will use; a bare root such as C:\ has no directory name
-            // and throws.
-            savePath = Path.GetFullPath(savePath);
-            string saveDirectory = Path.GetDirectoryName(savePath);
-            if (string.IsNullOrWhiteSpace(saveDirectory))
+            // and throws. A folder that cannot be made is reported like a failed save.
+            try
             {
-                throw new InvalidOperationException(StringTable.GetString14());
-            }
+                savePath = Path.GetFullPath(savePath);
+                string saveDirectory = Path.GetDirectoryName(savePath);
+                if (string.IsNullOrWhiteSpace(saveDirectory))
+                {
+                    throw new InvalidOperationException(StringTable.GetString14());
+                }
 
-            Directory.CreateDirectory(saveDirectory);
+                Directory.CreateDirectory(saveDirectory);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show(StringTable.GetString23() + ex.Message, StringTable.GetString24(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
+                return false;
+            }
 
             // A GUID in the name keeps overlapping runs and leftovers of earlier runs from
             // colliding in the temp folder.
