@@ -22,7 +22,7 @@ namespace App.Patching
             {
                 // The kind is the high 16 bits of an entry's first word. Only even kinds of 2 or
                 // more name a slot, and kind / 2 is that slot's 1-based number.
-                int kind = (int)(System.BitConverter.ToUInt32(data, offset + entry * checked(8)) >> 16);
+                int kind = (int)(System.BitConverter.ToUInt32(data, offset + entry * 8) >> 16);
                 if (kind < 2 || (kind & 1) != 0)
                     continue;
                 int slot = kind / 2;
@@ -61,7 +61,7 @@ namespace App.Patching
                 return;
             for (int entry = 0; entry < (int)entryCount; entry++)
             {
-                int position = offset + entry * checked(8);
+                int position = offset + entry * 8;
                 uint value = System.BitConverter.ToUInt32(data, position);
                 int kind = (int)(value >> 16);
                 if (kind < 2 || (kind & 1) != 0)
@@ -107,11 +107,9 @@ namespace App.Patching
                 byte[] result = (byte[])data.Clone();
                 for (int record = 0; record < recordCount; record++)
                 {
-                    int recordStart = position + record * checked(60);
-                    /// <summary>
-                    /// The ids sit at record offsets 24, 28 and 32.
-                    /// </summary>
-                    for (int field = checked(24); field <= 32; field += 4)
+                    int recordStart = position + record * 60;
+                    // The ids sit at record offsets 24, 28 and 32.
+                    for (int field = 24; field <= 32; field += 4)
                     {
                         uint oldId = System.BitConverter.ToUInt32(result, recordStart + field);
                         if (idRemap.TryGetValue(oldId, out uint newId))
