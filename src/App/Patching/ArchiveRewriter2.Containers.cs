@@ -329,14 +329,14 @@ namespace App.Patching
                         if (parts[index].Length == 22 || parts[index].Length == 49)
                         {
                             byte[] grown = parts[index];
-                            Array.Resize<byte>(ref grown, checked(grown.Length + 8));
+                            Array.Resize(ref grown, checked(grown.Length + 8));
                             parts[index] = grown;
                         }
                     }
                     if (newTypes[index] == 40000 && parts[index].Length == 94)
                     {
                         byte[] grown = parts[index];
-                        Array.Resize<byte>(ref grown, 102);
+                        Array.Resize(ref grown, 102);
                         parts[index] = grown;
                     }
                 }
@@ -353,7 +353,7 @@ namespace App.Patching
                     return data;
                 byte[] lastPart = CopySegment(data, offsets[6], checked(offsets[7] - offsets[6]));
                 // A leading 4 in the last part becomes 1.
-                if (lastPart.Length >= 4 * 1 && System.BitConverter.ToUInt32(lastPart, 0) == 4 * 1)
+                if (lastPart.Length >= 4 * 1 && System.BitConverter.ToUInt32(lastPart, 0) == 4)
                     System.Buffer.BlockCopy(System.BitConverter.GetBytes(1), 0, lastPart, 0, 4);
                 uint decremented = secondValue - 1;
                 // The version-text part and the 201 part are dropped. Type 30 gets firstValue - 1,
@@ -412,10 +412,10 @@ namespace App.Patching
                 byte[] sixthPart = CopySegment(data, offsets[5], checked(offsets[6] - offsets[5]));
                 byte[] seventhPart = CopySegment(data, offsets[6], checked(offsets[7] - offsets[6]));
                 // A leading 7 in the 12000 and 14001 parts becomes 6.
-                if (sixthPart.Length >= 4 * 1 && System.BitConverter.ToUInt32(sixthPart, 0) == 4 * 1 + 3)
-                    System.Buffer.BlockCopy(System.BitConverter.GetBytes(4 * 1 + 2), 0, sixthPart, 0, 4);
-                if (seventhPart.Length >= 4 * 1 && System.BitConverter.ToUInt32(seventhPart, 0) == 4 * 1 + 3)
-                    System.Buffer.BlockCopy(System.BitConverter.GetBytes(4 * 1 + 2), 0, seventhPart, 0, 4);
+                if (sixthPart.Length >= 4 * 1 && System.BitConverter.ToUInt32(sixthPart, 0) == 7)
+                    System.Buffer.BlockCopy(System.BitConverter.GetBytes(6), 0, sixthPart, 0, 4);
+                if (seventhPart.Length >= 4 * 1 && System.BitConverter.ToUInt32(seventhPart, 0) == 7)
+                    System.Buffer.BlockCopy(System.BitConverter.GetBytes(6), 0, seventhPart, 0, 4);
                 parts.Add(sixthPart);
                 parts.Add(seventhPart);
                 return BuildTable(data, new int[]
