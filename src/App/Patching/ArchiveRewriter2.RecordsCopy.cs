@@ -35,7 +35,7 @@ internal static partial class ArchiveRewriter2 {
                 // The count must fit an int, and enough resolved ids must remain. For example,
                 // with PendingIndex 8 of 10 ids at most 2 records are allowed. Subtracting avoids
                 // overflowing PendingIndex + count.
-                if (recordCount > 2147483647u || PendingIndex > PendingIds.Count - (int)recordCount) {
+                if (recordCount > int.MaxValue || PendingIndex > PendingIds.Count - (int)recordCount) {
                     throw new InvalidDataException(Strings.wj());
                 }
                 uint record = 0u;
