@@ -331,26 +331,26 @@ internal static partial class ArchiveRewriter2 {
                 byte[] original = data;
                 // Snapshot of the counters that ConvertRecords and RewriteIdTable advance. Each
                 // failed validation rolls back to these values.
-                int savedPending = ItemCount;
-                int savedResolved = PendingIndex;
+                int savedItemCount = ItemCount;
+                int savedPendingIndex = PendingIndex;
                 data = ConvertRecords(data);
                 if (HasLegacyIndex) {
                     data = PreserveFields(original, data);
                 }
                 data = RemapEntries(data, hasManifest ? MainId : 0u);
                 if (HasLegacyIndex) {
-                    data = MergeWithSource(data, original, savedPending, keepPagedTable);
+                    data = MergeWithSource(data, original, savedItemCount, keepPagedTable);
                 }
                 if (HasLegacyIndex && FormatVersion == 22 && Environment.GetEnvironmentVariable(Strings.xa()) == Strings.xb()) {
-                    data = PatchFromSource(original, data, index, savedPending);
+                    data = PatchFromSource(original, data, index, savedItemCount);
                 }
                 // The counters as the first-pass output consumed them.
-                int firstPending = ItemCount;
-                int firstResolved = PendingIndex;
+                int firstItemCount = ItemCount;
+                int firstPendingIndex = PendingIndex;
                 try {
                     if (FormatVersion >= 21 && NeedsRebuild && data != null) {
                         data = RewriteIdTable(data);
-                        firstResolved = PendingIndex;
+                        firstPendingIndex = PendingIndex;
                     }
                     // The restore runs after every rewrite. ValidateStructure reads word 0 to choose
                     // the layer and record layout, so it checks the restored header.
@@ -361,8 +361,8 @@ internal static partial class ArchiveRewriter2 {
                     }
                     ValidateStructure(data, DefaultId);
                 } catch (InvalidDataException error) {
-                    ItemCount = savedPending;
-                    PendingIndex = savedResolved;
+                    ItemCount = savedItemCount;
+                    PendingIndex = savedPendingIndex;
                     string detail = Strings.xc();
                     // The retry passes true to ConvertRecords. If it returns the same array, there
                     // is no alternative and the retry is skipped. The retry pipeline omits
@@ -383,8 +383,8 @@ internal static partial class ArchiveRewriter2 {
                             }
                             return retry;
                         } catch (InvalidDataException) {
-                            ItemCount = savedPending;
-                            PendingIndex = savedResolved;
+                            ItemCount = savedItemCount;
+                            PendingIndex = savedPendingIndex;
                         }
                     }
                     if (retry == null) {
@@ -419,8 +419,8 @@ internal static partial class ArchiveRewriter2 {
                     // mode that error alone is tolerated, and the first-pass output is kept with the
                     // counters it consumed.
                     if (UseCompression && data != null && error.Message.IndexOf(Strings.xm(), StringComparison.Ordinal) >= 0) {
-                        ItemCount = firstPending;
-                        PendingIndex = firstResolved;
+                        ItemCount = firstItemCount;
+                        PendingIndex = firstPendingIndex;
                         return data;
                     }
                     throw new InvalidDataException(Strings.xn() + index.ToString() + Strings.xo() + error.Message + Strings.xp() + detail + Strings.xq(), error);
@@ -480,7 +480,7 @@ internal static partial class ArchiveRewriter2 {
         private static byte[] StripMarkers(byte[] data) {
             byte[] cached = CachedBlob;
             CachedBlob = null;
-            bool loaded = HasHeader;
+            bool hadHeader = HasHeader;
             HasHeader = false;
             if (data.Length >= 29 && data[24] == 204 && data[25] == 6 && data[26] == 0 && data[27] == 0) {
                 byte[] result = (byte[])data.Clone();
@@ -495,7 +495,7 @@ internal static partial class ArchiveRewriter2 {
                     Array.Clear(result, 40, 56);
                     Buffer.BlockCopy(BitConverter.GetBytes(1.0), 0, result, 40, 8);
                     Buffer.BlockCopy(BitConverter.GetBytes(1.0), 0, result, 72, 8);
-                } else if (result.Length == 96 && loaded) {
+                } else if (result.Length == 96 && hadHeader) {
                     Array.Clear(result, 56, 8);
                     Array.Clear(result, 80, 8);
                 }
@@ -763,15 +763,15 @@ internal static partial class ArchiveRewriter2 {
                 152,
                 784
             };
-            for (int j = 0; j < leadingSizes.Length; j++) {
+            for (int group = 0; group < leadingSizes.Length; group++) {
                 int itemCount = BitConverter.ToInt32(target, offset);
                 // Each group is a count followed by fixed-size items. For example, a count of 2 in
                 // the first group spans 4+2*60 = 124 bytes.
-                offset += 4 + itemCount * leadingSizes[j];
+                offset += 4 + itemCount * leadingSizes[group];
             }
             int entryCount = BitConverter.ToInt32(target, offset);
             offset += 4;
-            for (int k = 0; k < entryCount; k++) {
+            for (int entry = 0; entry < entryCount; entry++) {
                 // For example, an entry whose word at +44 is non-zero spans 48+68 = 116 bytes.
                 int entrySize = 48 + ((BitConverter.ToInt32(target, offset + 44) == 0) ? 12 : 68);
                 offset += entrySize;
@@ -782,9 +782,9 @@ internal static partial class ArchiveRewriter2 {
                 28,
                 12
             };
-            for (int l = 0; l < trailingSizes.Length; l++) {
+            for (int group = 0; group < trailingSizes.Length; group++) {
                 int itemCount = BitConverter.ToInt32(target, offset);
-                offset += 4 + itemCount * trailingSizes[l];
+                offset += 4 + itemCount * trailingSizes[group];
             }
             for (int section = 0; section < 46; section++) {
                 int level = BitConverter.ToInt32(target, offset);
