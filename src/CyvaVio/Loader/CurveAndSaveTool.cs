@@ -186,11 +186,10 @@ namespace CyvaVio.Loader
                     progress.UpdateProgress(25 + (25.0 * pageIndex / Math.Max(1, pageCount)), curveAllText ? string.Format(StringTable.GetString19(), pageIndex, pageCount) : string.Format(StringTable.GetString18(), pageIndex, pageCount));
                     if (curveAllText)
                     {
-                        ShapeRange pageShapesV = page.Shapes.All();
                         // Outlines become separate objects first; text is converted afterwards
                         // from a fresh Shapes.All(), so the new outline objects are included in
                         // the range.
-                        ConvertShapesToCurvesBatch(app, pageShapesV);
+                        ConvertOutlinesToObjects(app, page.Shapes.All());
 
                         ShapeCurveConverter.ConvertShapesToCurves(app, page.Shapes.All());
                     }
@@ -253,17 +252,17 @@ namespace CyvaVio.Loader
                 return true;
             }
 
-            return WriteVersion14LegacyY4(legacyPath, savePath, progress);
+            return UpgradeLegacyFileToVersion14(legacyPath, savePath, progress);
         }
 
         /// <summary>
         /// Returns how many outlines were converted; a shape that fails is skipped so one bad
         /// object does not abort the whole page.
         /// </summary>
-        private static int ConvertShapesToCurvesBatch(Application app, ShapeRange shapes)
+        private static int ConvertOutlinesToObjects(Application app, ShapeRange shapes)
         {
             ShapeRange expanded = app.CreateShapeRange();
-            CollectCurveTargetsBatch(shapes, expanded);
+            CollectOutlineTargets(shapes, expanded);
 
             int converted = 0;
             foreach (Shape s in expanded)
@@ -286,7 +285,7 @@ namespace CyvaVio.Loader
         /// Walks groups and PowerClip contents recursively. Each check has its own guard, so an
         /// unsupported property on one shape skips only that check.
         /// </summary>
-        private static void CollectCurveTargetsBatch(ShapeRange rootShapes, ShapeRange output)
+        private static void CollectOutlineTargets(ShapeRange rootShapes, ShapeRange output)
         {
             if (rootShapes == null) return;
 
@@ -296,7 +295,7 @@ namespace CyvaVio.Loader
                 {
                     if (shape.Type == cdrShapeType.cdrGroupShape)
                     {
-                        CollectCurveTargetsBatch(shape.Shapes.All(), output);
+                        CollectOutlineTargets(shape.Shapes.All(), output);
                     }
                 }
                 catch { }
@@ -305,7 +304,7 @@ namespace CyvaVio.Loader
                 {
                     if (shape.PowerClip != null && shape.PowerClip.Shapes.Count > 0)
                     {
-                        CollectCurveTargetsBatch(shape.PowerClip.Shapes.All(), output);
+                        CollectOutlineTargets(shape.PowerClip.Shapes.All(), output);
                     }
                 }
                 catch { }
@@ -332,7 +331,7 @@ namespace CyvaVio.Loader
             Page sourcePage = source.ActivePage;
             // Page scope copies everything on the active page; the offset from the page centre is
             // recorded so the copy can be put back in the same place.
-            ShapeRange selected = scope == X4SaveScope.Selection ? source.SelectionRange : (ShapeRange)sourcePage.Shapes.All();
+            ShapeRange selected = scope == X4SaveScope.Selection ? source.SelectionRange : sourcePage.Shapes.All();
             double selectedCenterX = selected.CenterX - sourcePage.CenterX;
             double selectedCenterY = selected.CenterY - sourcePage.CenterY;
 
@@ -383,16 +382,16 @@ namespace CyvaVio.Loader
         }
 
 
-        private static bool WriteVersion14LegacyY4(string legacyPath, string finalPath, ProgressWindow progress)
+        private static bool UpgradeLegacyFileToVersion14(string legacyPath, string finalPath, ProgressWindow progress)
         {
             try
             {
                 progress.UpdateProgress(70, StringTable.GetString28());
-                string result;
+                string statusMessage;
                 string message;
                 // Rewrites the temp file as version 14 at the final path; a failure without a
                 // message gets a generic text.
-                if (!Upgrader.TryUpgradeToVersion(legacyPath, finalPath, 14, out result, out message))
+                if (!Upgrader.TryUpgradeToVersion(legacyPath, finalPath, 14, out statusMessage, out message))
                 {
                     throw new InvalidDataException(string.IsNullOrWhiteSpace(message) ? StringTable.GetString29() : message);
                 }
