@@ -174,7 +174,7 @@ namespace NorlaTec
                     // is first converted to the running version's profile.
                     if (sourceVersion <= currentVersion)
                     {
-                        ((IVGApplication)this.application).OpenDocument(openDialog.FileName, 0);
+                        this.application.OpenDocument(openDialog.FileName, 0);
                         return;
                     }
 
@@ -187,7 +187,7 @@ namespace NorlaTec
                     // continuation resumes on the WPF dispatcher, so OpenDocument is called on the
                     // UI thread.
                     await System.Threading.Tasks.Task.Run(() => FormatResolver.CreateInfo(openDialog.FileName, convertedFile, targetProfile));
-                    ((IVGApplication)this.application).OpenDocument(convertedFile, 0);
+                    this.application.OpenDocument(convertedFile, 0);
                 }
                 catch (Exception ex)
                 {
@@ -240,10 +240,10 @@ namespace NorlaTec
                 try
                 {
                     string validationError = null;
-                    string validationPath = null;
+                    string statusMessage = null;
                     // The target major version is 14. The out values are assigned inside the
                     // lambda and are read only after the awaited task has finished.
-                    var ok = await System.Threading.Tasks.Task.Run(() => FormatResolver.TryResolve(openDialog.FileName, convertDialog.FileName, 14, out validationPath, out validationError));
+                    var ok = await System.Threading.Tasks.Task.Run(() => FormatResolver.TryResolve(openDialog.FileName, convertDialog.FileName, 14, out statusMessage, out validationError));
                     if (!ok)
                     {
                         // A null error falls back to a generic message. Throwing sends every
