@@ -23,8 +23,8 @@ namespace App.Patching
             public int ShapesVisited;
             public int RectanglesConverted;
             public int ShapesReplaced;
-            public int PowerClipsUnwrapped;
-            public int GroupsExpanded;
+            public int FillShapesReplaced;
+            public int PowerClipsExpanded;
             public int TransparencyIssues;
             public int FillIssues;
             public int ErrorCount;
@@ -86,8 +86,8 @@ namespace App.Patching
             LogLine(StringTable.GetString364() + stats.ShapesVisited);
             LogLine(StringTable.GetString365() + stats.RectanglesConverted);
             LogLine(StringTable.GetString366() + stats.ShapesReplaced);
-            LogLine(StringTable.GetString367() + stats.PowerClipsUnwrapped);
-            LogLine(StringTable.GetString368() + stats.GroupsExpanded);
+            LogLine(StringTable.GetString367() + stats.FillShapesReplaced);
+            LogLine(StringTable.GetString368() + stats.PowerClipsExpanded);
             LogLine(StringTable.GetString369() + stats.TransparencyIssues);
             LogLine(StringTable.GetString370() + stats.FillIssues);
             LogLine(StringTable.GetString371() + stats.ErrorCount);
@@ -99,7 +99,7 @@ namespace App.Patching
             }
             // The return value counts shapes converted or replaced; visited shapes and logged
             // issues are not included.
-            return stats.RectanglesConverted + stats.ShapesReplaced + stats.PowerClipsUnwrapped;
+            return stats.RectanglesConverted + stats.ShapesReplaced + stats.FillShapesReplaced;
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace App.Patching
                 List<Shape> powerClipInnerShapes;
                 if (TryGetPowerClipInnerShapes(result, out powerClipInnerShapes))
                 {
-                    stats.GroupsExpanded++;
+                    stats.PowerClipsExpanded++;
                     // Clipped contents are walked last to first, matching the page walk, so
                     // replacements do not shift the items still to be visited.
                     for (int i = powerClipInnerShapes.Count - 1; i >= 0; i--)
@@ -193,7 +193,7 @@ namespace App.Patching
                     Shape pdfResult = NormalizeViaSinglePdfRoundTrip(app, doc, current, doNotShowDialog, stats, path, StringTable.GetString383());
                     if (pdfResult != null)
                     {
-                        stats.PowerClipsUnwrapped++;
+                        stats.FillShapesReplaced++;
                         return pdfResult;
                     }
                 }
@@ -233,7 +233,7 @@ namespace App.Patching
                 List<Shape> powerClipInnerShapes;
                 if (TryGetPowerClipInnerShapes(current, out powerClipInnerShapes))
                 {
-                    stats.GroupsExpanded++;
+                    stats.PowerClipsExpanded++;
                     for (int i = powerClipInnerShapes.Count - 1; i >= 0; i--)
                     {
                         VisitShapeForCoverage(app, doc, powerClipInnerShapes[i], doNotShowDialog, stats, depth + 1,
