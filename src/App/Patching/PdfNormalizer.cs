@@ -129,7 +129,7 @@ namespace App.Patching
             {
                 // A shape that qualifies is replaced as a whole, and its children are not walked,
                 // because the round trip already rebuilds its contents.
-                if (IsRectangleNormalizationTarget(result))
+                if (IsRoundTripTarget(result))
                 {
                     Shape pdfNormalized = NormalizeViaSinglePdfRoundTrip(app, doc, result, doNotShowDialog, stats, path, StringTable.GetString375());
                     if (pdfNormalized != null)
@@ -172,23 +172,23 @@ namespace App.Patching
                     current = result;
                 }
 
-                int nonUniformTransparencyType = GetTransparencyTypeIfNonUniform(current);
-                if (nonUniformTransparencyType != 0)
+                int transparencyType = GetTransparencyType(current);
+                if (transparencyType != 0)
                 {
                     stats.TransparencyIssues++;
-                    LogLine(StringTable.GetString378() + path + StringTable.GetString379() + nonUniformTransparencyType + StringTable.GetString380() + GetShapeType(current));
+                    LogLine(StringTable.GetString378() + path + StringTable.GetString379() + transparencyType + StringTable.GetString380() + GetShapeType(current));
                 }
 
-                int nonUniformOutlineType = GetOutlineTypeIfNonUniform(current);
-                if (nonUniformOutlineType > 0)
+                int outlineType = GetOutlineType(current);
+                if (outlineType > 0)
                 {
                     stats.FillIssues++;
-                    LogLine(StringTable.GetString381() + path + StringTable.GetString382() + nonUniformOutlineType + StringTable.GetString380() + GetShapeType(current));
+                    LogLine(StringTable.GetString381() + path + StringTable.GetString382() + outlineType + StringTable.GetString380() + GetShapeType(current));
                 }
 
                 // A fill type code above 2 sends the shape through a second round trip; codes 0 to
                 // 2, and 0 returned when the fill cannot be read, keep it as is.
-                if (IsFlatStyleReset(GetFillTypeIfNonUniform(current)))
+                if (NeedsFillRoundTrip(GetFillType(current)))
                 {
                     Shape pdfResult = NormalizeViaSinglePdfRoundTrip(app, doc, current, doNotShowDialog, stats, path, StringTable.GetString383());
                     if (pdfResult != null)
@@ -305,7 +305,7 @@ namespace App.Patching
             return shape;
         }
 
-        private static bool IsFlatStyleReset(int fillType)
+        private static bool NeedsFillRoundTrip(int fillType)
         {
             return fillType > 2;
         }
@@ -314,7 +314,7 @@ namespace App.Patching
         /// Returns 0 when the fill cannot be read, so callers treat an unreadable fill like a plain
         /// one.
         /// </summary>
-        private static int GetFillTypeIfNonUniform(Shape shape)
+        private static int GetFillType(Shape shape)
         {
             try
             {
@@ -326,7 +326,7 @@ namespace App.Patching
             }
         }
 
-        private static int GetTransparencyTypeIfNonUniform(Shape shape)
+        private static int GetTransparencyType(Shape shape)
         {
             try
             {
@@ -342,7 +342,7 @@ namespace App.Patching
         /// The outline value is read through late binding; if the property or its value is missing,
         /// 0 is returned and nothing is logged.
         /// </summary>
-        private static int GetOutlineTypeIfNonUniform(Shape shape)
+        private static int GetOutlineType(Shape shape)
         {
             try
             {
@@ -363,7 +363,7 @@ namespace App.Patching
         /// Only the listed shape types can qualify. Among them, a shape qualifies if the named
         /// setting can be read from it, or its type is custom or the raw code 100.
         /// </summary>
-        private static bool IsRectangleNormalizationTarget(Shape shape)
+        private static bool IsRoundTripTarget(Shape shape)
         {
             if (shape == null)
             {
