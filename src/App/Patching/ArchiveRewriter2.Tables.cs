@@ -20,74 +20,74 @@ namespace App.Patching
 			{
 				return data;
 			}
-			int num = BitConverter.ToInt32(data, 4);
-			if (num < 1 || num > 64)
+			int count = BitConverter.ToInt32(data, 4);
+			if (count < 1 || count > 64)
 			{
 				return data;
 			}
 			// Table layout: a 20-byte header with the section count at offset 4, count+1 ascending
 			// end offsets from offset 20, then count section ids, then the section bodies.
 			// Example: 3 sections put the ids at 36 and the data at 48.
-			int num2 = 20 + 4 * (num + 1);
-			int num3 = num2 + 4 * num;
-			if (num3 > data.Length)
+			int idsOffset = 20 + 4 * (count + 1);
+			int bodyOffset = idsOffset + 4 * count;
+			if (bodyOffset > data.Length)
 			{
 				return data;
 			}
-			int[] array = new int[num + 1];
-			int[] array2 = new int[num];
-			for (int i = 0; i <= num; i++)
+			int[] offsets = new int[count + 1];
+			int[] sectionIds = new int[count];
+			for (int i = 0; i <= count; i++)
 			{
-				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				offsets[i] = BitConverter.ToInt32(data, 20 + i * 4);
 				// Offsets must stay inside the data and never decrease, and the first and last
 				// must bound the body exactly; otherwise the input is returned unchanged.
-				if (array[i] < num3 || array[i] > data.Length || (i > 0 && array[i] < array[i - 1]))
+				if (offsets[i] < bodyOffset || offsets[i] > data.Length || (i > 0 && offsets[i] < offsets[i - 1]))
 				{
 					return data;
 				}
 			}
-			if (array[0] != num3 || array[num] != data.Length)
+			if (offsets[0] != bodyOffset || offsets[count] != data.Length)
 			{
 				return data;
 			}
-			int num4 = -1;
-			for (int j = 0; j < num; j++)
+			int target = -1;
+			for (int j = 0; j < count; j++)
 			{
-				array2[j] = BitConverter.ToInt32(data, num2 + j * 4);
-				int num5 = array[j + 1] - array[j];
-				if (num5 >= 49)
+				sectionIds[j] = BitConverter.ToInt32(data, idsOffset + j * 4);
+				int size = offsets[j + 1] - offsets[j];
+				if (size >= 49)
 				{
-					uint num6 = BitConverter.ToUInt32(data, array[j]);
+					uint pointCount = BitConverter.ToUInt32(data, offsets[j]);
 					// A point table whose size is exactly a 4-byte count plus 9 bytes per point.
 					// Example: 5 points take 49 bytes, which is where the 49-byte minimum comes
 					// from.
-					if (num6 >= 5u && num6 <= 100000u && 4 + num6 * 9 == num5)
+					if (pointCount >= 5u && pointCount <= 100000u && 4 + pointCount * 9 == size)
 					{
 						// Two candidate sections make the target ambiguous, so nothing is changed.
-						if (num4 >= 0)
+						if (target >= 0)
 						{
 							return data;
 						}
-						num4 = j;
+						target = j;
 					}
 				}
 			}
-			if (num4 < 0)
+			if (target < 0)
 			{
 				return data;
 			}
-			List<byte[]> list = new List<byte[]>(num);
-			for (int k = 0; k < num; k++)
+			List<byte[]> sections = new List<byte[]>(count);
+			for (int k = 0; k < count; k++)
 			{
-				byte[] array3 = CopySegment(data, array[k], array[k + 1] - array[k]);
-				if (k == num4)
+				byte[] section = CopySegment(data, offsets[k], offsets[k + 1] - offsets[k]);
+				if (k == target)
 				{
 					// The extra 8 bytes are appended as zeros.
-					Array.Resize(ref array3, array3.Length + 8);
+					Array.Resize(ref section, section.Length + 8);
 				}
-				list.Add(array3);
+				sections.Add(section);
 			}
-			return BuildTable(data, array2, list);
+			return BuildTable(data, sectionIds, sections);
 		}
 
 		private static byte[] RewriteFlaggedTable(byte[] data)
@@ -96,93 +96,93 @@ namespace App.Patching
 			{
 				return data;
 			}
-			int num = BitConverter.ToInt32(data, 4);
-			if (num < 6 || num > 12)
+			int count = BitConverter.ToInt32(data, 4);
+			if (count < 6 || count > 12)
 			{
 				return data;
 			}
-			int num2 = 20 + 4 * (num + 1);
-			int num3 = num2 + 4 * num;
-			if (num3 > data.Length)
+			int idsOffset = 20 + 4 * (count + 1);
+			int bodyOffset = idsOffset + 4 * count;
+			if (bodyOffset > data.Length)
 			{
 				return data;
 			}
-			int[] array = new int[num + 1];
-			int[] array2 = new int[num];
-			bool flag = false;
-			int num4 = -1;
-			for (int i = 0; i <= num; i++)
+			int[] offsets = new int[count + 1];
+			int[] sectionIds = new int[count];
+			bool has40070 = false;
+			int target = -1;
+			for (int i = 0; i <= count; i++)
 			{
-				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
-				if (array[i] < num3 || array[i] > data.Length || (i > 0 && array[i] < array[i - 1]))
+				offsets[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				if (offsets[i] < bodyOffset || offsets[i] > data.Length || (i > 0 && offsets[i] < offsets[i - 1]))
 				{
 					return data;
 				}
 			}
-			if (array[0] != num3 || array[num] != data.Length)
+			if (offsets[0] != bodyOffset || offsets[count] != data.Length)
 			{
 				return data;
 			}
-			for (int j = 0; j < num; j++)
+			for (int j = 0; j < count; j++)
 			{
-				array2[j] = BitConverter.ToInt32(data, num2 + j * 4);
+				sectionIds[j] = BitConverter.ToInt32(data, idsOffset + j * 4);
 				// Id 40070 must be present somewhere before any section is replaced.
-				flag |= array2[j] == 40070;
-				int num5 = array[j + 1] - array[j];
-				if ((array2[j] != 12000 && array2[j] != 40001) || num5 != 24)
+				has40070 |= sectionIds[j] == 40070;
+				int size = offsets[j + 1] - offsets[j];
+				if ((sectionIds[j] != 12000 && sectionIds[j] != 40001) || size != 24)
 				{
 					continue;
 				}
-				bool flag2 = true;
+				bool allZero = true;
 				// A 24-byte section of id 12000 or 40001 qualifies only if everything after its
 				// first two words is zero.
-				for (int k = array[j] + 8; k < array[j + 1]; k++)
+				for (int k = offsets[j] + 8; k < offsets[j + 1]; k++)
 				{
-					flag2 &= data[k] == 0;
+					allZero &= data[k] == 0;
 				}
-				if (flag2)
+				if (allZero)
 				{
-					if (num4 >= 0)
+					if (target >= 0)
 					{
 						return data;
 					}
-					num4 = j;
+					target = j;
 				}
 			}
-			if (!(flag && num4 >= 0))
+			if (!(has40070 && target >= 0))
 			{
 				return data;
 			}
-			int num6 = array[num4];
+			int targetOffset = offsets[target];
 			// Its two non-zero leading words are each written twice into the 57-byte replacement
 			// at offsets 12/20 and 24/32.
-			uint num7 = BitConverter.ToUInt32(data, num6);
-			uint num8 = BitConverter.ToUInt32(data, num6 + 4);
-			if (num7 == 0 || num8 == 0)
+			uint firstWord = BitConverter.ToUInt32(data, targetOffset);
+			uint secondWord = BitConverter.ToUInt32(data, targetOffset + 4);
+			if (firstWord == 0 || secondWord == 0)
 			{
 				return data;
 			}
-			byte[] array3 = new byte[57];
-			array3[0] = 5;
-			Buffer.BlockCopy(BitConverter.GetBytes(num7), 0, array3, 12, 4);
-			Buffer.BlockCopy(BitConverter.GetBytes(num7), 0, array3, 20, 4);
-			Buffer.BlockCopy(BitConverter.GetBytes(num8), 0, array3, 24, 4);
-			Buffer.BlockCopy(BitConverter.GetBytes(num8), 0, array3, 32, 4);
-			array3[44] = 12;
-			array3[45] = 68;
-			array3[46] = 68;
-			array3[47] = 68;
-			array3[48] = 72;
-			List<byte[]> list = new List<byte[]>(num);
-			for (int l = 0; l < num; l++)
+			byte[] replacement = new byte[57];
+			replacement[0] = 5;
+			Buffer.BlockCopy(BitConverter.GetBytes(firstWord), 0, replacement, 12, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(firstWord), 0, replacement, 20, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(secondWord), 0, replacement, 24, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(secondWord), 0, replacement, 32, 4);
+			replacement[44] = 12;
+			replacement[45] = 68;
+			replacement[46] = 68;
+			replacement[47] = 68;
+			replacement[48] = 72;
+			List<byte[]> sections = new List<byte[]>(count);
+			for (int l = 0; l < count; l++)
 			{
-				list.Add((l == num4) ? array3 : CopySegment(data, array[l], array[l + 1] - array[l]));
+				sections.Add((l == target) ? replacement : CopySegment(data, offsets[l], offsets[l + 1] - offsets[l]));
 			}
-			byte[] array4 = BuildTable(data, array2, list);
+			byte[] table = BuildTable(data, sectionIds, sections);
 			// Overwrites header offset 16 after rebuilding, so BuildTable's copy of that field is
 			// replaced.
-			Buffer.BlockCopy(BitConverter.GetBytes(3), 0, array4, 16, 4);
-			return array4;
+			Buffer.BlockCopy(BitConverter.GetBytes(3), 0, table, 16, 4);
+			return table;
 		}
 
 		private static byte[] RewriteOrderedTable(byte[] data)
@@ -191,58 +191,58 @@ namespace App.Patching
 			{
 				return data;
 			}
-			int num = BitConverter.ToInt32(data, 4);
-			if (num < 1 || num > 64)
+			int count = BitConverter.ToInt32(data, 4);
+			if (count < 1 || count > 64)
 			{
 				return data;
 			}
-			int num2 = 20 + 4 * (num + 1);
-			int num3 = num2 + 4 * num;
-			if (num3 > data.Length)
+			int idsOffset = 20 + 4 * (count + 1);
+			int bodyOffset = idsOffset + 4 * count;
+			if (bodyOffset > data.Length)
 			{
 				return data;
 			}
-			int[] array = new int[num + 1];
-			int[] array2 = new int[num];
-			for (int i = 0; i <= num; i++)
+			int[] offsets = new int[count + 1];
+			int[] sectionIds = new int[count];
+			for (int i = 0; i <= count; i++)
 			{
-				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				offsets[i] = BitConverter.ToInt32(data, 20 + i * 4);
 			}
-			if (array[0] != num3 || array[num] != data.Length)
+			if (offsets[0] != bodyOffset || offsets[count] != data.Length)
 			{
 				return data;
 			}
-			int num4 = -1;
-			for (int j = 0; j < num; j++)
+			int target = -1;
+			for (int j = 0; j < count; j++)
 			{
-				if (array[j] > array[j + 1])
+				if (offsets[j] > offsets[j + 1])
 				{
 					return data;
 				}
-				array2[j] = BitConverter.ToInt32(data, num2 + j * 4);
-				int num5 = array[j + 1] - array[j];
+				sectionIds[j] = BitConverter.ToInt32(data, idsOffset + j * 4);
+				int size = offsets[j + 1] - offsets[j];
 				// When several sections match, the last one wins, unlike the stricter methods that
 				// reject duplicates.
-				if (array2[j] == 30 && (num5 == 22 || num5 == 49))
+				if (sectionIds[j] == 30 && (size == 22 || size == 49))
 				{
-					num4 = j;
+					target = j;
 				}
 			}
-			if (num4 < 0)
+			if (target < 0)
 			{
 				return data;
 			}
-			List<byte[]> list = new List<byte[]>();
-			for (int k = 0; k < num; k++)
+			List<byte[]> sections = new List<byte[]>();
+			for (int k = 0; k < count; k++)
 			{
-				byte[] array3 = CopySegment(data, array[k], array[k + 1] - array[k]);
-				if (k == num4)
+				byte[] section = CopySegment(data, offsets[k], offsets[k + 1] - offsets[k]);
+				if (k == target)
 				{
-					Array.Resize(ref array3, array3.Length + 8);
+					Array.Resize(ref section, section.Length + 8);
 				}
-				list.Add(array3);
+				sections.Add(section);
 			}
-			return BuildTable(data, array2, list);
+			return BuildTable(data, sectionIds, sections);
 		}
 
 		/// <summary>
