@@ -252,35 +252,35 @@ namespace App.Patching
 		/// </summary>
 		private static byte[] BuildTable(byte[] data, int[] sectionIds, List<byte[]> sections)
 		{
-			int num = sectionIds.Length;
-			int num2 = 20 + 4 * (num + 1) + 4 * num;
-			int num3 = num2;
-			foreach (byte[] item in sections)
+			int count = sectionIds.Length;
+			int bodyOffset = 20 + 4 * (count + 1) + 4 * count;
+			int totalSize = bodyOffset;
+			foreach (byte[] section in sections)
 			{
-				num3 += item.Length;
+				totalSize += section.Length;
 			}
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
-				byte[] array = new byte[20];
-				Buffer.BlockCopy(data, 0, array, 0, 20);
-				Buffer.BlockCopy(BitConverter.GetBytes(num3), 0, array, 0, 4);
-				Buffer.BlockCopy(BitConverter.GetBytes(num), 0, array, 4, 4);
-				Buffer.BlockCopy(BitConverter.GetBytes(20 + 4 * (num + 1)), 0, array, 12, 4);
-				memoryStream.Write(array, 0, array.Length);
-				int num4 = num2;
-				ArchiveRewriter.WriteUInt32(memoryStream, (uint)num4);
-				foreach (byte[] item2 in sections)
+				byte[] header = new byte[20];
+				Buffer.BlockCopy(data, 0, header, 0, 20);
+				Buffer.BlockCopy(BitConverter.GetBytes(totalSize), 0, header, 0, 4);
+				Buffer.BlockCopy(BitConverter.GetBytes(count), 0, header, 4, 4);
+				Buffer.BlockCopy(BitConverter.GetBytes(20 + 4 * (count + 1)), 0, header, 12, 4);
+				memoryStream.Write(header, 0, header.Length);
+				int end = bodyOffset;
+				ArchiveRewriter.WriteUInt32(memoryStream, (uint)end);
+				foreach (byte[] section in sections)
 				{
-					num4 += item2.Length;
-					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num4);
+					end += section.Length;
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)end);
 				}
-				foreach (int num5 in sectionIds)
+				foreach (int id in sectionIds)
 				{
-					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num5);
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)id);
 				}
-				foreach (byte[] item3 in sections)
+				foreach (byte[] section in sections)
 				{
-					memoryStream.Write(item3, 0, item3.Length);
+					memoryStream.Write(section, 0, section.Length);
 				}
 				return memoryStream.ToArray();
 			}
