@@ -298,38 +298,38 @@ namespace App.Patching
 			{
 				return;
 			}
-			int num = BitConverter.ToInt32(data, 0);
-			if (num < 5 || num > 100000 || data.Length < 4 + num * 9)
+			int pointCount = BitConverter.ToInt32(data, 0);
+			if (pointCount < 5 || pointCount > 100000 || data.Length < 4 + pointCount * 9)
 			{
 				return;
 			}
-			byte[] array = (byte[])data.Clone();
-			for (int i = 2; i < num - 2; i++)
+			byte[] original = (byte[])data.Clone();
+			for (int i = 2; i < pointCount - 2; i++)
 			{
 				for (int j = 0; j < 2; j++)
 				{
-					int num2 = 4 + i * 8 + j * 4;
+					int pos = 4 + i * 8 + j * 4;
 					// The value 2 marks a missing sample; each point holds two 4-byte channels, so
 					// the same channel of the next point is 8 bytes on.
-					if (BitConverter.ToInt32(array, num2) != 2)
+					if (BitConverter.ToInt32(original, pos) != 2)
 					{
 						continue;
 					}
-					int num3 = BitConverter.ToInt32(array, num2 - 16);
-					int num4 = BitConverter.ToInt32(array, num2 - 8);
-					int num5 = BitConverter.ToInt32(array, num2 + 8);
-					int num6 = BitConverter.ToInt32(array, num2 + 16);
+					int before2 = BitConverter.ToInt32(original, pos - 16);
+					int before1 = BitConverter.ToInt32(original, pos - 8);
+					int after1 = BitConverter.ToInt32(original, pos + 8);
+					int after2 = BitConverter.ToInt32(original, pos + 16);
 					// Only a sample whose four neighbours are all real values is replaced; any
 					// neighbour equal to 2 leaves it for the gap passes below.
-					if (num3 != 2 && num4 != 2 && num5 != 2 && num6 != 2)
+					if (before2 != 2 && before1 != 2 && after1 != 2 && after2 != 2)
 					{
 						// Cubic estimate (-a + 4b + 4c - d) / 6 from the values two and one slot
 						// away on each side. Reads come from the clone so earlier writes in this
 						// pass never feed later estimates.
-						long num7 = (-(long)num3 + 4 * (long)num4 + 4 * (long)num5 - num6) / 6;
-						if (num7 >= int.MinValue && num7 <= int.MaxValue)
+						long estimate = (-(long)before2 + 4 * (long)before1 + 4 * (long)after1 - after2) / 6;
+						if (estimate >= int.MinValue && estimate <= int.MaxValue)
 						{
-							Buffer.BlockCopy(BitConverter.GetBytes((int)num7), 0, data, num2, 4);
+							Buffer.BlockCopy(BitConverter.GetBytes((int)estimate), 0, data, pos, 4);
 						}
 					}
 				}
@@ -337,113 +337,113 @@ namespace App.Patching
 			for (int k = 0; k < 2; k++)
 			{
 				int i = 1;
-				while (i < num - 1)
+				while (i < pointCount - 1)
 				{
-					int num8 = 4 + i * 8 + k * 4;
-					if (BitConverter.ToInt32(data, num8) != 2)
+					int pos = 4 + i * 8 + k * 4;
+					if (BitConverter.ToInt32(data, pos) != 2)
 					{
 						i++;
 						continue;
 					}
-					int num9 = i;
-					for (; i < num - 1; i++)
+					int runStart = i;
+					for (; i < pointCount - 1; i++)
 					{
-						num8 = 4 + i * 8 + k * 4;
-						if (BitConverter.ToInt32(data, num8) != 2)
+						pos = 4 + i * 8 + k * 4;
+						if (BitConverter.ToInt32(data, pos) != 2)
 						{
 							break;
 						}
 					}
-					int num10 = i - 1;
+					int runEnd = i - 1;
 					// Runs of one sample are skipped here and left to the single-point pass below.
-					if (num9 == num10)
+					if (runStart == runEnd)
 					{
 						continue;
 					}
-					int num11 = 4 + (num9 - 1) * 8 + k * 4;
-					int num12 = 4 + (num10 + 1) * 8 + k * 4;
-					int num13 = BitConverter.ToInt32(data, num11);
-					int num14 = BitConverter.ToInt32(data, num12);
-					if (num13 != 2 && num14 != 2)
+					int leftPos = 4 + (runStart - 1) * 8 + k * 4;
+					int rightPos = 4 + (runEnd + 1) * 8 + k * 4;
+					int leftValue = BitConverter.ToInt32(data, leftPos);
+					int rightValue = BitConverter.ToInt32(data, rightPos);
+					if (leftValue != 2 && rightValue != 2)
 					{
 						// Linear fill across a run of missing samples between two known ends.
 						// Example: ends 10 and 40 with two gaps give divisor 3, so the gaps become
 						// 20 and 30.
-						int num15 = num10 - num9 + 2;
-						for (int l = num9; l <= num10; l++)
+						int divisor = runEnd - runStart + 2;
+						for (int l = runStart; l <= runEnd; l++)
 						{
-							long num16 = (long)num13 + ((long)num14 - (long)num13) * (l - num9 + 1) / num15;
-							int num17 = 4 + l * 8 + k * 4;
-							Buffer.BlockCopy(BitConverter.GetBytes((int)num16), 0, data, num17, 4);
+							long value = (long)leftValue + ((long)rightValue - (long)leftValue) * (l - runStart + 1) / divisor;
+							int fillPos = 4 + l * 8 + k * 4;
+							Buffer.BlockCopy(BitConverter.GetBytes((int)value), 0, data, fillPos, 4);
 						}
 					}
 				}
 			}
 			for (int m = 0; m < 2; m++)
 			{
-				for (int n = 0; n < num; n++)
+				for (int n = 0; n < pointCount; n++)
 				{
-					int num18 = 4 + n * 8 + m * 4;
-					if (BitConverter.ToInt32(data, num18) != 2)
+					int pos = 4 + n * 8 + m * 4;
+					if (BitConverter.ToInt32(data, pos) != 2)
 					{
 						continue;
 					}
-					int num19 = -1;
-					int num20 = -1;
+					int left = -1;
+					int right = -1;
 					// Looks up to 8 points away on each side for the nearest known sample on the
 					// same channel.
-					for (int num21 = 1; num21 <= 8; num21++)
+					for (int distance = 1; distance <= 8; distance++)
 					{
-						if (num19 < 0 && n - num21 >= 0 && BitConverter.ToInt32(data, 4 + (n - num21) * 8 + m * 4) != 2)
+						if (left < 0 && n - distance >= 0 && BitConverter.ToInt32(data, 4 + (n - distance) * 8 + m * 4) != 2)
 						{
-							num19 = n - num21;
+							left = n - distance;
 						}
-						if (num20 < 0 && n + num21 < num && BitConverter.ToInt32(data, 4 + (n + num21) * 8 + m * 4) != 2)
+						if (right < 0 && n + distance < pointCount && BitConverter.ToInt32(data, 4 + (n + distance) * 8 + m * 4) != 2)
 						{
-							num20 = n + num21;
+							right = n + distance;
 						}
 					}
-					long num22;
-					if (num19 >= 0 && num20 >= 0)
+					long value;
+					if (left >= 0 && right >= 0)
 					{
-						int num23 = BitConverter.ToInt32(data, 4 + num19 * 8 + m * 4);
-						int num24 = BitConverter.ToInt32(data, 4 + num20 * 8 + m * 4);
-						num22 = (long)num23 + ((long)num24 - (long)num23) * (n - num19) / (num20 - num19);
+						int leftValue = BitConverter.ToInt32(data, 4 + left * 8 + m * 4);
+						int rightValue = BitConverter.ToInt32(data, 4 + right * 8 + m * 4);
+						value = (long)leftValue + ((long)rightValue - (long)leftValue) * (n - left) / (right - left);
 					}
-					else if (num20 >= 0 && num20 + 1 < num)
+					else if (right >= 0 && right + 1 < pointCount)
 					{
-						int num25 = BitConverter.ToInt32(data, 4 + num20 * 8 + m * 4);
-						int num26 = BitConverter.ToInt32(data, 4 + (num20 + 1) * 8 + m * 4);
-						if (num26 == 2)
+						int rightValue = BitConverter.ToInt32(data, 4 + right * 8 + m * 4);
+						int nextValue = BitConverter.ToInt32(data, 4 + (right + 1) * 8 + m * 4);
+						if (nextValue == 2)
 						{
 							continue;
 						}
 						// With no known value before, extrapolates backwards from the slope
 						// between the next two known points. Example: 50 then 60, two slots back,
 						// gives 50 - 10*2 = 30.
-						num22 = (long)num25 - (long)(num26 - num25) * (long)(num20 - n);
+						value = (long)rightValue - (long)(nextValue - rightValue) * (right - n);
 					}
 					else
 					{
-						if (num19 <= 0)
+						if (left <= 0)
 						{
 							continue;
 						}
-						int num27 = BitConverter.ToInt32(data, 4 + num19 * 8 + m * 4);
-						int num28 = BitConverter.ToInt32(data, 4 + (num19 - 1) * 8 + m * 4);
-						if (num28 == 2)
+						int leftValue = BitConverter.ToInt32(data, 4 + left * 8 + m * 4);
+						int previousValue = BitConverter.ToInt32(data, 4 + (left - 1) * 8 + m * 4);
+						if (previousValue == 2)
 						{
 							continue;
 						}
 						// With no known value after, extrapolates forwards from the last two
 						// points. A left neighbour at index 0 has no earlier point, so it is
 						// skipped.
-						num22 = (long)num27 + (long)(num27 - num28) * (long)(n - num19);
+						value = (long)leftValue + (long)(leftValue - previousValue) * (n - left);
 					}
 					// Results outside the int range are dropped and the marker stays in place.
-					if (num22 >= int.MinValue && num22 <= int.MaxValue)
+					if (value >= int.MinValue && value <= int.MaxValue)
 					{
-						Buffer.BlockCopy(BitConverter.GetBytes((int)num22), 0, data, num18, 4);
+						Buffer.BlockCopy(BitConverter.GetBytes((int)value), 0, data, pos, 4);
 					}
 				}
 			}
