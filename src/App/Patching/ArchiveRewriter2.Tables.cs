@@ -455,100 +455,100 @@ namespace App.Patching
 			{
 				return data;
 			}
-			int num = BitConverter.ToInt32(data, 4);
-			if (num < 1 || num > 64)
+			int count = BitConverter.ToInt32(data, 4);
+			if (count < 1 || count > 64)
 			{
 				return data;
 			}
-			int num2 = 20 + 4 * (num + 1);
-			int num3 = num2 + 4 * num;
-			if (num3 > data.Length)
+			int idsOffset = 20 + 4 * (count + 1);
+			int bodyOffset = idsOffset + 4 * count;
+			if (bodyOffset > data.Length)
 			{
 				return data;
 			}
-			int[] array = new int[num + 1];
-			int[] array2 = new int[num];
-			int num4 = -1;
-			bool flag = false;
-			for (int i = 0; i <= num; i++)
+			int[] offsets = new int[count + 1];
+			int[] sectionIds = new int[count];
+			int section100 = -1;
+			bool has14001 = false;
+			for (int i = 0; i <= count; i++)
 			{
-				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
-				if (array[i] < num3 || array[i] > data.Length || (i > 0 && array[i] < array[i - 1]))
+				offsets[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				if (offsets[i] < bodyOffset || offsets[i] > data.Length || (i > 0 && offsets[i] < offsets[i - 1]))
 				{
 					return data;
 				}
 			}
-			for (int j = 0; j < num; j++)
+			for (int j = 0; j < count; j++)
 			{
-				array2[j] = BitConverter.ToInt32(data, num2 + j * 4);
-				if (array2[j] == 100)
+				sectionIds[j] = BitConverter.ToInt32(data, idsOffset + j * 4);
+				if (sectionIds[j] == 100)
 				{
-					num4 = j;
+					section100 = j;
 				}
-				if (array2[j] == 14001)
+				if (sectionIds[j] == 14001)
 				{
-					flag = true;
+					has14001 = true;
 				}
 			}
-			if (!flag || num4 < 0)
+			if (!has14001 || section100 < 0)
 			{
 				return data;
 			}
 			// Proceeds only on the exact six-section id sequence; the earlier id-100 and 14001
 			// checks are implied by it.
-			if (!(num == 6 && array2[0] == 10 && array2[1] == 20 && array2[2] == 30 && array2[3] == 100 && array2[4] == 12000 && array2[5] == 14001))
+			if (!(count == 6 && sectionIds[0] == 10 && sectionIds[1] == 20 && sectionIds[2] == 30 && sectionIds[3] == 100 && sectionIds[4] == 12000 && sectionIds[5] == 14001))
 			{
 				return data;
 			}
-			List<byte[]> list = new List<byte[]>();
-			for (int k = 0; k < num; k++)
+			List<byte[]> sections = new List<byte[]>();
+			for (int k = 0; k < count; k++)
 			{
-				int num5 = array[k + 1] - array[k];
-				byte[] array3 = new byte[num5];
-				Buffer.BlockCopy(data, array[k], array3, 0, num5);
-				if (k == num4)
+				int size = offsets[k + 1] - offsets[k];
+				byte[] section = new byte[size];
+				Buffer.BlockCopy(data, offsets[k], section, 0, size);
+				if (k == section100)
 				{
-					Array.Resize(ref array3, array3.Length + 8);
+					Array.Resize(ref section, section.Length + 8);
 				}
-				if (array2[k] == 30 && array3.Length >= 4)
+				if (sectionIds[k] == 30 && section.Length >= 4)
 				{
-					uint num6 = BitConverter.ToUInt32(array3, 0);
-					if (num6 != 0)
+					uint counter = BitConverter.ToUInt32(section, 0);
+					if (counter != 0)
 					{
 						// In the id-30 section, decrements a non-zero leading counter by one; zero
 						// stays zero.
-						Buffer.BlockCopy(BitConverter.GetBytes(num6 - 1), 0, array3, 0, 4);
+						Buffer.BlockCopy(BitConverter.GetBytes(counter - 1), 0, section, 0, 4);
 					}
 				}
-				list.Add(array3);
+				sections.Add(section);
 			}
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
-				byte[] array4 = new byte[20];
-				Buffer.BlockCopy(data, 0, array4, 0, 20);
+				byte[] header = new byte[20];
+				Buffer.BlockCopy(data, 0, header, 0, 20);
 				// The rebuild matches BuildTable except that header offsets 4 and 12 are kept as
 				// copied, which holds only because the count does not change.
-				int num7 = 20 + 4 * (num + 1) + 4 * num;
-				foreach (byte[] item in list)
+				int totalSize = 20 + 4 * (count + 1) + 4 * count;
+				foreach (byte[] section in sections)
 				{
-					num7 += item.Length;
+					totalSize += section.Length;
 				}
-				Buffer.BlockCopy(BitConverter.GetBytes(num7), 0, array4, 0, 4);
-				memoryStream.Write(array4, 0, array4.Length);
-				int num8 = 20 + 4 * (num + 1) + 4 * num;
-				ArchiveRewriter.WriteUInt32(memoryStream, (uint)num8);
-				foreach (byte[] item2 in list)
+				Buffer.BlockCopy(BitConverter.GetBytes(totalSize), 0, header, 0, 4);
+				memoryStream.Write(header, 0, header.Length);
+				int end = 20 + 4 * (count + 1) + 4 * count;
+				ArchiveRewriter.WriteUInt32(memoryStream, (uint)end);
+				foreach (byte[] section in sections)
 				{
-					num8 += item2.Length;
-					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num8);
+					end += section.Length;
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)end);
 				}
-				foreach (int num9 in array2)
+				foreach (int id in sectionIds)
 				{
-					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num9);
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)id);
 				}
-				foreach (byte[] item3 in list)
+				foreach (byte[] section in sections)
 				{
-					memoryStream.Write(item3, 0, item3.Length);
+					memoryStream.Write(section, 0, section.Length);
 				}
 				return memoryStream.ToArray();
 			}
