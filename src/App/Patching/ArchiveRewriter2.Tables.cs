@@ -560,96 +560,96 @@ namespace App.Patching
 			{
 				return data;
 			}
-			int num = BitConverter.ToInt32(data, 4);
-			if (num != 5)
+			int count = BitConverter.ToInt32(data, 4);
+			if (count != 5)
 			{
 				return data;
 			}
-			int num2 = 44;
-			int[] array = new int[num];
-			int[] array2 = new int[num + 1];
-			for (int i = 0; i <= num; i++)
+			int idsOffset = 44;
+			int[] sectionIds = new int[count];
+			int[] offsets = new int[count + 1];
+			for (int i = 0; i <= count; i++)
 			{
-				array2[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				offsets[i] = BitConverter.ToInt32(data, 20 + i * 4);
 			}
-			for (int j = 0; j < num; j++)
+			for (int j = 0; j < count; j++)
 			{
-				array[j] = BitConverter.ToInt32(data, num2 + j * 4);
+				sectionIds[j] = BitConverter.ToInt32(data, idsOffset + j * 4);
 			}
 			// A five-section layout ending in 16015 gets a four-byte zero section inserted as the
 			// second entry and becomes six sections. Note that the id list given puts 12000 fifth
 			// while the zero body is second.
-			int[] array3 = new int[5] { 10, 20, 30, 100, 16015 };
-			int[] array4 = new int[5] { 4, 4, 8, 4, 4 };
-			bool flag = true;
-			for (int k = 0; k < num; k++)
+			int[] layoutIds = new int[5] { 10, 20, 30, 100, 16015 };
+			int[] layoutSizes = new int[5] { 4, 4, 8, 4, 4 };
+			bool matchesLayout = true;
+			for (int k = 0; k < count; k++)
 			{
-				if (array[k] != array3[k] || array2[k + 1] - array2[k] != array4[k])
+				if (sectionIds[k] != layoutIds[k] || offsets[k + 1] - offsets[k] != layoutSizes[k])
 				{
-					flag = false;
+					matchesLayout = false;
 				}
 			}
-			if (flag)
+			if (matchesLayout)
 			{
 				return BuildTable(data, new int[6] { 10, 20, 30, 100, 12000, 16015 }, new List<byte[]>
 				{
-					CopySegment(data, array2[0], 4),
+					CopySegment(data, offsets[0], 4),
 					new byte[4],
-					CopySegment(data, array2[1], 4),
-					CopySegment(data, array2[2], 8),
-					CopySegment(data, array2[3], 4),
-					CopySegment(data, array2[4], 4)
+					CopySegment(data, offsets[1], 4),
+					CopySegment(data, offsets[2], 8),
+					CopySegment(data, offsets[3], 4),
+					CopySegment(data, offsets[4], 4)
 				});
 			}
-			int[] array5 = new int[5] { 10, 20, 30, 100, 12000 };
-			int[] array6 = new int[5] { 4, 4, 8, 4, 4 };
-			for (int l = 0; l < num; l++)
+			int[] otherLayoutIds = new int[5] { 10, 20, 30, 100, 12000 };
+			int[] otherLayoutSizes = new int[5] { 4, 4, 8, 4, 4 };
+			for (int l = 0; l < count; l++)
 			{
-				if (array[l] != array5[l] || array2[l + 1] - array2[l] != array6[l])
+				if (sectionIds[l] != otherLayoutIds[l] || offsets[l + 1] - offsets[l] != otherLayoutSizes[l])
 				{
 					return data;
 				}
 			}
 			// The other accepted layout keeps only the first and fifth bodies; zero bodies take
 			// their places and a new last section holds the value 3.
-			List<byte[]> list = new List<byte[]>
+			List<byte[]> sections = new List<byte[]>
 			{
-				CopySegment(data, array2[0], 4),
+				CopySegment(data, offsets[0], 4),
 				new byte[4],
 				new byte[4],
 				new byte[8],
-				CopySegment(data, array2[4], 4),
+				CopySegment(data, offsets[4], 4),
 				BitConverter.GetBytes(3)
 			};
-			int[] array7 = new int[6] { 10, 20, 30, 100, 12000, 16015 };
-			int num3 = array7.Length;
-			int num4 = 20 + 4 * (num3 + 1) + 4 * num3;
+			int[] newIds = new int[6] { 10, 20, 30, 100, 12000, 16015 };
+			int newCount = newIds.Length;
+			int bodyOffset = 20 + 4 * (newCount + 1) + 4 * newCount;
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
-				byte[] array8 = CopySegment(data, 0, 20);
-				int num5 = num4;
-				foreach (byte[] item in list)
+				byte[] header = CopySegment(data, 0, 20);
+				int totalSize = bodyOffset;
+				foreach (byte[] section in sections)
 				{
-					num5 += item.Length;
+					totalSize += section.Length;
 				}
-				Buffer.BlockCopy(BitConverter.GetBytes(num5), 0, array8, 0, 4);
-				Buffer.BlockCopy(BitConverter.GetBytes(num3), 0, array8, 4, 4);
-				Buffer.BlockCopy(BitConverter.GetBytes(20 + 4 * (num3 + 1)), 0, array8, 12, 4);
-				memoryStream.Write(array8, 0, array8.Length);
-				int num6 = num4;
-				ArchiveRewriter.WriteUInt32(memoryStream, (uint)num6);
-				foreach (byte[] item2 in list)
+				Buffer.BlockCopy(BitConverter.GetBytes(totalSize), 0, header, 0, 4);
+				Buffer.BlockCopy(BitConverter.GetBytes(newCount), 0, header, 4, 4);
+				Buffer.BlockCopy(BitConverter.GetBytes(20 + 4 * (newCount + 1)), 0, header, 12, 4);
+				memoryStream.Write(header, 0, header.Length);
+				int end = bodyOffset;
+				ArchiveRewriter.WriteUInt32(memoryStream, (uint)end);
+				foreach (byte[] section in sections)
 				{
-					num6 += item2.Length;
-					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num6);
+					end += section.Length;
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)end);
 				}
-				foreach (int num7 in array7)
+				foreach (int id in newIds)
 				{
-					ArchiveRewriter.WriteUInt32(memoryStream, (uint)num7);
+					ArchiveRewriter.WriteUInt32(memoryStream, (uint)id);
 				}
-				foreach (byte[] item3 in list)
+				foreach (byte[] section in sections)
 				{
-					memoryStream.Write(item3, 0, item3.Length);
+					memoryStream.Write(section, 0, section.Length);
 				}
 				return memoryStream.ToArray();
 			}
@@ -661,38 +661,38 @@ namespace App.Patching
 			{
 				return data;
 			}
-			int[] array = new int[4];
-			for (int i = 0; i < array.Length; i++)
+			int[] offsets = new int[4];
+			for (int i = 0; i < offsets.Length; i++)
 			{
-				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				offsets[i] = BitConverter.ToInt32(data, 20 + i * 4);
 			}
-			int num = 36;
-			int[] array2 = new int[3];
-			for (int j = 0; j < array2.Length; j++)
+			int idsOffset = 36;
+			int[] sectionIds = new int[3];
+			for (int j = 0; j < sectionIds.Length; j++)
 			{
-				array2[j] = BitConverter.ToInt32(data, num + j * 4);
+				sectionIds[j] = BitConverter.ToInt32(data, idsOffset + j * 4);
 			}
 			// Only an exact 78-byte, three-section layout with ids 201, 12000 and 19130 and body
 			// sizes 16, 4 and 10 is rebuilt. The result is a fixed 60-byte two-section table: the
 			// 16-byte body plus four zero bytes.
-			if (array2[0] != 201 || array2[1] != 12000 || array2[2] != 19130 || array[1] - array[0] != 16 || array[2] - array[1] != 4 || array[3] - array[2] != 10)
+			if (sectionIds[0] != 201 || sectionIds[1] != 12000 || sectionIds[2] != 19130 || offsets[1] - offsets[0] != 16 || offsets[2] - offsets[1] != 4 || offsets[3] - offsets[2] != 10)
 			{
 				return data;
 			}
-			byte[] array3 = CopySegment(data, array[0], 16);
-			byte[] array4 = CopySegment(data, 0, 20);
-			Buffer.BlockCopy(BitConverter.GetBytes(60), 0, array4, 0, 4);
-			Buffer.BlockCopy(BitConverter.GetBytes(2), 0, array4, 4, 4);
-			Buffer.BlockCopy(BitConverter.GetBytes(32), 0, array4, 12, 4);
+			byte[] body = CopySegment(data, offsets[0], 16);
+			byte[] header = CopySegment(data, 0, 20);
+			Buffer.BlockCopy(BitConverter.GetBytes(60), 0, header, 0, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(2), 0, header, 4, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(32), 0, header, 12, 4);
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
-				memoryStream.Write(array4, 0, array4.Length);
+				memoryStream.Write(header, 0, header.Length);
 				ArchiveRewriter.WriteUInt32(memoryStream, 40u);
 				ArchiveRewriter.WriteUInt32(memoryStream, 56u);
 				ArchiveRewriter.WriteUInt32(memoryStream, 60u);
 				ArchiveRewriter.WriteUInt32(memoryStream, 12000u);
 				ArchiveRewriter.WriteUInt32(memoryStream, 19130u);
-				memoryStream.Write(array3, 0, array3.Length);
+				memoryStream.Write(body, 0, body.Length);
 				memoryStream.Write(new byte[4], 0, 4);
 				return memoryStream.ToArray();
 			}
