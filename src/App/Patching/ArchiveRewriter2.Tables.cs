@@ -704,103 +704,103 @@ namespace App.Patching
 			{
 				return data;
 			}
-			int num = BitConverter.ToInt32(data, 4);
-			if (num < 5 || num > 10)
+			int count = BitConverter.ToInt32(data, 4);
+			if (count < 5 || count > 10)
 			{
 				return data;
 			}
-			int num2 = 20 + 4 * (num + 1);
-			int num3 = num2 + 4 * num;
-			if (num3 > data.Length)
+			int idsOffset = 20 + 4 * (count + 1);
+			int bodyOffset = idsOffset + 4 * count;
+			if (bodyOffset > data.Length)
 			{
 				return data;
 			}
-			int[] array = new int[num + 1];
-			int[] array2 = new int[num];
-			for (int i = 0; i <= num; i++)
+			int[] offsets = new int[count + 1];
+			int[] sectionIds = new int[count];
+			for (int i = 0; i <= count; i++)
 			{
-				array[i] = BitConverter.ToInt32(data, 20 + i * 4);
-				if (array[i] < num3 || array[i] > data.Length || (i != 0 && array[i] < array[i - 1]))
+				offsets[i] = BitConverter.ToInt32(data, 20 + i * 4);
+				if (offsets[i] < bodyOffset || offsets[i] > data.Length || (i != 0 && offsets[i] < offsets[i - 1]))
 				{
 					return data;
 				}
 			}
-			if (array[0] != num3 || array[num] != data.Length)
+			if (offsets[0] != bodyOffset || offsets[count] != data.Length)
 			{
 				return data;
 			}
-			int num4 = -1;
-			int num5 = -1;
-			int num6 = -1;
-			bool flag = false;
-			for (int j = 0; j < num; j++)
+			int section30 = -1;
+			int section100 = -1;
+			int section12000 = -1;
+			bool has40001 = false;
+			for (int j = 0; j < count; j++)
 			{
-				array2[j] = BitConverter.ToInt32(data, num2 + j * 4);
-				switch (array2[j])
+				sectionIds[j] = BitConverter.ToInt32(data, idsOffset + j * 4);
+				switch (sectionIds[j])
 				{
 				case 30:
-					num4 = j;
+					section30 = j;
 					break;
 				case 100:
-					num5 = j;
+					section100 = j;
 					break;
 				case 12000:
-					num6 = j;
+					section12000 = j;
 					break;
 				case 40001:
-					flag = true;
+					has40001 = true;
 					break;
 				}
 			}
-			if (num4 < 0 || num5 < 0 || num6 < 0)
+			if (section30 < 0 || section100 < 0 || section12000 < 0)
 			{
 				return data;
 			}
-			int num7 = array[num4 + 1] - array[num4];
+			int section30Size = offsets[section30 + 1] - offsets[section30];
 			// Edits a copy, so the caller's array is left untouched even when nothing changes.
-			byte[] array3 = (byte[])data.Clone();
-			if (num == 5 && num7 == 92)
+			byte[] result = (byte[])data.Clone();
+			if (count == 5 && section30Size == 92)
 			{
-				int num8 = array[0];
-				if (array[1] - num8 == 4 && BitConverter.ToUInt32(array3, num8) == 1)
+				int firstOffset = offsets[0];
+				if (offsets[1] - firstOffset == 4 && BitConverter.ToUInt32(result, firstOffset) == 1)
 				{
-					Buffer.BlockCopy(BitConverter.GetBytes(0), 0, array3, num8, 4);
+					Buffer.BlockCopy(BitConverter.GetBytes(0), 0, result, firstOffset, 4);
 				}
-				return array3;
+				return result;
 			}
-			if (num == 5 && num7 == 125)
+			if (count == 5 && section30Size == 125)
 			{
-				int num9 = array[num4] + 48;
-				uint num10 = BitConverter.ToUInt32(array3, num9);
-				if (num10 != 0 && (num10 & 1) != 0)
+				int counterOffset = offsets[section30] + 48;
+				uint counter = BitConverter.ToUInt32(result, counterOffset);
+				if (counter != 0 && (counter & 1) != 0)
 				{
 					// Maps an odd counter n to (n-1)/2, for example 7 becomes 3. Even values are
 					// left unchanged.
-					Buffer.BlockCopy(BitConverter.GetBytes((num10 - 1) / 2), 0, array3, num9, 4);
+					Buffer.BlockCopy(BitConverter.GetBytes((counter - 1) / 2), 0, result, counterOffset, 4);
 				}
-				int num11 = array[num5];
-				if (BitConverter.ToUInt32(array3, num11) == 2)
+				int offset100 = offsets[section100];
+				if (BitConverter.ToUInt32(result, offset100) == 2)
 				{
-					Buffer.BlockCopy(BitConverter.GetBytes(1), 0, array3, num11, 4);
+					Buffer.BlockCopy(BitConverter.GetBytes(1), 0, result, offset100, 4);
 				}
-				int num12 = array[num6];
-				uint num13 = BitConverter.ToUInt32(array3, num12);
-				if (num13 == 1 || num13 == 2)
+				int offset12000 = offsets[section12000];
+				uint value = BitConverter.ToUInt32(result, offset12000);
+				if (value == 1 || value == 2)
 				{
 					// Swaps 1 and 2; other values stay as they are.
-					Buffer.BlockCopy(BitConverter.GetBytes(3 - num13), 0, array3, num12, 4);
+					Buffer.BlockCopy(BitConverter.GetBytes(3 - value), 0, result, offset12000, 4);
 				}
-				return array3;
+				return result;
 			}
-			if (flag && num7 == 4)
+			if (has40001 && section30Size == 4)
 			{
-				int num14 = array[num6];
-				if (BitConverter.ToUInt32(array3, num14) == 2)
+				int offset12000 = offsets[section12000];
+				if (BitConverter.ToUInt32(result, offset12000) == 2)
 				{
-					Buffer.BlockCopy(BitConverter.GetBytes(1), 0, array3, num14, 4);
+					Buffer.BlockCopy(BitConverter.GetBytes(1), 0, result, offset12000, 4);
 				}
 			}
-			return array3;
+			return result;
 		}
 
 		private static byte[] NormalizeEntryCount(byte[] data)
@@ -813,23 +813,23 @@ namespace App.Patching
 			{
 				return data;
 			}
-			uint num = BitConverter.ToUInt32(data, 0);
-			if (num == 0 || (num & 1) == 0 || BitConverter.ToUInt32(data, 4) != 1)
+			uint count = BitConverter.ToUInt32(data, 0);
+			if (count == 0 || (count & 1) == 0 || BitConverter.ToUInt32(data, 4) != 1)
 			{
 				return data;
 			}
-			byte[] array = (byte[])data.Clone();
+			byte[] result = (byte[])data.Clone();
 			// Same odd-count halving as above, applied only when the second word is 1 and the
 			// table is not a legacy index.
-			Buffer.BlockCopy(BitConverter.GetBytes((num - 1) / 2), 0, array, 0, 4);
-			return array;
+			Buffer.BlockCopy(BitConverter.GetBytes((count - 1) / 2), 0, result, 0, 4);
+			return result;
 		}
 
 		private static byte[] CopySegment(byte[] source, int offset, int count)
 		{
-			byte[] array = new byte[count];
-			Buffer.BlockCopy(source, offset, array, 0, count);
-			return array;
+			byte[] segment = new byte[count];
+			Buffer.BlockCopy(source, offset, segment, 0, count);
+			return segment;
 		}
 
 		private static IList<ItemRecord> ParseRecords(byte[] data)
