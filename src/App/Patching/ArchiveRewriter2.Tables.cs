@@ -840,52 +840,52 @@ namespace App.Patching
 			}
 			try
 			{
-				int num = 41;
-				uint num2 = BitConverter.ToUInt32(data, 0);
-				uint num3 = ReadCount(data, ref num);
-				for (uint num4 = 0u; num4 < num3; num4++)
+				int offset = 41;
+				uint formatVersion = BitConverter.ToUInt32(data, 0);
+				uint groupCount = ReadCount(data, ref offset);
+				for (uint group = 0u; group < groupCount; group++)
 				{
-					CheckRange(data, num, 56);
-					num += 52;
-					uint num5 = BitConverter.ToUInt32(data, num);
+					CheckRange(data, offset, 56);
+					offset += 52;
+					uint blockFlag = BitConverter.ToUInt32(data, offset);
 					// A flag word of 1 means a 48-byte block follows, otherwise an 8-byte one.
-					num += 4 + ((num5 == 1) ? 48 : 8);
-					CheckRange(data, num, 0);
-					if (num2 == 0)
+					offset += 4 + ((blockFlag == 1) ? 48 : 8);
+					CheckRange(data, offset, 0);
+					if (formatVersion == 0)
 					{
-						CheckRange(data, num, 20);
-						num += 16;
-						uint num6 = ReadCount(data, ref num);
-						num = checked((int)((long)num + (long)((ulong)num6 * 2uL)));
-						CheckRange(data, num, 0);
+						CheckRange(data, offset, 20);
+						offset += 16;
+						uint nameLength = ReadCount(data, ref offset);
+						offset = checked((int)((long)offset + (long)((ulong)nameLength * 2uL)));
+						CheckRange(data, offset, 0);
 					}
 				}
-				uint num7 = ReadCount(data, ref num);
-				List<ItemRecord> list = new List<ItemRecord>();
+				uint recordCount = ReadCount(data, ref offset);
+				List<ItemRecord> records = new List<ItemRecord>();
 				JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer
 				{
 					MaxJsonLength = int.MaxValue
 				};
-				for (uint num8 = 0u; num8 < num7; num8++)
+				for (uint recordIndex = 0u; recordIndex < recordCount; recordIndex++)
 				{
-					CheckRange(data, num, 5);
-					uint num9 = BitConverter.ToUInt32(data, num);
-					num += 5;
+					CheckRange(data, offset, 5);
+					uint id = BitConverter.ToUInt32(data, offset);
+					offset += 5;
 					// A non-zero first header word means each record carries one more byte after
 					// its id and a one-byte field.
-					if (num2 != 0)
+					if (formatVersion != 0)
 					{
-						num++;
+						offset++;
 					}
-					int num10 = checked((int)(ReadCount(data, ref num) * 2));
-					CheckRange(data, num, num10);
-					string json = Encoding.Unicode.GetString(data, num, num10);
-					num += num10;
-					CheckRange(data, num, 0);
-					uint num11 = ReadCount(data, ref num);
+					int jsonByteLength = checked((int)(ReadCount(data, ref offset) * 2));
+					CheckRange(data, offset, jsonByteLength);
+					string json = Encoding.Unicode.GetString(data, offset, jsonByteLength);
+					offset += jsonByteLength;
+					CheckRange(data, offset, 0);
+					uint entryCount = ReadCount(data, ref offset);
 					ItemRecord record = new ItemRecord
 					{
-						Id = num9
+						Id = id
 					};
 					try
 					{
@@ -895,38 +895,38 @@ namespace App.Patching
 					catch
 					{
 					}
-					for (uint num12 = 0u; num12 < num11; num12++)
+					for (uint entryIndex = 0u; entryIndex < entryCount; entryIndex++)
 					{
-						CheckRange(data, num, 6);
+						CheckRange(data, offset, 6);
 						RecordEntry entry = new RecordEntry
 						{
-							Length = BitConverter.ToUInt16(data, num),
-							Style = BitConverter.ToUInt16(data, num + 2),
-							Flags = BitConverter.ToUInt16(data, num + 4),
+							Length = BitConverter.ToUInt16(data, offset),
+							Style = BitConverter.ToUInt16(data, offset + 2),
+							Flags = BitConverter.ToUInt16(data, offset + 4),
 							Name = string.Empty,
 							ByteSize = 6
 						};
-						num += 6;
+						offset += 6;
 						if ((entry.Flags & 4) != 0)
 						{
-							int num13 = checked((int)(ReadCount(data, ref num) * 2));
-							CheckRange(data, num, num13);
-							entry.Name = Encoding.Unicode.GetString(data, num, num13);
-							num += num13;
-							entry.ByteSize += 4 + num13;
+							int nameByteLength = checked((int)(ReadCount(data, ref offset) * 2));
+							CheckRange(data, offset, nameByteLength);
+							entry.Name = Encoding.Unicode.GetString(data, offset, nameByteLength);
+							offset += nameByteLength;
+							entry.ByteSize += 4 + nameByteLength;
 						}
 						if ((entry.Flags & 8) != 0)
 						{
-							CheckRange(data, num, 8);
-							num += 8;
+							CheckRange(data, offset, 8);
+							offset += 8;
 							entry.ByteSize += 8;
 						}
 						if (entry.Style != 0 || (entry.Flags & 4) != 0)
 						{
-							int num14 = checked((int)(ReadCount(data, ref num) * 2));
-							CheckRange(data, num, num14);
-							string entryJson = Encoding.Unicode.GetString(data, num, num14);
-							num += num14;
+							int entryJsonByteLength = checked((int)(ReadCount(data, ref offset) * 2));
+							CheckRange(data, offset, entryJsonByteLength);
+							string entryJson = Encoding.Unicode.GetString(data, offset, entryJsonByteLength);
+							offset += entryJsonByteLength;
 							try
 							{
 								IDictionary<string, object> dict2 = javaScriptSerializer.DeserializeObject(entryJson) as IDictionary<string, object>;
@@ -938,110 +938,110 @@ namespace App.Patching
 						}
 						record.Entries.Add(entry);
 					}
-					uint num15 = ReadCount(data, ref num);
-					int runByteCount = checked((int)(num15 * 8));
-					CheckRange(data, num, runByteCount);
-					record.Runs = CopySegment(data, num, runByteCount);
-					num += runByteCount;
-					CheckRange(data, num, 0);
-					uint num16 = ReadCount(data, ref num);
-					record.TextByteLength = num16;
-					CheckRange(data, num, checked((int)num16));
-					bool flag = true;
-					for (int j = 0; j < num16; j++)
+					uint runCount = ReadCount(data, ref offset);
+					int runByteCount = checked((int)(runCount * 8));
+					CheckRange(data, offset, runByteCount);
+					record.Runs = CopySegment(data, offset, runByteCount);
+					offset += runByteCount;
+					CheckRange(data, offset, 0);
+					uint textByteLength = ReadCount(data, ref offset);
+					record.TextByteLength = textByteLength;
+					CheckRange(data, offset, checked((int)textByteLength));
+					bool allAscii = true;
+					for (int j = 0; j < textByteLength; j++)
 					{
-						byte b = data[num + j];
+						byte b = data[offset + j];
 						if (b >= 128 || (b < 32 && b != 9 && b != 10 && b != 13))
 						{
-							flag = false;
+							allAscii = false;
 							break;
 						}
 					}
 					string text;
-					bool flag2;
+					bool textResolved;
 					// Text is taken as UTF-16 when its size is two bytes per run, and as code page
 					// 1252 when it is one byte per run and every byte is printable ASCII or a tab
 					// or line break. Otherwise it is decoded per run using the entry names as
 					// hints.
-					if (num16 == num15 * 2)
+					if (textByteLength == runCount * 2)
 					{
-						text = Encoding.Unicode.GetString(data, num, (int)num16);
-						flag2 = true;
+						text = Encoding.Unicode.GetString(data, offset, (int)textByteLength);
+						textResolved = true;
 					}
-					else if (num16 == num15 && flag)
+					else if (textByteLength == runCount && allAscii)
 					{
-						text = Encoding.GetEncoding(1252).GetString(data, num, (int)num16);
-						flag2 = true;
+						text = Encoding.GetEncoding(1252).GetString(data, offset, (int)textByteLength);
+						textResolved = true;
 					}
 					else
 					{
-						string[] array = new string[(int)num15];
-						for (int k = 0; k < array.Length; k++)
+						string[] hints = new string[(int)runCount];
+						for (int k = 0; k < hints.Length; k++)
 						{
-							uint num17 = BitConverter.ToUInt32(record.Runs, k * 8);
+							uint runWord = BitConverter.ToUInt32(record.Runs, k * 8);
 							// Run words map to an entry index as ((w >> 16) | (w & 1)) >> 1.
 							// Out-of-range indices give an empty hint or mark nothing.
-							int num18 = (int)((num17 >> 16) | (num17 & 1)) >> 1;
-							array[k] = ((num18 >= 0 && num18 < record.Entries.Count) ? record.Entries[num18].Name : string.Empty);
+							int entryIndex = (int)((runWord >> 16) | (runWord & 1)) >> 1;
+							hints[k] = ((entryIndex >= 0 && entryIndex < record.Entries.Count) ? record.Entries[entryIndex].Name : string.Empty);
 						}
-						text = DecodeText(data, num, (int)num16, (int)num15, array);
-						flag2 = text != null;
+						text = DecodeText(data, offset, (int)textByteLength, (int)runCount, hints);
+						textResolved = text != null;
 						if (text == null)
 						{
 							// When decoding fails, the fallback uses an even/odd byte count to
 							// choose UTF-16 or 1252, and the entries stay unresolved.
-							text = ((num16 % 2 == 0) ? Encoding.Unicode.GetString(data, num, (int)num16) : Encoding.GetEncoding(1252).GetString(data, num, (int)num16));
+							text = ((textByteLength % 2 == 0) ? Encoding.Unicode.GetString(data, offset, (int)textByteLength) : Encoding.GetEncoding(1252).GetString(data, offset, (int)textByteLength));
 						}
 					}
-					bool flag3 = false;
-					if (flag2)
+					bool anyRunMapped = false;
+					if (textResolved)
 					{
-						foreach (RecordEntry item in record.Entries)
+						foreach (RecordEntry entry in record.Entries)
 						{
-							item.TextResolved = true;
+							entry.TextResolved = true;
 						}
 					}
-					int num19 = Math.Min((int)num15, text.Length);
-					for (int l = 0; l < num19; l++)
+					int charCount = Math.Min((int)runCount, text.Length);
+					for (int l = 0; l < charCount; l++)
 					{
-						uint num20 = BitConverter.ToUInt32(record.Runs, l * 8);
-						int num21 = (int)((num20 >> 16) | (num20 & 1)) >> 1;
-						if (num21 >= 0 && num21 < record.Entries.Count)
+						uint runWord = BitConverter.ToUInt32(record.Runs, l * 8);
+						int entryIndex = (int)((runWord >> 16) | (runWord & 1)) >> 1;
+						if (entryIndex >= 0 && entryIndex < record.Entries.Count)
 						{
-							flag3 = true;
+							anyRunMapped = true;
 							if (IsWideCharacter(text[l]))
 							{
-								record.Entries[num21].ContainsWideCharacters = true;
+								record.Entries[entryIndex].ContainsWideCharacters = true;
 							}
 						}
 					}
 					// When no run maps to an entry, text positions are shared out in entry order
 					// by each entry's Length.
-					if (!flag3)
+					if (!anyRunMapped)
 					{
-						int num22 = 0;
-						foreach (RecordEntry item2 in record.Entries)
+						int textPos = 0;
+						foreach (RecordEntry entry in record.Entries)
 						{
-							int num23 = Math.Min(item2.Length, Math.Max(0, text.Length - num22));
-							for (int m = 0; m < num23; m++)
+							int span = Math.Min(entry.Length, Math.Max(0, text.Length - textPos));
+							for (int m = 0; m < span; m++)
 							{
-								if (IsWideCharacter(text[num22 + m]))
+								if (IsWideCharacter(text[textPos + m]))
 								{
-									item2.ContainsWideCharacters = true;
+									entry.ContainsWideCharacters = true;
 									break;
 								}
 							}
-							num22 += num23;
+							textPos += span;
 						}
 					}
 					// Skips one trailing byte after the text.
-					num = checked((int)((long)num + ((long)num16 + 1L)));
-					CheckRange(data, num, 0);
-					list.Add(record);
+					offset = checked((int)((long)offset + ((long)textByteLength + 1L)));
+					CheckRange(data, offset, 0);
+					records.Add(record);
 				}
 				// Any range failure, overflow or leftover byte makes the whole parse return null
 				// instead of a partial list.
-				return (num == data.Length) ? list : null;
+				return (offset == data.Length) ? records : null;
 			}
 			catch
 			{
