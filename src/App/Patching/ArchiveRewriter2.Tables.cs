@@ -1059,10 +1059,10 @@ namespace App.Patching
 		/// </summary>
 		private static IList<ReferenceEntry> ToReferences(IList<ItemRecord> records)
 		{
-			List<ReferenceEntry> list = new List<ReferenceEntry>();
+			List<ReferenceEntry> references = new List<ReferenceEntry>();
 			if (records == null)
 			{
-				return list;
+				return references;
 			}
 			foreach (ItemRecord record in records)
 			{
@@ -1094,9 +1094,9 @@ namespace App.Patching
 					reference.ib = (uint)Upgrader.GetInt(criteria[2], StringTable.GetString82());
 					reference.ic = (uint)Upgrader.GetInt(criteria[2], StringTable.GetString83());
 				}
-				list.Add(reference);
+				references.Add(reference);
 			}
-			return list;
+			return references;
 		}
 
 		private static string GetText(IDictionary<string, object> values, string key)
