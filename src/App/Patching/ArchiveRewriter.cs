@@ -483,17 +483,17 @@ namespace App.Patching
         {
             if (data == null || data.Length < 36) return;
 
-            int headerLength = (int)ReadUInt32(data, 12);
-            int stringTableLength = (int)ReadUInt32(data, 16);
-            int treeLength = (int)ReadUInt32(data, 20) - 8;
-            int stringDataLength = (int)ReadUInt32(data, 24);
-            // headerLength here is the compressed tree size, and it must be at least 8 because the
+            int treeLength = (int)ReadUInt32(data, 12);
+            int treeSize = (int)ReadUInt32(data, 16);
+            int stringsLength = (int)ReadUInt32(data, 20) - 8;
+            int stringsSize = (int)ReadUInt32(data, 24);
+            // treeLength here is the compressed tree size, and it must be at least 8 because the
             // 8-byte trailer is cut off. Short or inconsistent chunks return without adding
             // anything.
-            if (headerLength < 8 || treeLength < 0 || 36 + headerLength + treeLength > data.Length) return;
+            if (treeLength < 8 || stringsLength < 0 || 36 + treeLength + stringsLength > data.Length) return;
 
-            byte[] tree = Inflate(Slice(data, 36, headerLength - 8), stringTableLength);
-            byte[] strings = Inflate(Slice(data, 36 + headerLength, treeLength), stringDataLength);
+            byte[] tree = Inflate(Slice(data, 36, treeLength - 8), treeSize);
+            byte[] strings = Inflate(Slice(data, 36 + treeLength, stringsLength), stringsSize);
             uint[] stringTable = new uint[strings.Length / 4];
             for (int index = 0; index < stringTable.Length; index++) stringTable[index] = ReadUInt32(strings, index * 4);
             CollectBlobs(tree, stringTable, 0, tree.Length, result);
@@ -547,14 +547,14 @@ namespace App.Patching
         {
             if (data == null || data.Length < 36) return;
 
-            int headerLength = (int)ReadUInt32(data, 12);
-            int stringTableLength = (int)ReadUInt32(data, 16);
-            int treeLength = (int)ReadUInt32(data, 20) - 8;
-            int stringDataLength = (int)ReadUInt32(data, 24);
-            if (headerLength < 8 || treeLength < 0 || 36 + headerLength + treeLength > data.Length) return;
+            int treeLength = (int)ReadUInt32(data, 12);
+            int treeSize = (int)ReadUInt32(data, 16);
+            int stringsLength = (int)ReadUInt32(data, 20) - 8;
+            int stringsSize = (int)ReadUInt32(data, 24);
+            if (treeLength < 8 || stringsLength < 0 || 36 + treeLength + stringsLength > data.Length) return;
 
-            byte[] tree = Inflate(Slice(data, 36, headerLength - 8), stringTableLength);
-            byte[] strings = Inflate(Slice(data, 36 + headerLength, treeLength), stringDataLength);
+            byte[] tree = Inflate(Slice(data, 36, treeLength - 8), treeSize);
+            byte[] strings = Inflate(Slice(data, 36 + treeLength, stringsLength), stringsSize);
             uint[] stringTable = new uint[strings.Length / 4];
             for (int index = 0; index < stringTable.Length; index++) stringTable[index] = ReadUInt32(strings, index * 4);
             CollectIdentifiers(tree, stringTable, 0, tree.Length, result);
