@@ -382,7 +382,7 @@ namespace App.Patching
         /// Parses a node list between offset and end. The 4-byte value after each tag is an index
         /// into the length table. An index past the end of the table is taken as the length itself.
         /// </summary>
-        private static List<ResourceNode> ReadNodes(byte[] tree, uint[] strings, int offset, int end)
+        private static List<ResourceNode> ReadNodes(byte[] tree, uint[] lengths, int offset, int end)
         {
             List<ResourceNode> result = new List<ResourceNode>();
             int cursor = offset;
@@ -390,8 +390,8 @@ namespace App.Patching
             {
                 while (cursor < end && tree[cursor] == 0) cursor++;
                 if (cursor + 8 > end) break;
-                uint nameIndex = ReadUInt32(tree, cursor + 4);
-                int count = (int)(nameIndex < strings.Length ? strings[nameIndex] : nameIndex);
+                uint lengthIndex = ReadUInt32(tree, cursor + 4);
+                int count = (int)(lengthIndex < lengths.Length ? lengths[lengthIndex] : lengthIndex);
                 int valueStart = cursor + 8;
                 int valueEnd = valueStart + count;
                 // A value that runs past its parent's end is treated as malformed. The caller's
@@ -408,7 +408,7 @@ namespace App.Patching
                     if (hasFixedData) node.NodePayload = Slice(tree, valueStart + 4, count - 4);
                     else
                     {
-                        try { node.ChildNodes = ReadNodes(tree, strings, valueStart + 4, valueEnd); }
+                        try { node.ChildNodes = ReadNodes(tree, lengths, valueStart + 4, valueEnd); }
                         catch (InvalidDataException) { node.ChildNodes = null; node.NodePayload = Slice(tree, valueStart + 4, count - 4); }
                     }
                 }
@@ -499,7 +499,7 @@ namespace App.Patching
             CollectBlobs(tree, stringTable, 0, tree.Length, result);
         }
 
-        private static void CollectBlobs(byte[] tree, uint[] strings, int offset, int end, Dictionary<string, List<byte[]>> result)
+        private static void CollectBlobs(byte[] tree, uint[] lengths, int offset, int end, Dictionary<string, List<byte[]>> result)
         {
             int cursor = offset;
             while (cursor + 8 <= end)
@@ -507,8 +507,8 @@ namespace App.Patching
                 while (cursor < end && tree[cursor] == 0) cursor++;
                 if (cursor + 8 > end) break;
 
-                uint nameIndex = ReadUInt32(tree, cursor + 4);
-                int count = (int)(nameIndex < strings.Length ? strings[nameIndex] : nameIndex);
+                uint lengthIndex = ReadUInt32(tree, cursor + 4);
+                int count = (int)(lengthIndex < lengths.Length ? lengths[lengthIndex] : lengthIndex);
                 int valueStart = cursor + 8;
                 int valueEnd = valueStart + count;
                 // On a bad length the rest of this list is abandoned rather than thrown. Entries
@@ -518,7 +518,7 @@ namespace App.Patching
                 string nodeType = ReadTag(tree, cursor);
                 if (nodeType == StringTable.GetString102() && count >= 4)
                 {
-                    CollectBlobs(tree, strings, valueStart + 4, valueEnd, result);
+                    CollectBlobs(tree, lengths, valueStart + 4, valueEnd, result);
                 }
                 else if (nodeType == StringTable.GetString81() && count >= 20)
                 {
@@ -560,7 +560,7 @@ namespace App.Patching
             CollectIdentifiers(tree, stringTable, 0, tree.Length, result);
         }
 
-        private static void CollectIdentifiers(byte[] tree, uint[] strings, int offset, int end, Dictionary<string, List<uint>> result)
+        private static void CollectIdentifiers(byte[] tree, uint[] lengths, int offset, int end, Dictionary<string, List<uint>> result)
         {
             int cursor = offset;
             while (cursor + 8 <= end)
@@ -568,8 +568,8 @@ namespace App.Patching
                 while (cursor < end && tree[cursor] == 0) cursor++;
                 if (cursor + 8 > end) break;
 
-                uint nameIndex = ReadUInt32(tree, cursor + 4);
-                int count = (int)(nameIndex < strings.Length ? strings[nameIndex] : nameIndex);
+                uint lengthIndex = ReadUInt32(tree, cursor + 4);
+                int count = (int)(lengthIndex < lengths.Length ? lengths[lengthIndex] : lengthIndex);
                 int valueStart = cursor + 8;
                 int valueEnd = valueStart + count;
                 if (count < 0 || valueEnd > end) return;
@@ -577,7 +577,7 @@ namespace App.Patching
                 string nodeType = ReadTag(tree, cursor);
                 if (nodeType == StringTable.GetString102() && count >= 4)
                 {
-                    CollectIdentifiers(tree, strings, valueStart + 4, valueEnd, result);
+                    CollectIdentifiers(tree, lengths, valueStart + 4, valueEnd, result);
                 }
                 else if (nodeType == StringTable.GetString81() && count >= 20)
                 {
