@@ -163,21 +163,21 @@ namespace App.Patching
         {
             if (ReadTag(data, 0) != StringTable.GetString101() || ReadTag(data, 8) != StringTable.GetString134() || ReadUInt16(data, 20) != 1500) throw new InvalidDataException(StringTable.GetString324());
 
-            List<int> nodes = new List<int>();
+            List<int> chunkOffsets = new List<int>();
             // Chunks start at offset 12. Each chunk is a 4-byte tag, a 4-byte payload length, then
             // the payload padded to an even size. For example, length 5 occupies 8 + 5 + 1 = 14
             // bytes.
             int offset = 12;
-            while (offset + 12 <= data.Length) { int length = (int)ReadUInt32(data, offset + 4); if (ReadTag(data, offset) == StringTable.GetString102() && ReadTag(data, offset + 8) == StringTable.GetString304()) nodes.Add(offset); offset += 8 + length + (length & 1); }
+            while (offset + 12 <= data.Length) { int length = (int)ReadUInt32(data, offset + 4); if (ReadTag(data, offset) == StringTable.GetString102() && ReadTag(data, offset + 8) == StringTable.GetString304()) chunkOffsets.Add(offset); offset += 8 + length + (length & 1); }
             // Only the second chunk with the matching tag pair gets rewritten, so at least two
             // such chunks are required.
-            if (nodes.Count < 2) throw new InvalidDataException(StringTable.GetString325());
+            if (chunkOffsets.Count < 2) throw new InvalidDataException(StringTable.GetString325());
 
-            int start = nodes[1];
+            int start = chunkOffsets[1];
             int oldLength = (int)ReadUInt32(data, start + 4);
-            // oldEnd is the full size of the chunk including padding, not an end offset.
-            int oldEnd = 8 + oldLength + (oldLength & 1);
-            byte[] replacement = RewriteCatalogNode(Slice(data, start, oldEnd), forWriting);
+            // fullLength is the full size of the chunk including padding, not an end offset.
+            int fullLength = 8 + oldLength + (oldLength & 1);
+            byte[] replacement = RewriteCatalogNode(Slice(data, start, fullLength), forWriting);
 
             using (MemoryStream stream = new MemoryStream())
             {
@@ -186,7 +186,7 @@ namespace App.Patching
                 // after it.
                 stream.Write(data, 0, start);
                 stream.Write(replacement, 0, replacement.Length);
-                stream.Write(data, start + oldEnd, data.Length - start - oldEnd);
+                stream.Write(data, start + fullLength, data.Length - start - fullLength);
                 byte[] result = stream.ToArray();
                 // RecalculateEntrySizes can grow the buffer by 4 bytes. It therefore has to run
                 // before the total length at offset 4 is written.
