@@ -673,10 +673,10 @@ namespace App.Patching
                     if (!SkipNumberedArray(data, ref offset, size, ref nextId)) return false;
                 }
                 if (offset > data.Length - 4) return false;
-                uint reference = ReadUInt32(data, offset);
+                uint referenceCount = ReadUInt32(data, offset);
                 offset += 4;
-                if (reference > 50000u) return false;
-                for (uint index = 0u; index < reference; index++)
+                if (referenceCount > 50000u) return false;
+                for (uint index = 0u; index < referenceCount; index++)
                 {
                     if (offset > data.Length - 52 || ReadUInt32(data, offset) != nextId++) return false;
                     // A reference row is 60 bytes when the value at +44 is 0, and 116 bytes
@@ -693,13 +693,13 @@ namespace App.Patching
                 {
                     if (offset > data.Length - 24) return false;
                     uint slotType = ReadUInt32(data, offset);
-                    uint componentMacro = ReadUInt32(data, offset + 20);
-                    if (slotType > 3u || componentMacro > 2000u) return false;
+                    uint itemCount = ReadUInt32(data, offset + 20);
+                    if (slotType > 3u || itemCount > 2000u) return false;
                     // Per record: a 24-byte head, a 2-byte item per count, and 2, 7 or 12 uint32
                     // fields for slot types 0–1, 2 and 3. For example, slot type 3 with 10 items
                     // gives 24 + 20 + 48 = 92 bytes.
                     int extra = 2 + (slotType > 1u ? 5 : 0) + (slotType > 2u ? 5 : 0);
-                    long skip = 24L + componentMacro * 2L + extra * 4L;
+                    long skip = 24L + itemCount * 2L + extra * 4L;
                     if (skip > int.MaxValue || offset > data.Length - (int)skip) return false;
                     offset += (int)skip;
                 }
