@@ -13,7 +13,7 @@ namespace App.Patching
     {
         [ThreadStatic] private static ushort _resolvedLunaObjectLibrary;
 
-        private const uint FormatVersion = 877_807_171u;
+        private const uint LinkableMarker = 877_807_171u;
 
         private static readonly byte[][] InsertedBlocks = new byte[][] { Convert.FromBase64String(StringTable.GetString356()), Convert.FromBase64String(StringTable.GetString357()), Convert.FromBase64String(StringTable.GetString358()) };
 
@@ -2384,9 +2384,9 @@ namespace App.Patching
             int end = (int)ReadUInt32(data, 32);
             if (end - start < 4 || start < 0 || end > data.Length || !IsTemplateSection(data, start, end) || !IsTemplateTable(Slice(data, start, end - start))) return data;
             byte[] result = (byte[])data.Clone();
-            // The first uint32 of section 20 is overwritten with FormatVersion as a marker.
+            // The first uint32 of section 20 is overwritten with LinkableMarker.
             // ClearLinkableMarker resets it to 0 after RewriteSections has seen it.
-            WriteUInt32(result, start, FormatVersion);
+            WriteUInt32(result, start, LinkableMarker);
             return result;
         }
 
@@ -2399,8 +2399,8 @@ namespace App.Patching
             int macroOffset = (int)ReadUInt32(data, 24);
             int authOffset = (int)ReadUInt32(data, 28);
             uint authEnd = ReadUInt32(data, 32);
-            bool hasMacroTable = macroOffset >= 0 && macroOffset + 4 <= data.Length && ReadUInt32(data, macroOffset) == FormatVersion;
-            bool hasAuthTable = (int)authEnd - authOffset >= 4 && ReadUInt32(data, authOffset) == FormatVersion;
+            bool hasMacroTable = macroOffset >= 0 && macroOffset + 4 <= data.Length && ReadUInt32(data, macroOffset) == LinkableMarker;
+            bool hasAuthTable = (int)authEnd - authOffset >= 4 && ReadUInt32(data, authOffset) == LinkableMarker;
             if (!hasMacroTable && !hasAuthTable) return data;
             byte[] result = (byte[])data.Clone();
             WriteUInt32(result, hasMacroTable ? macroOffset : authOffset, 0u);
@@ -2415,7 +2415,7 @@ namespace App.Patching
             if (count != 6 || typeOffset + 4 * count > data.Length || ReadUInt32(data, typeOffset + 4) != 20u || ReadUInt32(data, typeOffset + 8) != 30u) return false;
             int macroOffset = (int)ReadUInt32(data, 24);
             int authOffset = (int)ReadUInt32(data, 28);
-            return macroOffset >= 0 && macroOffset + 4 <= data.Length && ReadUInt32(data, macroOffset) == FormatVersion || authOffset >= 0 && authOffset + 4 <= data.Length && ReadUInt32(data, authOffset) == FormatVersion;
+            return macroOffset >= 0 && macroOffset + 4 <= data.Length && ReadUInt32(data, macroOffset) == LinkableMarker || authOffset >= 0 && authOffset + 4 <= data.Length && ReadUInt32(data, authOffset) == LinkableMarker;
         }
 
         private static string DecodeTemplateText(byte[] data)
