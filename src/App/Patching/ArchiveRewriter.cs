@@ -197,7 +197,7 @@ namespace App.Patching
                 WriteUInt32(result, 4, (uint)(result.Length - 8));
                 // Version 1400 together with the tag written at 8 is exactly what ValidatePackage
                 // checks for.
-                WriteUInt16(result, 20, (ushort)1400);
+                WriteUInt16(result, 20, 1400);
                 return result;
             }
         }
@@ -371,8 +371,8 @@ namespace App.Patching
             WriteUInt32(result, 20, (uint)(stringData.Length + 8));
             WriteUInt32(result, 24, (uint)lengthTable.Length);
             WriteTag(result, 28, StringTable.GetString305());
-            WriteUInt16(result, 32, (ushort)1);
-            WriteUInt16(result, 34, (ushort)4);
+            WriteUInt16(result, 32, 1);
+            WriteUInt16(result, 34, 4);
             Buffer.BlockCopy(treeData, 0, result, 36, treeData.Length);
             Buffer.BlockCopy(stringData, 0, result, 36 + treeData.Length, stringData.Length);
             return result;
@@ -1037,7 +1037,7 @@ namespace App.Patching
                             // Shifts identifier values by (level - 3). On level 2, a result of 366
                             // is replaced by 358.
                             WriteUInt16(payload, 0, (ushort)(ReadUInt16(payload, 0) + level - 3));
-                            if (level == 2 && ReadUInt16(payload, 0) == 366) WriteUInt16(payload, 0, (ushort)358);
+                            if (level == 2 && ReadUInt16(payload, 0) == 366) WriteUInt16(payload, 0, 358);
                         }
                         if (TagEquals(node.NodeType, StringTable.GetString143()) && payload.Length >= 104)
                         {
@@ -1526,7 +1526,7 @@ namespace App.Patching
             // thread.
             if (_resolvedLunaObjectLibrary == 0 || library.ValueOffset < 0 || library.ValueEndOffset < 0) return;
             WriteUInt16(data, library.ValueOffset, _resolvedLunaObjectLibrary);
-            WriteUInt16(data, library.ValueEndOffset, (ushort)0);
+            WriteUInt16(data, library.ValueEndOffset, 0);
         }
 
         private static bool TagsMatch(IList<RecordHeader> headers, ushort[] tags)
@@ -2235,8 +2235,8 @@ namespace App.Patching
                 if (TagEquals(node.NodeType, StringTable.GetString81()) && node.NodePayload != null && node.NodePayload.Length >= 2)
                 {
                     ushort value = ReadUInt16(node.NodePayload, 0);
-                    if (value == 13) WriteUInt16(node.NodePayload, 0, (ushort)12);
-                    else if (value == 1484) WriteUInt16(node.NodePayload, 0, (ushort)342);
+                    if (value == 13) WriteUInt16(node.NodePayload, 0, 12);
+                    else if (value == 1484) WriteUInt16(node.NodePayload, 0, 342);
                 }
                 if (node.ChildNodes != null) ShiftIdentifiers(node.ChildNodes);
             }
@@ -2915,8 +2915,8 @@ namespace App.Patching
             byte[] result = new byte[bytes.Length + 8];
             Buffer.BlockCopy(bytes, 0, result, 0, bytes.Length);
             WriteTag(result, bytes.Length, StringTable.GetString305());
-            WriteUInt16(result, bytes.Length + 4, (ushort)1);
-            WriteUInt16(result, bytes.Length + 6, (ushort)4);
+            WriteUInt16(result, bytes.Length + 4, 1);
+            WriteUInt16(result, bytes.Length + 6, 4);
             return result;
         }
 
