@@ -2207,8 +2207,7 @@ namespace App.Patching
                 {
                     // Template removal runs before resizing, because ResizeLinkableTable requires
                     // exactly six sections.
-                    byte[] rewritten = ResizeLinkableTable(RemoveTemplateSection(node.NodePayload), size, bounds);
-                    node.NodePayload = rewritten;
+                    node.NodePayload = ResizeLinkableTable(RemoveTemplateSection(node.NodePayload), size, bounds);
                 }
                 // Size and bounds found at this level serve as defaults for the children.
                 if (node.ChildNodes != null) RewriteLinkableTables(node.ChildNodes, size, bounds);
