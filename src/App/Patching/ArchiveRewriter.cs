@@ -1808,8 +1808,8 @@ namespace App.Patching
             {
                 if (offset + 24 > table.Length) return null;
                 int columns = (int)ReadUInt32(table, offset);
-                int recordId = (int)ReadUInt32(table, offset + 4);
-                int recordKey = (int)ReadUInt32(table, offset + 8);
+                uint recordId = ReadUInt32(table, offset + 4);
+                uint recordKey = ReadUInt32(table, offset + 8);
                 int itemCount = (int)ReadUInt32(table, offset + 20);
                 if (itemCount < 0 || itemCount > 2000) return null;
                 int dataOffset = offset + 24 + itemCount * 2;
@@ -1821,7 +1821,7 @@ namespace App.Patching
                 if (length < 0L || offset + length > table.Length) return null;
                 int[] fieldOffsets = new int[fieldCount];
                 for (int field = 0; field < fieldCount; field++) fieldOffsets[field] = dataOffset + field * 4;
-                records.Add(new IndexedRecord { RecordId = (uint)recordId, RecordKey = (uint)recordKey, ColumnCount = columns, ItemCount = itemCount, FieldCount = fieldCount, StartOffset = offset, RecordLength = (int)length, DataOffset = dataOffset, FieldOffsets = fieldOffsets });
+                records.Add(new IndexedRecord { RecordId = recordId, RecordKey = recordKey, ColumnCount = columns, ItemCount = itemCount, FieldCount = fieldCount, StartOffset = offset, RecordLength = (int)length, DataOffset = dataOffset, FieldOffsets = fieldOffsets });
                 offset += (int)length;
             }
             if (offset != table.Length) return null;
