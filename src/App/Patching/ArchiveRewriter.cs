@@ -13,7 +13,7 @@ namespace App.Patching
     {
         [ThreadStatic] private static ushort _resolvedLunaObjectLibrary;
 
-        private const uint FormatVersion = 877_807_171u;
+        private const uint LinkableMarker = 877_807_171u;
 
         private static readonly byte[][] InsertedBlocks = new byte[][] { Convert.FromBase64String(StringTable.GetString356()), Convert.FromBase64String(StringTable.GetString357()), Convert.FromBase64String(StringTable.GetString358()) };
 
@@ -163,21 +163,21 @@ namespace App.Patching
         {
             if (ReadTag(data, 0) != StringTable.GetString101() || ReadTag(data, 8) != StringTable.GetString134() || ReadUInt16(data, 20) != 1500) throw new InvalidDataException(StringTable.GetString324());
 
-            List<int> nodes = new List<int>();
+            List<int> chunkOffsets = new List<int>();
             // Chunks start at offset 12. Each chunk is a 4-byte tag, a 4-byte payload length, then
             // the payload padded to an even size. For example, length 5 occupies 8 + 5 + 1 = 14
             // bytes.
             int offset = 12;
-            while (offset + 12 <= data.Length) { int length = (int)ReadUInt32(data, offset + 4); if (ReadTag(data, offset) == StringTable.GetString102() && ReadTag(data, offset + 8) == StringTable.GetString304()) nodes.Add(offset); offset += 8 + length + (length & 1); }
+            while (offset + 12 <= data.Length) { int length = (int)ReadUInt32(data, offset + 4); if (ReadTag(data, offset) == StringTable.GetString102() && ReadTag(data, offset + 8) == StringTable.GetString304()) chunkOffsets.Add(offset); offset += 8 + length + (length & 1); }
             // Only the second chunk with the matching tag pair gets rewritten, so at least two
             // such chunks are required.
-            if (nodes.Count < 2) throw new InvalidDataException(StringTable.GetString325());
+            if (chunkOffsets.Count < 2) throw new InvalidDataException(StringTable.GetString325());
 
-            int start = nodes[1];
+            int start = chunkOffsets[1];
             int oldLength = (int)ReadUInt32(data, start + 4);
-            // oldEnd is the full size of the chunk including padding, not an end offset.
-            int oldEnd = 8 + oldLength + (oldLength & 1);
-            byte[] replacement = RewriteCatalogNode(Slice(data, start, oldEnd), forWriting);
+            // fullLength is the full size of the chunk including padding, not an end offset.
+            int fullLength = 8 + oldLength + (oldLength & 1);
+            byte[] replacement = RewriteCatalogNode(Slice(data, start, fullLength), forWriting);
 
             using (MemoryStream stream = new MemoryStream())
             {
@@ -186,7 +186,7 @@ namespace App.Patching
                 // after it.
                 stream.Write(data, 0, start);
                 stream.Write(replacement, 0, replacement.Length);
-                stream.Write(data, start + oldEnd, data.Length - start - oldEnd);
+                stream.Write(data, start + fullLength, data.Length - start - fullLength);
                 byte[] result = stream.ToArray();
                 // RecalculateEntrySizes can grow the buffer by 4 bytes. It therefore has to run
                 // before the total length at offset 4 is written.
@@ -197,7 +197,7 @@ namespace App.Patching
                 WriteUInt32(result, 4, (uint)(result.Length - 8));
                 // Version 1400 together with the tag written at 8 is exactly what ValidatePackage
                 // checks for.
-                WriteUInt16(result, 20, (ushort)1400);
+                WriteUInt16(result, 20, 1400);
                 return result;
             }
         }
@@ -371,8 +371,8 @@ namespace App.Patching
             WriteUInt32(result, 20, (uint)(stringData.Length + 8));
             WriteUInt32(result, 24, (uint)lengthTable.Length);
             WriteTag(result, 28, StringTable.GetString305());
-            WriteUInt16(result, 32, (ushort)1);
-            WriteUInt16(result, 34, (ushort)4);
+            WriteUInt16(result, 32, 1);
+            WriteUInt16(result, 34, 4);
             Buffer.BlockCopy(treeData, 0, result, 36, treeData.Length);
             Buffer.BlockCopy(stringData, 0, result, 36 + treeData.Length, stringData.Length);
             return result;
@@ -382,7 +382,7 @@ namespace App.Patching
         /// Parses a node list between offset and end. The 4-byte value after each tag is an index
         /// into the length table. An index past the end of the table is taken as the length itself.
         /// </summary>
-        private static List<ResourceNode> ReadNodes(byte[] tree, uint[] strings, int offset, int end)
+        private static List<ResourceNode> ReadNodes(byte[] tree, uint[] lengths, int offset, int end)
         {
             List<ResourceNode> result = new List<ResourceNode>();
             int cursor = offset;
@@ -390,8 +390,8 @@ namespace App.Patching
             {
                 while (cursor < end && tree[cursor] == 0) cursor++;
                 if (cursor + 8 > end) break;
-                uint nameIndex = ReadUInt32(tree, cursor + 4);
-                int count = (int)(nameIndex < strings.Length ? strings[nameIndex] : nameIndex);
+                uint lengthIndex = ReadUInt32(tree, cursor + 4);
+                int count = (int)(lengthIndex < lengths.Length ? lengths[lengthIndex] : lengthIndex);
                 int valueStart = cursor + 8;
                 int valueEnd = valueStart + count;
                 // A value that runs past its parent's end is treated as malformed. The caller's
@@ -408,7 +408,7 @@ namespace App.Patching
                     if (hasFixedData) node.NodePayload = Slice(tree, valueStart + 4, count - 4);
                     else
                     {
-                        try { node.ChildNodes = ReadNodes(tree, strings, valueStart + 4, valueEnd); }
+                        try { node.ChildNodes = ReadNodes(tree, lengths, valueStart + 4, valueEnd); }
                         catch (InvalidDataException) { node.ChildNodes = null; node.NodePayload = Slice(tree, valueStart + 4, count - 4); }
                     }
                 }
@@ -483,23 +483,23 @@ namespace App.Patching
         {
             if (data == null || data.Length < 36) return;
 
-            int headerLength = (int)ReadUInt32(data, 12);
-            int stringTableLength = (int)ReadUInt32(data, 16);
-            int treeLength = (int)ReadUInt32(data, 20) - 8;
-            int stringDataLength = (int)ReadUInt32(data, 24);
-            // headerLength here is the compressed tree size, and it must be at least 8 because the
+            int treeLength = (int)ReadUInt32(data, 12);
+            int treeSize = (int)ReadUInt32(data, 16);
+            int stringsLength = (int)ReadUInt32(data, 20) - 8;
+            int stringsSize = (int)ReadUInt32(data, 24);
+            // treeLength here is the compressed tree size, and it must be at least 8 because the
             // 8-byte trailer is cut off. Short or inconsistent chunks return without adding
             // anything.
-            if (headerLength < 8 || treeLength < 0 || 36 + headerLength + treeLength > data.Length) return;
+            if (treeLength < 8 || stringsLength < 0 || 36 + treeLength + stringsLength > data.Length) return;
 
-            byte[] tree = Inflate(Slice(data, 36, headerLength - 8), stringTableLength);
-            byte[] strings = Inflate(Slice(data, 36 + headerLength, treeLength), stringDataLength);
+            byte[] tree = Inflate(Slice(data, 36, treeLength - 8), treeSize);
+            byte[] strings = Inflate(Slice(data, 36 + treeLength, stringsLength), stringsSize);
             uint[] stringTable = new uint[strings.Length / 4];
             for (int index = 0; index < stringTable.Length; index++) stringTable[index] = ReadUInt32(strings, index * 4);
             CollectBlobs(tree, stringTable, 0, tree.Length, result);
         }
 
-        private static void CollectBlobs(byte[] tree, uint[] strings, int offset, int end, Dictionary<string, List<byte[]>> result)
+        private static void CollectBlobs(byte[] tree, uint[] lengths, int offset, int end, Dictionary<string, List<byte[]>> result)
         {
             int cursor = offset;
             while (cursor + 8 <= end)
@@ -507,8 +507,8 @@ namespace App.Patching
                 while (cursor < end && tree[cursor] == 0) cursor++;
                 if (cursor + 8 > end) break;
 
-                uint nameIndex = ReadUInt32(tree, cursor + 4);
-                int count = (int)(nameIndex < strings.Length ? strings[nameIndex] : nameIndex);
+                uint lengthIndex = ReadUInt32(tree, cursor + 4);
+                int count = (int)(lengthIndex < lengths.Length ? lengths[lengthIndex] : lengthIndex);
                 int valueStart = cursor + 8;
                 int valueEnd = valueStart + count;
                 // On a bad length the rest of this list is abandoned rather than thrown. Entries
@@ -518,7 +518,7 @@ namespace App.Patching
                 string nodeType = ReadTag(tree, cursor);
                 if (nodeType == StringTable.GetString102() && count >= 4)
                 {
-                    CollectBlobs(tree, strings, valueStart + 4, valueEnd, result);
+                    CollectBlobs(tree, lengths, valueStart + 4, valueEnd, result);
                 }
                 else if (nodeType == StringTable.GetString81() && count >= 20)
                 {
@@ -547,20 +547,20 @@ namespace App.Patching
         {
             if (data == null || data.Length < 36) return;
 
-            int headerLength = (int)ReadUInt32(data, 12);
-            int stringTableLength = (int)ReadUInt32(data, 16);
-            int treeLength = (int)ReadUInt32(data, 20) - 8;
-            int stringDataLength = (int)ReadUInt32(data, 24);
-            if (headerLength < 8 || treeLength < 0 || 36 + headerLength + treeLength > data.Length) return;
+            int treeLength = (int)ReadUInt32(data, 12);
+            int treeSize = (int)ReadUInt32(data, 16);
+            int stringsLength = (int)ReadUInt32(data, 20) - 8;
+            int stringsSize = (int)ReadUInt32(data, 24);
+            if (treeLength < 8 || stringsLength < 0 || 36 + treeLength + stringsLength > data.Length) return;
 
-            byte[] tree = Inflate(Slice(data, 36, headerLength - 8), stringTableLength);
-            byte[] strings = Inflate(Slice(data, 36 + headerLength, treeLength), stringDataLength);
+            byte[] tree = Inflate(Slice(data, 36, treeLength - 8), treeSize);
+            byte[] strings = Inflate(Slice(data, 36 + treeLength, stringsLength), stringsSize);
             uint[] stringTable = new uint[strings.Length / 4];
             for (int index = 0; index < stringTable.Length; index++) stringTable[index] = ReadUInt32(strings, index * 4);
             CollectIdentifiers(tree, stringTable, 0, tree.Length, result);
         }
 
-        private static void CollectIdentifiers(byte[] tree, uint[] strings, int offset, int end, Dictionary<string, List<uint>> result)
+        private static void CollectIdentifiers(byte[] tree, uint[] lengths, int offset, int end, Dictionary<string, List<uint>> result)
         {
             int cursor = offset;
             while (cursor + 8 <= end)
@@ -568,8 +568,8 @@ namespace App.Patching
                 while (cursor < end && tree[cursor] == 0) cursor++;
                 if (cursor + 8 > end) break;
 
-                uint nameIndex = ReadUInt32(tree, cursor + 4);
-                int count = (int)(nameIndex < strings.Length ? strings[nameIndex] : nameIndex);
+                uint lengthIndex = ReadUInt32(tree, cursor + 4);
+                int count = (int)(lengthIndex < lengths.Length ? lengths[lengthIndex] : lengthIndex);
                 int valueStart = cursor + 8;
                 int valueEnd = valueStart + count;
                 if (count < 0 || valueEnd > end) return;
@@ -577,7 +577,7 @@ namespace App.Patching
                 string nodeType = ReadTag(tree, cursor);
                 if (nodeType == StringTable.GetString102() && count >= 4)
                 {
-                    CollectIdentifiers(tree, strings, valueStart + 4, valueEnd, result);
+                    CollectIdentifiers(tree, lengths, valueStart + 4, valueEnd, result);
                 }
                 else if (nodeType == StringTable.GetString81() && count >= 20)
                 {
@@ -673,10 +673,10 @@ namespace App.Patching
                     if (!SkipNumberedArray(data, ref offset, size, ref nextId)) return false;
                 }
                 if (offset > data.Length - 4) return false;
-                uint reference = ReadUInt32(data, offset);
+                uint referenceCount = ReadUInt32(data, offset);
                 offset += 4;
-                if (reference > 50000u) return false;
-                for (uint index = 0u; index < reference; index++)
+                if (referenceCount > 50000u) return false;
+                for (uint index = 0u; index < referenceCount; index++)
                 {
                     if (offset > data.Length - 52 || ReadUInt32(data, offset) != nextId++) return false;
                     // A reference row is 60 bytes when the value at +44 is 0, and 116 bytes
@@ -693,13 +693,13 @@ namespace App.Patching
                 {
                     if (offset > data.Length - 24) return false;
                     uint slotType = ReadUInt32(data, offset);
-                    uint componentMacro = ReadUInt32(data, offset + 20);
-                    if (slotType > 3u || componentMacro > 2000u) return false;
+                    uint itemCount = ReadUInt32(data, offset + 20);
+                    if (slotType > 3u || itemCount > 2000u) return false;
                     // Per record: a 24-byte head, a 2-byte item per count, and 2, 7 or 12 uint32
                     // fields for slot types 0–1, 2 and 3. For example, slot type 3 with 10 items
                     // gives 24 + 20 + 48 = 92 bytes.
                     int extra = 2 + (slotType > 1u ? 5 : 0) + (slotType > 2u ? 5 : 0);
-                    long skip = 24L + componentMacro * 2L + extra * 4L;
+                    long skip = 24L + itemCount * 2L + extra * 4L;
                     if (skip > int.MaxValue || offset > data.Length - (int)skip) return false;
                     offset += (int)skip;
                 }
@@ -1037,7 +1037,7 @@ namespace App.Patching
                             // Shifts identifier values by (level - 3). On level 2, a result of 366
                             // is replaced by 358.
                             WriteUInt16(payload, 0, (ushort)(ReadUInt16(payload, 0) + level - 3));
-                            if (level == 2 && ReadUInt16(payload, 0) == 366) WriteUInt16(payload, 0, (ushort)358);
+                            if (level == 2 && ReadUInt16(payload, 0) == 366) WriteUInt16(payload, 0, 358);
                         }
                         if (TagEquals(node.NodeType, StringTable.GetString143()) && payload.Length >= 104)
                         {
@@ -1526,7 +1526,7 @@ namespace App.Patching
             // thread.
             if (_resolvedLunaObjectLibrary == 0 || library.ValueOffset < 0 || library.ValueEndOffset < 0) return;
             WriteUInt16(data, library.ValueOffset, _resolvedLunaObjectLibrary);
-            WriteUInt16(data, library.ValueEndOffset, (ushort)0);
+            WriteUInt16(data, library.ValueEndOffset, 0);
         }
 
         private static bool TagsMatch(IList<RecordHeader> headers, ushort[] tags)
@@ -1808,8 +1808,8 @@ namespace App.Patching
             {
                 if (offset + 24 > table.Length) return null;
                 int columns = (int)ReadUInt32(table, offset);
-                int recordId = (int)ReadUInt32(table, offset + 4);
-                int recordKey = (int)ReadUInt32(table, offset + 8);
+                uint recordId = ReadUInt32(table, offset + 4);
+                uint recordKey = ReadUInt32(table, offset + 8);
                 int itemCount = (int)ReadUInt32(table, offset + 20);
                 if (itemCount < 0 || itemCount > 2000) return null;
                 int dataOffset = offset + 24 + itemCount * 2;
@@ -1821,7 +1821,7 @@ namespace App.Patching
                 if (length < 0L || offset + length > table.Length) return null;
                 int[] fieldOffsets = new int[fieldCount];
                 for (int field = 0; field < fieldCount; field++) fieldOffsets[field] = dataOffset + field * 4;
-                records.Add(new IndexedRecord { RecordId = (uint)recordId, RecordKey = (uint)recordKey, ColumnCount = columns, ItemCount = itemCount, FieldCount = fieldCount, StartOffset = offset, RecordLength = (int)length, DataOffset = dataOffset, FieldOffsets = fieldOffsets });
+                records.Add(new IndexedRecord { RecordId = recordId, RecordKey = recordKey, ColumnCount = columns, ItemCount = itemCount, FieldCount = fieldCount, StartOffset = offset, RecordLength = (int)length, DataOffset = dataOffset, FieldOffsets = fieldOffsets });
                 offset += (int)length;
             }
             if (offset != table.Length) return null;
@@ -2207,8 +2207,7 @@ namespace App.Patching
                 {
                     // Template removal runs before resizing, because ResizeLinkableTable requires
                     // exactly six sections.
-                    byte[] rewritten = ResizeLinkableTable(RemoveTemplateSection(node.NodePayload), size, bounds);
-                    node.NodePayload = rewritten;
+                    node.NodePayload = ResizeLinkableTable(RemoveTemplateSection(node.NodePayload), size, bounds);
                 }
                 // Size and bounds found at this level serve as defaults for the children.
                 if (node.ChildNodes != null) RewriteLinkableTables(node.ChildNodes, size, bounds);
@@ -2235,8 +2234,8 @@ namespace App.Patching
                 if (TagEquals(node.NodeType, StringTable.GetString81()) && node.NodePayload != null && node.NodePayload.Length >= 2)
                 {
                     ushort value = ReadUInt16(node.NodePayload, 0);
-                    if (value == 13) WriteUInt16(node.NodePayload, 0, (ushort)12);
-                    else if (value == 1484) WriteUInt16(node.NodePayload, 0, (ushort)342);
+                    if (value == 13) WriteUInt16(node.NodePayload, 0, 12);
+                    else if (value == 1484) WriteUInt16(node.NodePayload, 0, 342);
                 }
                 if (node.ChildNodes != null) ShiftIdentifiers(node.ChildNodes);
             }
@@ -2384,9 +2383,9 @@ namespace App.Patching
             int end = (int)ReadUInt32(data, 32);
             if (end - start < 4 || start < 0 || end > data.Length || !IsTemplateSection(data, start, end) || !IsTemplateTable(Slice(data, start, end - start))) return data;
             byte[] result = (byte[])data.Clone();
-            // The first uint32 of section 20 is overwritten with FormatVersion as a marker.
+            // The first uint32 of section 20 is overwritten with LinkableMarker.
             // ClearLinkableMarker resets it to 0 after RewriteSections has seen it.
-            WriteUInt32(result, start, FormatVersion);
+            WriteUInt32(result, start, LinkableMarker);
             return result;
         }
 
@@ -2399,8 +2398,8 @@ namespace App.Patching
             int macroOffset = (int)ReadUInt32(data, 24);
             int authOffset = (int)ReadUInt32(data, 28);
             uint authEnd = ReadUInt32(data, 32);
-            bool hasMacroTable = macroOffset >= 0 && macroOffset + 4 <= data.Length && ReadUInt32(data, macroOffset) == FormatVersion;
-            bool hasAuthTable = (int)authEnd - authOffset >= 4 && ReadUInt32(data, authOffset) == FormatVersion;
+            bool hasMacroTable = macroOffset >= 0 && macroOffset + 4 <= data.Length && ReadUInt32(data, macroOffset) == LinkableMarker;
+            bool hasAuthTable = (int)authEnd - authOffset >= 4 && ReadUInt32(data, authOffset) == LinkableMarker;
             if (!hasMacroTable && !hasAuthTable) return data;
             byte[] result = (byte[])data.Clone();
             WriteUInt32(result, hasMacroTable ? macroOffset : authOffset, 0u);
@@ -2415,7 +2414,7 @@ namespace App.Patching
             if (count != 6 || typeOffset + 4 * count > data.Length || ReadUInt32(data, typeOffset + 4) != 20u || ReadUInt32(data, typeOffset + 8) != 30u) return false;
             int macroOffset = (int)ReadUInt32(data, 24);
             int authOffset = (int)ReadUInt32(data, 28);
-            return macroOffset >= 0 && macroOffset + 4 <= data.Length && ReadUInt32(data, macroOffset) == FormatVersion || authOffset >= 0 && authOffset + 4 <= data.Length && ReadUInt32(data, authOffset) == FormatVersion;
+            return macroOffset >= 0 && macroOffset + 4 <= data.Length && ReadUInt32(data, macroOffset) == LinkableMarker || authOffset >= 0 && authOffset + 4 <= data.Length && ReadUInt32(data, authOffset) == LinkableMarker;
         }
 
         private static string DecodeTemplateText(byte[] data)
@@ -2915,8 +2914,8 @@ namespace App.Patching
             byte[] result = new byte[bytes.Length + 8];
             Buffer.BlockCopy(bytes, 0, result, 0, bytes.Length);
             WriteTag(result, bytes.Length, StringTable.GetString305());
-            WriteUInt16(result, bytes.Length + 4, (ushort)1);
-            WriteUInt16(result, bytes.Length + 6, (ushort)4);
+            WriteUInt16(result, bytes.Length + 4, 1);
+            WriteUInt16(result, bytes.Length + 6, 4);
             return result;
         }
 
