@@ -22,13 +22,11 @@ namespace App.Patching
             message = null; error = null;
             try
             {
-                string src = source;
-                string dst = destination;
                 ProgressState opts = new ProgressState();
                 opts.Progress = 14;
                 opts.Title = StringTable.GetString34();
                 opts.Caption = StringTable.GetString35();
-                UpgradeFile(src, dst, opts);
+                UpgradeFile(source, destination, opts);
                 message = StringTable.GetString36();
                 return true;
             }
@@ -50,8 +48,6 @@ namespace App.Patching
             }
             try
             {
-                string src = source;
-                string dst = destination;
                 ProgressState opts = new ProgressState();
                 opts.Progress = version;
                 opts.Title =
@@ -59,7 +55,7 @@ namespace App.Patching
                         ? StringTable.GetString34()
                         : StringTable.GetString39() + version;
                 opts.Caption = StringTable.GetString40() + version;
-                UpgradeFile(src, dst, opts);
+                UpgradeFile(source, destination, opts);
                 message = version == 14 ? StringTable.GetString36() : version == 15 ? StringTable.GetString42() : StringTable.GetString41() + version;
                 return true;
             }
