@@ -408,21 +408,21 @@ namespace App.Patching
 
         private static void DowngradeFrom22(IDictionary<string, byte[]> entries)
         {
-            string[] scales = GetPartNames(entries);
+            string[] partNames = GetPartNames(entries);
             byte[] map = entries[StringTable.GetString63()];
             List<RecordEntry> offsets = new List<RecordEntry>();
             CollectRecords(map, 12, map.Length, offsets);
 
-            for (int scaleIndex = 0; scaleIndex < scales.Length; scaleIndex++)
+            for (int partIndex = 0; partIndex < partNames.Length; partIndex++)
             {
-                string name = scales[scaleIndex];
+                string name = partNames[partIndex];
                 byte[] data;
                 if (!entries.TryGetValue(name, out data))
                 {
                     continue;
                 }
 
-                List<RecordEntry> refs = offsets.FindAll(o => o.Index == scaleIndex
+                List<RecordEntry> refs = offsets.FindAll(o => o.Index == partIndex
                     && (o.Kind == StringTable.GetString164() || o.Kind == StringTable.GetString143()));
                 refs.Sort((left, right) => left.DataOffset.CompareTo(right.DataOffset));
                 List<Replacement> chunks = new List<Replacement>();
@@ -471,7 +471,7 @@ namespace App.Patching
                     // This is the same splice and reindex as ApplyReplacements, written inline.
                     // All references in this part move, not only the rewritten kinds. chunks is
                     // already in offset order because refs was sorted.
-                    List<RecordEntry> outputRefs = offsets.FindAll(o => o.Index == scaleIndex);
+                    List<RecordEntry> outputRefs = offsets.FindAll(o => o.Index == partIndex);
                     outputRefs.Sort((left, right) => left.DataOffset.CompareTo(right.DataOffset));
                     int chunkIndex = 0;
                     int chunkShift = 0;
@@ -501,21 +501,21 @@ namespace App.Patching
 
         private static void DowngradeFrom21(IDictionary<string, byte[]> entries)
         {
-            string[] scales = GetPartNames(entries);
+            string[] partNames = GetPartNames(entries);
             byte[] map = entries[StringTable.GetString63()];
             List<RecordEntry> offsets = new List<RecordEntry>();
             CollectRecords(map, 12, map.Length, offsets);
 
-            for (int scaleIndex = 0; scaleIndex < scales.Length; scaleIndex++)
+            for (int partIndex = 0; partIndex < partNames.Length; partIndex++)
             {
-                string name = scales[scaleIndex];
+                string name = partNames[partIndex];
                 byte[] data;
                 if (!entries.TryGetValue(name, out data))
                 {
                     continue;
                 }
 
-                List<RecordEntry> refs = offsets.FindAll(o => o.Index == scaleIndex
+                List<RecordEntry> refs = offsets.FindAll(o => o.Index == partIndex
                     && (o.Kind == StringTable.GetString143() || o.Kind == StringTable.GetString69()));
                 refs.Sort((left, right) => left.DataOffset.CompareTo(right.DataOffset));
                 List<Replacement> chunks = new List<Replacement>();
@@ -545,7 +545,7 @@ namespace App.Patching
 
                 if (chunks.Count != 0)
                 {
-                    data = ApplyReplacements(data, map, offsets, scaleIndex, chunks);
+                    data = ApplyReplacements(data, map, offsets, partIndex, chunks);
                 }
 
                 entries[name] = data;
@@ -1127,7 +1127,7 @@ namespace App.Patching
         private static void DowngradeFrom17(IDictionary<string, byte[]> entries)
         {
             byte[] map = entries[StringTable.GetString63()];
-            string[] scales = GetPartNames(entries);
+            string[] partNames = GetPartNames(entries);
             List<RecordEntry> offsets = new List<RecordEntry>();
             CollectRecords(map, 12, map.Length, offsets);
 
@@ -1140,8 +1140,8 @@ namespace App.Patching
             byte[] mapData =
                 mapOffset == null
                 ? null
-                : mapOffset.Index >= 0 && mapOffset.Index < scales.Length
-                    ? entries[scales[mapOffset.Index]]
+                : mapOffset.Index >= 0 && mapOffset.Index < partNames.Length
+                    ? entries[partNames[mapOffset.Index]]
                     : null;
             // The record must be at least 882 bytes and lie inside its part, because
             // BuildCompactHeader copies fixed ranges up to byte 882.
@@ -1163,7 +1163,7 @@ namespace App.Patching
                 output.Write(mapData, 0, mapOffset.DataOffset);
                 output.Write(newModel, 0, newModel.Length);
                 output.Write(mapData, mapOffset.DataOffset + mapOffset.Length, mapData.Length - mapOffset.DataOffset - mapOffset.Length);
-                entries[scales[mapOffset.Index]] = output.ToArray();
+                entries[partNames[mapOffset.Index]] = output.ToArray();
             }
 
             // References in the same part are fixed after the splice. The resized record gets a
