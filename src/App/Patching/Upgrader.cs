@@ -1131,27 +1131,27 @@ namespace App.Patching
             List<RecordEntry> offsets = new List<RecordEntry>();
             CollectRecords(map, 12, map.Length, offsets);
 
-            RecordEntry mapOffset = offsets.Find(o => o.Kind == StringTable.GetString182());
-            if (mapOffset == null)
+            RecordEntry record = offsets.Find(o => o.Kind == StringTable.GetString182());
+            if (record == null)
             {
                 return;
             }
 
-            byte[] mapData =
-                mapOffset == null
+            byte[] partData =
+                record == null
                 ? null
-                : mapOffset.Index >= 0 && mapOffset.Index < partNames.Length
-                    ? entries[partNames[mapOffset.Index]]
+                : record.Index >= 0 && record.Index < partNames.Length
+                    ? entries[partNames[record.Index]]
                     : null;
             // The record must be at least 882 bytes and lie inside its part, because
             // BuildCompactHeader copies fixed ranges up to byte 882.
-            if (mapOffset.DataOffset < 0 || mapOffset.Length < 882 || mapData == null || mapOffset.DataOffset + mapOffset.Length > mapData.Length)
+            if (record.DataOffset < 0 || record.Length < 882 || partData == null || record.DataOffset + record.Length > partData.Length)
             {
                 throw new InvalidDataException(StringTable.GetString93());
             }
 
-            byte[] oldModel = new byte[mapOffset.Length];
-            Buffer.BlockCopy(mapData, mapOffset.DataOffset, oldModel, 0, oldModel.Length);
+            byte[] oldModel = new byte[record.Length];
+            Buffer.BlockCopy(partData, record.DataOffset, oldModel, 0, oldModel.Length);
             if (oldModel[0] != 52 || oldModel[1] != 8 || oldModel[4] != 0 || oldModel[5] != 31)
             {
                 throw new InvalidDataException(StringTable.GetString94());
@@ -1160,10 +1160,10 @@ namespace App.Patching
             int delta = newModel.Length - oldModel.Length;
             using (MemoryStream output = new MemoryStream())
             {
-                output.Write(mapData, 0, mapOffset.DataOffset);
+                output.Write(partData, 0, record.DataOffset);
                 output.Write(newModel, 0, newModel.Length);
-                output.Write(mapData, mapOffset.DataOffset + mapOffset.Length, mapData.Length - mapOffset.DataOffset - mapOffset.Length);
-                entries[partNames[mapOffset.Index]] = output.ToArray();
+                output.Write(partData, record.DataOffset + record.Length, partData.Length - record.DataOffset - record.Length);
+                entries[partNames[record.Index]] = output.ToArray();
             }
 
             // References in the same part are fixed after the splice. The resized record gets a
@@ -1171,16 +1171,16 @@ namespace App.Patching
             // offsets.
             foreach (RecordEntry r in offsets)
             {
-                if (r.Index != mapOffset.Index)
+                if (r.Index != record.Index)
                 {
                     continue;
                 }
 
-                if (r.DataOffset == mapOffset.DataOffset && r.Length == mapOffset.Length)
+                if (r.DataOffset == record.DataOffset && r.Length == record.Length)
                 {
                     WriteInt32(map, r.HeaderOffset + 4, newModel.Length);
                 }
-                else if (r.DataOffset > mapOffset.DataOffset)
+                else if (r.DataOffset > record.DataOffset)
                 {
                     WriteInt32(map, r.HeaderOffset + 8, r.DataOffset + delta);
                 }
