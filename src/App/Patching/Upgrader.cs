@@ -377,21 +377,21 @@ namespace App.Patching
 
             List<RecordEntry> offs = records.FindAll(o => o.Index == partIndex);
             offs.Sort((left, right) => left.DataOffset.CompareTo(right.DataOffset));
-            int offCursor = 0;
-            int offShift = 0;
+            int chunkIndex = 0;
+            int chunkShift = 0;
             foreach (RecordEntry off in offs)
             {
                 int oldValue = off.DataOffset;
                 // Offsets are shifted by the summed size change of every replacement that starts
                 // strictly before them. A replacement at the same offset as a record does not move
                 // that record, because it is that record's own chunk.
-                while (offCursor < replacements.Count && replacements[offCursor].Offset < oldValue)
+                while (chunkIndex < replacements.Count && replacements[chunkIndex].Offset < oldValue)
                 {
-                    Replacement chunk = replacements[offCursor++];
-                    offShift += chunk.NewData.Length - chunk.OldLength;
+                    Replacement chunk = replacements[chunkIndex++];
+                    chunkShift += chunk.NewData.Length - chunk.OldLength;
                 }
 
-                off.DataOffset = oldValue + offShift;
+                off.DataOffset = oldValue + chunkShift;
                 WriteInt32(map, off.HeaderOffset + 8, off.DataOffset);
             }
 
