@@ -1366,16 +1366,16 @@ namespace App.Patching
         /// </summary>
         private static int MapOffset(int offset, IList<Patch> patches)
         {
-            int shift = offset;
+            int mapped = offset;
             foreach (Patch patch in patches)
             {
                 if (offset >= patch.EndOffset)
                 {
-                    shift += patch.Data.Length - (patch.EndOffset - patch.Offset);
+                    mapped += patch.Data.Length - (patch.EndOffset - patch.Offset);
                 }
             }
 
-            return shift;
+            return mapped;
         }
 
         private static byte[] Splice(byte[] data, int start, int end, byte[] replacement)
