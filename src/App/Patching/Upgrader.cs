@@ -933,14 +933,14 @@ namespace App.Patching
             }
 
             object firstValue;
-            object secondValue;
-            if (settings.TryGetValue(StringTable.GetString74(), out firstValue) && settings.TryGetValue(StringTable.GetString75(), out secondValue))
+            object positionText;
+            if (settings.TryGetValue(StringTable.GetString74(), out firstValue) && settings.TryGetValue(StringTable.GetString75(), out positionText))
             {
                 int size = GetInt(GetChild(settings, StringTable.GetString76()), StringTable.GetString77());
                 int position;
                 // If the value is not a numeric string, the position edit is skipped but the
                 // section copy below still runs.
-                if (int.TryParse(secondValue as string, out position))
+                if (int.TryParse(positionText as string, out position))
                 {
                     // The stored position is moved back by half the size, rounded up. With
                     // position 100 and size 7, it becomes 100 - 4 = 96.
