@@ -22,13 +22,11 @@ namespace App.Patching
             message = null; error = null;
             try
             {
-                string src = source;
-                string dst = destination;
                 ProgressState opts = new ProgressState();
                 opts.Progress = 14;
                 opts.Title = StringTable.GetString34();
                 opts.Caption = StringTable.GetString35();
-                UpgradeFile(src, dst, opts);
+                UpgradeFile(source, destination, opts);
                 message = StringTable.GetString36();
                 return true;
             }
@@ -50,8 +48,6 @@ namespace App.Patching
             }
             try
             {
-                string src = source;
-                string dst = destination;
                 ProgressState opts = new ProgressState();
                 opts.Progress = version;
                 opts.Title =
@@ -59,7 +55,7 @@ namespace App.Patching
                         ? StringTable.GetString34()
                         : StringTable.GetString39() + version;
                 opts.Caption = StringTable.GetString40() + version;
-                UpgradeFile(src, dst, opts);
+                UpgradeFile(source, destination, opts);
                 message = version == 14 ? StringTable.GetString36() : version == 15 ? StringTable.GetString42() : StringTable.GetString41() + version;
                 return true;
             }
@@ -381,21 +377,21 @@ namespace App.Patching
 
             List<RecordEntry> offs = records.FindAll(o => o.Index == partIndex);
             offs.Sort((left, right) => left.DataOffset.CompareTo(right.DataOffset));
-            int offCursor = 0;
-            int offShift = 0;
+            int chunkIndex = 0;
+            int chunkShift = 0;
             foreach (RecordEntry off in offs)
             {
                 int oldValue = off.DataOffset;
                 // Offsets are shifted by the summed size change of every replacement that starts
                 // strictly before them. A replacement at the same offset as a record does not move
                 // that record, because it is that record's own chunk.
-                while (offCursor < replacements.Count && replacements[offCursor].Offset < oldValue)
+                while (chunkIndex < replacements.Count && replacements[chunkIndex].Offset < oldValue)
                 {
-                    Replacement chunk = replacements[offCursor++];
-                    offShift += chunk.NewData.Length - chunk.OldLength;
+                    Replacement chunk = replacements[chunkIndex++];
+                    chunkShift += chunk.NewData.Length - chunk.OldLength;
                 }
 
-                off.DataOffset = oldValue + offShift;
+                off.DataOffset = oldValue + chunkShift;
                 WriteInt32(map, off.HeaderOffset + 8, off.DataOffset);
             }
 
@@ -412,21 +408,21 @@ namespace App.Patching
 
         private static void DowngradeFrom22(IDictionary<string, byte[]> entries)
         {
-            string[] scales = GetPartNames(entries);
+            string[] partNames = GetPartNames(entries);
             byte[] map = entries[StringTable.GetString63()];
             List<RecordEntry> offsets = new List<RecordEntry>();
             CollectRecords(map, 12, map.Length, offsets);
 
-            for (int scaleIndex = 0; scaleIndex < scales.Length; scaleIndex++)
+            for (int partIndex = 0; partIndex < partNames.Length; partIndex++)
             {
-                string name = scales[scaleIndex];
+                string name = partNames[partIndex];
                 byte[] data;
                 if (!entries.TryGetValue(name, out data))
                 {
                     continue;
                 }
 
-                List<RecordEntry> refs = offsets.FindAll(o => o.Index == scaleIndex
+                List<RecordEntry> refs = offsets.FindAll(o => o.Index == partIndex
                     && (o.Kind == StringTable.GetString164() || o.Kind == StringTable.GetString143()));
                 refs.Sort((left, right) => left.DataOffset.CompareTo(right.DataOffset));
                 List<Replacement> chunks = new List<Replacement>();
@@ -475,7 +471,7 @@ namespace App.Patching
                     // This is the same splice and reindex as ApplyReplacements, written inline.
                     // All references in this part move, not only the rewritten kinds. chunks is
                     // already in offset order because refs was sorted.
-                    List<RecordEntry> outputRefs = offsets.FindAll(o => o.Index == scaleIndex);
+                    List<RecordEntry> outputRefs = offsets.FindAll(o => o.Index == partIndex);
                     outputRefs.Sort((left, right) => left.DataOffset.CompareTo(right.DataOffset));
                     int chunkIndex = 0;
                     int chunkShift = 0;
@@ -505,21 +501,21 @@ namespace App.Patching
 
         private static void DowngradeFrom21(IDictionary<string, byte[]> entries)
         {
-            string[] scales = GetPartNames(entries);
+            string[] partNames = GetPartNames(entries);
             byte[] map = entries[StringTable.GetString63()];
             List<RecordEntry> offsets = new List<RecordEntry>();
             CollectRecords(map, 12, map.Length, offsets);
 
-            for (int scaleIndex = 0; scaleIndex < scales.Length; scaleIndex++)
+            for (int partIndex = 0; partIndex < partNames.Length; partIndex++)
             {
-                string name = scales[scaleIndex];
+                string name = partNames[partIndex];
                 byte[] data;
                 if (!entries.TryGetValue(name, out data))
                 {
                     continue;
                 }
 
-                List<RecordEntry> refs = offsets.FindAll(o => o.Index == scaleIndex
+                List<RecordEntry> refs = offsets.FindAll(o => o.Index == partIndex
                     && (o.Kind == StringTable.GetString143() || o.Kind == StringTable.GetString69()));
                 refs.Sort((left, right) => left.DataOffset.CompareTo(right.DataOffset));
                 List<Replacement> chunks = new List<Replacement>();
@@ -549,7 +545,7 @@ namespace App.Patching
 
                 if (chunks.Count != 0)
                 {
-                    data = ApplyReplacements(data, map, offsets, scaleIndex, chunks);
+                    data = ApplyReplacements(data, map, offsets, partIndex, chunks);
                 }
 
                 entries[name] = data;
@@ -937,14 +933,14 @@ namespace App.Patching
             }
 
             object firstValue;
-            object secondValue;
-            if (settings.TryGetValue(StringTable.GetString74(), out firstValue) && settings.TryGetValue(StringTable.GetString75(), out secondValue))
+            object positionText;
+            if (settings.TryGetValue(StringTable.GetString74(), out firstValue) && settings.TryGetValue(StringTable.GetString75(), out positionText))
             {
                 int size = GetInt(GetChild(settings, StringTable.GetString76()), StringTable.GetString77());
                 int position;
                 // If the value is not a numeric string, the position edit is skipped but the
                 // section copy below still runs.
-                if (int.TryParse(secondValue as string, out position))
+                if (int.TryParse(positionText as string, out position))
                 {
                     // The stored position is moved back by half the size, rounded up. With
                     // position 100 and size 7, it becomes 100 - 4 = 96.
@@ -1131,31 +1127,31 @@ namespace App.Patching
         private static void DowngradeFrom17(IDictionary<string, byte[]> entries)
         {
             byte[] map = entries[StringTable.GetString63()];
-            string[] scales = GetPartNames(entries);
+            string[] partNames = GetPartNames(entries);
             List<RecordEntry> offsets = new List<RecordEntry>();
             CollectRecords(map, 12, map.Length, offsets);
 
-            RecordEntry mapOffset = offsets.Find(o => o.Kind == StringTable.GetString182());
-            if (mapOffset == null)
+            RecordEntry record = offsets.Find(o => o.Kind == StringTable.GetString182());
+            if (record == null)
             {
                 return;
             }
 
-            byte[] mapData =
-                mapOffset == null
+            byte[] partData =
+                record == null
                 ? null
-                : mapOffset.Index >= 0 && mapOffset.Index < scales.Length
-                    ? entries[scales[mapOffset.Index]]
+                : record.Index >= 0 && record.Index < partNames.Length
+                    ? entries[partNames[record.Index]]
                     : null;
             // The record must be at least 882 bytes and lie inside its part, because
             // BuildCompactHeader copies fixed ranges up to byte 882.
-            if (mapOffset.DataOffset < 0 || mapOffset.Length < 882 || mapData == null || mapOffset.DataOffset + mapOffset.Length > mapData.Length)
+            if (record.DataOffset < 0 || record.Length < 882 || partData == null || record.DataOffset + record.Length > partData.Length)
             {
                 throw new InvalidDataException(StringTable.GetString93());
             }
 
-            byte[] oldModel = new byte[mapOffset.Length];
-            Buffer.BlockCopy(mapData, mapOffset.DataOffset, oldModel, 0, oldModel.Length);
+            byte[] oldModel = new byte[record.Length];
+            Buffer.BlockCopy(partData, record.DataOffset, oldModel, 0, oldModel.Length);
             if (oldModel[0] != 52 || oldModel[1] != 8 || oldModel[4] != 0 || oldModel[5] != 31)
             {
                 throw new InvalidDataException(StringTable.GetString94());
@@ -1164,10 +1160,10 @@ namespace App.Patching
             int delta = newModel.Length - oldModel.Length;
             using (MemoryStream output = new MemoryStream())
             {
-                output.Write(mapData, 0, mapOffset.DataOffset);
+                output.Write(partData, 0, record.DataOffset);
                 output.Write(newModel, 0, newModel.Length);
-                output.Write(mapData, mapOffset.DataOffset + mapOffset.Length, mapData.Length - mapOffset.DataOffset - mapOffset.Length);
-                entries[scales[mapOffset.Index]] = output.ToArray();
+                output.Write(partData, record.DataOffset + record.Length, partData.Length - record.DataOffset - record.Length);
+                entries[partNames[record.Index]] = output.ToArray();
             }
 
             // References in the same part are fixed after the splice. The resized record gets a
@@ -1175,16 +1171,16 @@ namespace App.Patching
             // offsets.
             foreach (RecordEntry r in offsets)
             {
-                if (r.Index != mapOffset.Index)
+                if (r.Index != record.Index)
                 {
                     continue;
                 }
 
-                if (r.DataOffset == mapOffset.DataOffset && r.Length == mapOffset.Length)
+                if (r.DataOffset == record.DataOffset && r.Length == record.Length)
                 {
                     WriteInt32(map, r.HeaderOffset + 4, newModel.Length);
                 }
-                else if (r.DataOffset > mapOffset.DataOffset)
+                else if (r.DataOffset > record.DataOffset)
                 {
                     WriteInt32(map, r.HeaderOffset + 8, r.DataOffset + delta);
                 }
@@ -1370,16 +1366,16 @@ namespace App.Patching
         /// </summary>
         private static int MapOffset(int offset, IList<Patch> patches)
         {
-            int shift = offset;
+            int mapped = offset;
             foreach (Patch patch in patches)
             {
                 if (offset >= patch.EndOffset)
                 {
-                    shift += patch.Data.Length - (patch.EndOffset - patch.Offset);
+                    mapped += patch.Data.Length - (patch.EndOffset - patch.Offset);
                 }
             }
 
-            return shift;
+            return mapped;
         }
 
         private static byte[] Splice(byte[] data, int start, int end, byte[] replacement)
