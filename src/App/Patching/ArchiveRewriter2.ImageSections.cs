@@ -183,8 +183,8 @@ namespace App.Patching
 
                     sections.Add(new RecordSection
                     {
-                        hm = kind, hn = BitConverter.ToUInt32(body, offset + 4), ho = offset,
-                        hp = sectionEnd, hq = slotOffsets
+                        Kind = kind, Id = BitConverter.ToUInt32(body, offset + 4), Start = offset,
+                        End = sectionEnd, SlotOffsets = slotOffsets
                     });
                     offset = sectionEnd;
                 }
@@ -204,15 +204,15 @@ namespace App.Patching
 
                 foreach (var section in sections)
                 {
-                    for (int slot = 0; slot < section.hq.Length; slot++)
+                    for (int slot = 0; slot < section.SlotOffsets.Length; slot++)
                     {
-                        int tableIdx = MapSlotIndex(section.hm, slot);
+                        int tableIdx = MapSlotIndex(section.Kind, slot);
                         if (tableIdx < 0 || tableIdx >= tables.Count)
                         {
                             continue;
                         }
 
-                        uint id = BitConverter.ToUInt32(body, section.hq[slot]);
+                        uint id = BitConverter.ToUInt32(body, section.SlotOffsets[slot]);
                         if (id != 0)
                         {
                             referencedIds[tableIdx].Add(id);
@@ -281,17 +281,17 @@ namespace App.Patching
 
                 foreach (var section in sections)
                 {
-                    var sectionData = CopySegment(body, section.ho, section.hp - section.ho);
-                    for (int slot = 0; slot < section.hq.Length; slot++)
+                    var sectionData = CopySegment(body, section.Start, section.End - section.Start);
+                    for (int slot = 0; slot < section.SlotOffsets.Length; slot++)
                     {
-                        if (sectionData.Length < section.hq[slot] - section.ho + 4)
+                        if (sectionData.Length < section.SlotOffsets[slot] - section.Start + 4)
                         {
                             continue;
                         }
 
-                        int relativeOffset = section.hq[slot] - section.ho;
+                        int relativeOffset = section.SlotOffsets[slot] - section.Start;
                         uint oldValue = BitConverter.ToUInt32(sectionData, relativeOffset);
-                        int tableIdx = MapSlotIndex(section.hm, slot);
+                        int tableIdx = MapSlotIndex(section.Kind, slot);
                         if (tableIdx < 0 || tableIdx >= idMaps.Count)
                         {
                             continue;
@@ -306,7 +306,7 @@ namespace App.Patching
                         }
                     }
 
-                    section.hr = sectionData;
+                    section.Bytes = sectionData;
                 }
 
                 IList<RecordSection> outputSections = sections;
@@ -320,9 +320,9 @@ namespace App.Patching
                     {
                         // If several sections share an id, the first one is the one used for
                         // reordering.
-                        if (!sectionsById.ContainsKey(section.hn))
+                        if (!sectionsById.ContainsKey(section.Id))
                         {
-                            sectionsById.Add(section.hn, section);
+                            sectionsById.Add(section.Id, section);
                         }
                     }
 
@@ -360,8 +360,8 @@ namespace App.Patching
                                 section = FindMatchingSection(section, PendingRefs[i], sections, rebuiltTables);
                             }
 
-                            pendingIds?.Add(section.hn);
-                            var sectionData = (byte[])section.hr.Clone();
+                            pendingIds?.Add(section.Id);
+                            var sectionData = (byte[])section.Bytes.Clone();
                             // Bytes 4 and 8 are rewritten to 1-based output positions. For
                             // example, the third listed section gets id 3. A parent that is not in
                             // the list becomes 0.
@@ -378,16 +378,16 @@ namespace App.Patching
                                 PatchSectionFields(sectionData, section, PendingRefs[i], rebuiltTables);
                             }
 
-                            // The temporary section carries ho and hq because slot reads use
-                            // hq[slot] - ho, and it carries the patched bytes so the summary
+                            // The temporary section carries Start and SlotOffsets because slot reads use
+                            // SlotOffsets[slot] - Start, and it carries the patched bytes so the summary
                             // reflects the patches.
                             pendingRecords?.Add(BuildItemSummary(new RecordSection
                             {
-                                hm = section.hm, ho = section.ho, hq = section.hq, hr = sectionData
+                                Kind = section.Kind, Start = section.Start, SlotOffsets = section.SlotOffsets, Bytes = sectionData
                             }, rebuiltTables));
                             ordered.Add(new RecordSection
                             {
-                                hm = section.hm, hn = (uint)(i + 1), hr = sectionData
+                                Kind = section.Kind, Id = (uint)(i + 1), Bytes = sectionData
                             });
                         }
 
@@ -421,7 +421,7 @@ namespace App.Patching
 
                     foreach (var section in outputSections)
                     {
-                        stream.Write(section.hr, 0, section.hr.Length);
+                        stream.Write(section.Bytes, 0, section.Bytes.Length);
                     }
 
                     var result = stream.ToArray();
@@ -518,7 +518,7 @@ namespace App.Patching
             IList<RecordSection> sections, IList<byte[][]> tables)
         {
             // tables.Count must exceed 8 because MatchesCriteria reads table 8.
-            if (current == null || filter == null || filter.ht == 0 || sections == null || tables == null ||
+            if (current == null || filter == null || filter.Value == 0 || sections == null || tables == null ||
                 tables.Count <= 8 || tables[2] == null)
             {
                 return current;
@@ -539,35 +539,35 @@ namespace App.Patching
             RecordSection best = null;
             foreach (var section in sections)
             {
-                if (section.hm <= 1 || section.hr == null || section.hq == null || section.hq.Length <= 2)
+                if (section.Kind <= 1 || section.Bytes == null || section.SlotOffsets == null || section.SlotOffsets.Length <= 2)
                 {
                     continue;
                 }
 
-                // Slot offsets are absolute within the parsed body. Subtracting ho turns them into
-                // indexes into hr.
-                int offset = section.hq[2] - section.ho;
-                if (offset < 0 || offset > section.hr.Length - 4)
+                // Slot offsets are absolute within the parsed body. Subtracting Start turns them into
+                // indexes into Bytes.
+                int offset = section.SlotOffsets[2] - section.Start;
+                if (offset < 0 || offset > section.Bytes.Length - 4)
                 {
                     continue;
                 }
 
-                uint value = BitConverter.ToUInt32(section.hr, offset);
+                uint value = BitConverter.ToUInt32(section.Bytes, offset);
                 if (!candidateIds.Contains(value) || !MatchesCriteria(section, filter, tables))
                 {
                     continue;
                 }
 
-                // The current section is kept when it qualifies itself. With filter.ip set, it
+                // The current section is kept when it qualifies itself. With filter.StrictMatch set, it
                 // also has to be kind 3 or higher.
-                if (ReferenceEquals(section, current) && (!filter.ip || section.hm > 2))
+                if (ReferenceEquals(section, current) && (!filter.StrictMatch || section.Kind > 2))
                 {
                     return current;
                 }
 
-                // The first match is taken. With filter.ip set, a kind-2 pick is replaced by the
+                // The first match is taken. With filter.StrictMatch set, a kind-2 pick is replaced by the
                 // first kind-3-or-higher match.
-                if (best == null || (filter.ip && best.hm <= 2 && section.hm > 2))
+                if (best == null || (filter.StrictMatch && best.Kind <= 2 && section.Kind > 2))
                 {
                     best = section;
                 }
@@ -578,14 +578,14 @@ namespace App.Patching
 
         private static bool MatchesCriteria(RecordSection section, ReferenceEntry filter, IList<byte[][]> tables)
         {
-            // Without filter.ip every section passes. With it, a section needs kind 3 or more and
+            // Without filter.StrictMatch every section passes. With it, a section needs kind 3 or more and
             // at least 10 slots, since slot 9 is read.
-            if (section == null || filter == null || !filter.ip)
+            if (section == null || filter == null || !filter.StrictMatch)
             {
                 return true;
             }
 
-            if (section.hm <= 2 || section.hq == null || section.hq.Length <= 9)
+            if (section.Kind <= 2 || section.SlotOffsets == null || section.SlotOffsets.Length <= 9)
             {
                 return false;
             }
@@ -593,9 +593,9 @@ namespace App.Patching
             uint firstRef = ReadSectionValue(section, 3);
             uint secondRef = ReadSectionValue(section, 4);
             uint thirdRef = ReadSectionValue(section, 9);
-            if (!string.IsNullOrEmpty(filter.im))
+            if (!string.IsNullOrEmpty(filter.RowName))
             {
-                uint expected = FindIdByName(tables[0], filter.im);
+                uint expected = FindIdByName(tables[0], filter.RowName);
                 // The name check applies only when the name resolves to a row id.
                 if (expected != 0 && ReadSectionValue(section, 0) != expected)
                 {
@@ -605,30 +605,30 @@ namespace App.Patching
 
             // The chain short-circuits, and a referenced row that is missing fails the match. Slot
             // 9 refers to table 8 (see MapSlotIndex).
-            return TryFindFieldValue(tables, 3, firstRef, 8, out uint value) && value == filter.ie &&
-                   TryFindFieldValue(tables, 4, secondRef, 12, out value) && value == filter.ih &&
-                   TryFindFieldValue(tables, 4, secondRef, 24, out value) && value == filter.ii &&
-                   TryFindFieldValue(tables, 4, secondRef, 28, out value) && value == filter.ij &&
-                   TryFindFieldValue(tables, 4, secondRef, 32, out value) && value == filter.ik &&
-                   TryFindFieldValue(tables, 8, thirdRef, 20, out value) && value == filter.ig;
+            return TryFindFieldValue(tables, 3, firstRef, 8, out uint value) && value == filter.Table3Field8 &&
+                   TryFindFieldValue(tables, 4, secondRef, 12, out value) && value == filter.Table4Field12 &&
+                   TryFindFieldValue(tables, 4, secondRef, 24, out value) && value == filter.Table4Field24 &&
+                   TryFindFieldValue(tables, 4, secondRef, 28, out value) && value == filter.Table4Field28 &&
+                   TryFindFieldValue(tables, 4, secondRef, 32, out value) && value == filter.Table4Field32 &&
+                   TryFindFieldValue(tables, 8, thirdRef, 20, out value) && value == filter.Table8Field20;
         }
 
         private static uint ReadSectionValue(RecordSection section, int slot)
         {
             // Returns 0 for an absent slot or an out-of-range offset, the same value as "no
             // reference".
-            if (section == null || section.hr == null || section.hq == null || slot < 0 || slot >= section.hq.Length)
+            if (section == null || section.Bytes == null || section.SlotOffsets == null || slot < 0 || slot >= section.SlotOffsets.Length)
             {
                 return 0;
             }
 
-            int offset = section.hq[slot] - section.ho;
-            if (offset < 0 || offset > section.hr.Length - 4)
+            int offset = section.SlotOffsets[slot] - section.Start;
+            if (offset < 0 || offset > section.Bytes.Length - 4)
             {
                 return 0;
             }
 
-            return BitConverter.ToUInt32(section.hr, offset);
+            return BitConverter.ToUInt32(section.Bytes, offset);
         }
 
         private static ItemSummary BuildItemSummary(RecordSection section, IList<byte[][]> tables)
@@ -639,9 +639,9 @@ namespace App.Patching
                 return summary;
             }
 
-            summary.iq = FindFieldValue(tables, 0, ReadSectionValue(section, 0));
-            summary.ir = FindFieldValue(tables, 1, ReadSectionValue(section, 1));
-            summary.it = ReadSectionValue(section, 1);
+            summary.RowNameId = FindFieldValue(tables, 0, ReadSectionValue(section, 0));
+            summary.Reference = FindFieldValue(tables, 1, ReadSectionValue(section, 1));
+            summary.ReferenceRowId = ReadSectionValue(section, 1);
             uint rowId = ReadSectionValue(section, 2);
             if (tables.Count <= 2 || tables[2] == null)
             {
@@ -658,12 +658,12 @@ namespace App.Patching
                 }
 
                 // These three fields keep only their low 16 bits.
-                summary.iu = (ushort)BitConverter.ToUInt32(row, 24);
-                summary.iv = (ushort)BitConverter.ToUInt32(row, 28);
-                summary.iw = (ushort)BitConverter.ToUInt32(row, 32);
-                summary.ix = BitConverter.ToUInt32(row, 36);
-                summary.iy = BitConverter.ToUInt32(row, 40);
-                summary.iz = BitConverter.ToUInt32(row, 44);
+                summary.FirstNameIndex = (ushort)BitConverter.ToUInt32(row, 24);
+                summary.SecondNameIndex = (ushort)BitConverter.ToUInt32(row, 28);
+                summary.ThirdNameIndex = (ushort)BitConverter.ToUInt32(row, 32);
+                summary.FirstValue = BitConverter.ToUInt32(row, 36);
+                summary.SecondValue = BitConverter.ToUInt32(row, 40);
+                summary.ThirdValue = BitConverter.ToUInt32(row, 44);
                 break;
             }
 
@@ -722,14 +722,14 @@ namespace App.Patching
         private static void PatchSectionFields(byte[] data, RecordSection section, ReferenceEntry filter,
             IList<byte[][]> tables)
         {
-            if (data == null || section == null || filter == null || section.hq == null || tables == null)
+            if (data == null || section == null || filter == null || section.SlotOffsets == null || tables == null)
             {
                 return;
             }
 
             // Patches go in this order: slot 2 from the filter, slot 0 from the name, slot 1 from
             // MainId. Each is written only when its lookup returns non-zero.
-            if (section.hm > 1 && section.hq.Length > 2 && tables.Count > 2)
+            if (section.Kind > 1 && section.SlotOffsets.Length > 2 && tables.Count > 2)
             {
                 uint matchId = FindMatchingId(filter, tables[2]);
                 if (matchId != 0)
@@ -738,16 +738,16 @@ namespace App.Patching
                 }
             }
 
-            if (!string.IsNullOrEmpty(filter.im) && tables.Count > 0)
+            if (!string.IsNullOrEmpty(filter.RowName) && tables.Count > 0)
             {
-                uint nameId = FindIdByName(tables[0], filter.im);
+                uint nameId = FindIdByName(tables[0], filter.RowName);
                 if (nameId != 0)
                 {
                     WriteSectionValue(data, section, 0, nameId);
                 }
             }
 
-            if (!filter.io || MainId == 0 || tables.Count <= 1)
+            if (!filter.UseMainId || MainId == 0 || tables.Count <= 1)
             {
                 return;
             }
@@ -761,23 +761,23 @@ namespace App.Patching
 
         private static uint FindMatchingId(ReferenceEntry filter, byte[][] rows)
         {
-            if (filter == null || filter.ht == 0 || rows == null)
+            if (filter == null || filter.Value == 0 || rows == null)
             {
                 return 0;
             }
 
-            // Without filter.id, the first two criteria both use hs and the third has no name.
-            ushort firstIndex = LookupNameIndex(filter.id ? filter.hu : filter.hs),
-                secondIndex = LookupNameIndex(filter.id ? filter.hx : filter.hs),
-                thirdIndex = LookupNameIndex(filter.id ? filter.ia : null);
+            // Without filter.HasCriteria, the first two criteria both use Name and the third has no name.
+            ushort firstIndex = LookupNameIndex(filter.HasCriteria ? filter.FirstName : filter.Name),
+                secondIndex = LookupNameIndex(filter.HasCriteria ? filter.SecondName : filter.Name),
+                thirdIndex = LookupNameIndex(filter.HasCriteria ? filter.ThirdName : null);
             foreach (byte[] row in rows)
             {
                 // Each row has three criterion groups. The name index is the low 16 bits of the
                 // field at 24/28/32, paired with the values at 36/40/44 and at 48/52/56.
                 if (row == null || row.Length < 60 ||
-                    !RecordMatches(row, 24, 36, 48, firstIndex, filter.hv, filter.hw) ||
-                    !RecordMatches(row, 28, 40, 52, secondIndex, filter.hy, filter.hz) ||
-                    !RecordMatches(row, 32, 44, 56, thirdIndex, filter.ib, filter.ic))
+                    !RecordMatches(row, 24, 36, 48, firstIndex, filter.FirstValue, filter.FirstExtra) ||
+                    !RecordMatches(row, 28, 40, 52, secondIndex, filter.SecondValue, filter.SecondExtra) ||
+                    !RecordMatches(row, 32, 44, 56, thirdIndex, filter.ThirdValue, filter.ThirdExtra))
                 {
                     continue;
                 }
@@ -785,10 +785,10 @@ namespace App.Patching
                 return BitConverter.ToUInt32(row, 0);
             }
 
-            // The fallback pass looks for ht among the fields at 36, 40 and 44. It prefers a row
+            // The fallback pass looks for Value among the fields at 36, 40 and 44. It prefers a row
             // that also matches the name index and the value 24 bytes further on. Otherwise it
-            // returns the first row where ht appeared, or 0.
-            var baseIndex = LookupNameIndex(filter.hs);
+            // returns the first row where Value appeared, or 0.
+            var baseIndex = LookupNameIndex(filter.Name);
             uint fallback = 0;
             foreach (byte[] row in rows)
             {
@@ -799,7 +799,7 @@ namespace App.Patching
 
                 for (int fieldOffset = 24; fieldOffset <= 32; fieldOffset += 4)
                 {
-                    if (BitConverter.ToUInt32(row, fieldOffset + 12) != filter.ht)
+                    if (BitConverter.ToUInt32(row, fieldOffset + 12) != filter.Value)
                     {
                         continue;
                     }
@@ -816,7 +816,7 @@ namespace App.Patching
                         continue;
                     }
 
-                    uint expected = (fieldOffset == 28) ? filter.hz : ((fieldOffset == 24) ? filter.hw : filter.ic);
+                    uint expected = (fieldOffset == 28) ? filter.SecondExtra : ((fieldOffset == 24) ? filter.FirstExtra : filter.ThirdExtra);
                     if (expected != 0 && row.Length >= 60 && BitConverter.ToUInt32(row, fieldOffset + 24) != expected)
                     {
                         continue;
@@ -912,14 +912,14 @@ namespace App.Patching
 
         private static void WriteSectionValue(byte[] data, RecordSection section, int slot, uint value)
         {
-            if (slot < 0 || slot >= section.hq.Length)
+            if (slot < 0 || slot >= section.SlotOffsets.Length)
             {
                 return;
             }
 
-            // data must have the section's own layout, starting at ho. Slots out of range are
+            // data must have the section's own layout, starting at Start. Slots out of range are
             // skipped silently.
-            int offset = section.hq[slot] - section.ho;
+            int offset = section.SlotOffsets[slot] - section.Start;
             if (offset < 0 || offset > data.Length - 4)
             {
                 return;

@@ -418,7 +418,7 @@ namespace App.Patching
                             if ((flags & 4) != 0) { nameChars = checked((int)ReadCount(data, ref p)); CheckRange(data, p, checked(nameChars * 2)); nameStart = p; p += nameChars * 2; }
                             if ((flags & 8) != 0) { CheckRange(data, p, 8); blockStart = p; p += 8; }
                             if (style != 0 || (flags & 4) != 0) { int styleBytes = checked((int)ReadCount(data, ref p) * 2); CheckRange(data, p, styleBytes); p += styleBytes; }
-                            ushort nameIndex = summary == null || entry > 2 ? (ushort)0 : entry == 0 ? summary.iu : entry == 1 ? summary.iv : summary.iw;
+                            ushort nameIndex = summary == null || entry > 2 ? (ushort)0 : entry == 0 ? summary.FirstNameIndex : entry == 1 ? summary.SecondNameIndex : summary.ThirdNameIndex;
                             Write(output, length); output.WriteByte((byte)((nameIndex != 0 ? 1 : 0) | (blockStart >= 0 ? 6 : 0))); output.WriteByte((byte)(nameStart >= 0 ? 8 : 0));
                             if (nameIndex != 0) { Write(output, nameIndex); Write(output, (ushort)0); }
                             if (blockStart >= 0) output.Write(data, blockStart, 8);

@@ -1307,42 +1307,43 @@ namespace App.Patching
         /// </summary>
         private sealed class RecordSection
         {
-            public int hm;
-            public uint hn;
-            public int ho;
-            public int hp;
-            public int[] hq;
-            public byte[] hr;
+            public int Kind;
+            public uint Id;
+            public int Start;
+            public int End;
+            public int[] SlotOffsets;
+            public byte[] Bytes;
         }
 
         /// <summary>
         /// What a record of the record blob asks of its image section: the criteria names and
         /// values matched against the rows of table 2 (FindMatchingId), the field values checked
-        /// in tables 3, 4 and 8 (MatchesCriteria), a row name (im) and the switches io and ip.
+        /// in tables 3, 4 and 8 (MatchesCriteria), a row name and the switches UseMainId and
+        /// StrictMatch.
         /// </summary>
         private sealed class ReferenceEntry
         {
-            public string hs;
-            public uint ht;
-            public string hu;
-            public uint hv;
-            public uint hw;
-            public string hx;
-            public uint hy;
-            public uint hz;
-            public string ia;
-            public uint ib;
-            public uint ic;
-            public bool id;
-            public uint ie;
-            public uint ig;
-            public uint ih;
-            public uint ii;
-            public uint ij;
-            public uint ik;
-            public string im;
-            public bool io;
-            public bool ip;
+            public string Name;
+            public uint Value;
+            public string FirstName;
+            public uint FirstValue;
+            public uint FirstExtra;
+            public string SecondName;
+            public uint SecondValue;
+            public uint SecondExtra;
+            public string ThirdName;
+            public uint ThirdValue;
+            public uint ThirdExtra;
+            public bool HasCriteria;
+            public uint Table3Field8;
+            public uint Table8Field20;
+            public uint Table4Field12;
+            public uint Table4Field24;
+            public uint Table4Field28;
+            public uint Table4Field32;
+            public string RowName;
+            public bool UseMainId;
+            public bool StrictMatch;
         }
 
         /// <summary>
@@ -1352,15 +1353,15 @@ namespace App.Patching
         /// </summary>
         private sealed class ItemSummary
         {
-            public uint iq;
-            public uint ir;
-            public uint it;
-            public ushort iu;
-            public ushort iv;
-            public ushort iw;
-            public uint ix;
-            public uint iy;
-            public uint iz;
+            public uint RowNameId;
+            public uint Reference;
+            public uint ReferenceRowId;
+            public ushort FirstNameIndex;
+            public ushort SecondNameIndex;
+            public ushort ThirdNameIndex;
+            public uint FirstValue;
+            public uint SecondValue;
+            public uint ThirdValue;
         }
 
         private sealed class ItemRecord
