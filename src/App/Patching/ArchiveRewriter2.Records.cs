@@ -47,9 +47,9 @@ namespace App.Patching
                     /// </summary>
                     PendingIndex++; p += 5; if (formatVersion != 0) p++;
                     uint entryCount;
-                    { entryCount = ReadCount(stable, ref p); for (uint entry = 0; entry < entryCount; entry++) { CheckRange(stable, p, 4); p += 2; byte flags = stable[p++], flags2 = stable[p++]; if ((flags & 1) != 0) p += 4; if ((flags & 2) != 0) p += 4; if ((flags & 4) != 0) p += 4; if ((flags & 8) != 0) p += 4; if ((flags & 16) != 0) p += 4; if ((flags & 32) != 0) p += 4; if ((flags & 64) != 0) p += 52; if ((flags & 128) != 0) p += 4; if ((flags2 & 8) != 0) { uint flagCount = ReadCount(stable, ref p); p = checked(p + (int)flagCount * 2); } if ((flags2 & 32) != 0) { CheckRange(stable, p, 1); if (stable[p] != 0) p += 52; } CheckRange(stable, p, 0); } }
-                    uint refCount = ReadCount(stable, ref p); p = checked(p + (int)refCount * 8);
-                    uint authorLength = ReadCount(stable, ref p); p = checked(p + (int)authorLength + 1);
+                    { entryCount = ReadCount(stable, ref p); for (uint entry = 0; entry < entryCount; entry++) { CheckRange(stable, p, 4); p += 2; byte flags = stable[p++], flags2 = stable[p++]; if ((flags & 1) != 0) p += 4; if ((flags & 2) != 0) p += 4; if ((flags & 4) != 0) p += 4; if ((flags & 8) != 0) p += 4; if ((flags & 16) != 0) p += 4; if ((flags & 32) != 0) p += 4; if ((flags & 64) != 0) p += 52; if ((flags & 128) != 0) p += 4; if ((flags2 & 8) != 0) { uint charCount = ReadCount(stable, ref p); p = checked(p + (int)charCount * 2); } if ((flags2 & 32) != 0) { CheckRange(stable, p, 1); if (stable[p] != 0) p += 52; } CheckRange(stable, p, 0); } }
+                    uint pairCount = ReadCount(stable, ref p); p = checked(p + (int)pairCount * 8);
+                    uint textLength = ReadCount(stable, ref p); p = checked(p + (int)textLength + 1);
                     CheckRange(stable, p, 0);
                 }
                 // Every byte must be consumed. Trailing data is treated as a layout mismatch.
@@ -242,14 +242,14 @@ namespace App.Patching
                 // In legacy mode, containers of the two listed kinds are dropped along with their
                 // contents.
                 if (HasLegacyIndex && tag == StringTable.GetString102() && len >= 4 && (Encoding.ASCII.GetString(data, body, 4) == StringTable.GetString160() || Encoding.ASCII.GetString(data, body, 4) == StringTable.GetString161())) { p = next + (len & 1); continue; }
-                int ex = serials.Count; serials.Add(0);
+                int serial = serials.Count; serials.Add(0);
                 if ((tag == StringTable.GetString102() || tag == StringTable.GetString101()) && len >= 4)
                 {
-                    WriteTag(output, tag); ArchiveRewriter.WriteUInt32(output, (uint)ex); long bs = output.Position; output.Write(data, body, 4);
+                    WriteTag(output, tag); ArchiveRewriter.WriteUInt32(output, (uint)serial); long bodyStart = output.Position; output.Write(data, body, 4);
                     WriteChunks(data, body + 4, next, chunks, serials, output);
                     // The length covers the 4-byte type plus all child output. An odd length gets
                     // a pad byte, just as the input reading skips one.
-                    int blen = checked((int)(output.Position - bs)); serials[ex] = (uint)blen; if ((blen & 1) != 0) output.WriteByte(0);
+                    int bodyLength = checked((int)(output.Position - bodyStart)); serials[serial] = (uint)bodyLength; if ((bodyLength & 1) != 0) output.WriteByte(0);
                 }
                 else
                 {
@@ -277,7 +277,7 @@ namespace App.Patching
                     // This tag's body gains its own tag as a 4-byte prefix and is written under
                     // the container tag.
                     if (tag == StringTable.GetString135()) { byte[] withLength = new byte[raw.Length + 4]; System.Buffer.BlockCopy(Encoding.ASCII.GetBytes(StringTable.GetString135()), 0, withLength, 0, 4); System.Buffer.BlockCopy(raw, 0, withLength, 4, raw.Length); raw = withLength; outTag = StringTable.GetString102(); }
-                    raw = TransformBlob(tag, raw); serials[ex] = (uint)raw.Length; WriteTag(output, outTag); ArchiveRewriter.WriteUInt32(output, (uint)ex); output.Write(raw, 0, raw.Length); if ((raw.Length & 1) != 0) output.WriteByte(0);
+                    raw = TransformBlob(tag, raw); serials[serial] = (uint)raw.Length; WriteTag(output, outTag); ArchiveRewriter.WriteUInt32(output, (uint)serial); output.Write(raw, 0, raw.Length); if ((raw.Length & 1) != 0) output.WriteByte(0);
                 }
                 // Chunks are word-aligned, so an odd length is followed by one pad byte.
                 p = next + (len & 1);
@@ -303,36 +303,36 @@ namespace App.Patching
             {
                 // Header words 0, 4 and 12 are captured before conversion. In legacy mode they are
                 // copied back afterward, because the rewrite steps may change them.
-                int index = TableCount++; uint formatMarker = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 0) : 0, widthPrefix = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 4) : 0, asymmetricMargin = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 12) : 0; bool packedRowVersions = HasLegacyIndex && bytes != null && bytes.Length >= 16; bool appendSingletonWidth = packedRowVersions && widthPrefix != uint.MaxValue && asymmetricMargin != uint.MaxValue; bool keepSingletonWidth = HasManifestEntries(bytes);
+                int index = TableCount++; uint savedFirst = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 0) : 0, savedSecond = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 4) : 0, savedFourth = bytes != null && bytes.Length >= 16 ? BitConverter.ToUInt32(bytes, 12) : 0; bool restoreHeader = HasLegacyIndex && bytes != null && bytes.Length >= 16; bool hasHeaderReferences = restoreHeader && savedSecond != uint.MaxValue && savedFourth != uint.MaxValue; bool hasManifest = HasManifestEntries(bytes);
                 // ItemCount and PendingIndex are snapshotted so that a failed attempt can be
                 // undone before the fallback conversion runs.
-                if (SourceVersion >= 22) bytes = Upgrader.RestoreRecords(bytes); if (SourceVersion >= 17) bytes = Upgrader.RewriteRecordTypes(bytes); byte[] preCreateParent = bytes; int preCreateWidth = ItemCount, preCreateSerial = PendingIndex; bytes = ConvertRecords(bytes); if (HasLegacyIndex) bytes = PreserveFields(preCreateParent, bytes);
-                bytes = RemapEntries(bytes, keepSingletonWidth ? MainId : 0u);
-                if (HasLegacyIndex) bytes = MergeWithSource(bytes, preCreateParent, preCreateWidth, appendSingletonWidth);
-                if (HasLegacyIndex && FormatVersion == 22 && Environment.GetEnvironmentVariable(StringTable.GetString165()) == StringTable.GetString166()) bytes = PatchFromSource(preCreateParent, bytes, index, preCreateWidth); int firstWidth = ItemCount, firstSerial = PendingIndex;
-                try { if (FormatVersion >= 21 && NeedsRebuild && bytes != null) { bytes = ExpandRecords(bytes); firstSerial = PendingIndex; } if (packedRowVersions && bytes != null && bytes.Length >= 16) { System.Buffer.BlockCopy(BitConverter.GetBytes(formatMarker), 0, bytes, 0, 4); System.Buffer.BlockCopy(BitConverter.GetBytes(widthPrefix), 0, bytes, 4, 4); System.Buffer.BlockCopy(BitConverter.GetBytes(asymmetricMargin), 0, bytes, 12, 4); } ValidateRecords(bytes, DefaultId); }
+                if (SourceVersion >= 22) bytes = Upgrader.RestoreRecords(bytes); if (SourceVersion >= 17) bytes = Upgrader.RewriteRecordTypes(bytes); byte[] original = bytes; int savedItemCount = ItemCount, savedPendingIndex = PendingIndex; bytes = ConvertRecords(bytes); if (HasLegacyIndex) bytes = PreserveFields(original, bytes);
+                bytes = RemapEntries(bytes, hasManifest ? MainId : 0u);
+                if (HasLegacyIndex) bytes = MergeWithSource(bytes, original, savedItemCount, hasHeaderReferences);
+                if (HasLegacyIndex && FormatVersion == 22 && Environment.GetEnvironmentVariable(StringTable.GetString165()) == StringTable.GetString166()) bytes = PatchFromSource(original, bytes, index, savedItemCount); int firstItemCount = ItemCount, firstPendingIndex = PendingIndex;
+                try { if (FormatVersion >= 21 && NeedsRebuild && bytes != null) { bytes = ExpandRecords(bytes); firstPendingIndex = PendingIndex; } if (restoreHeader && bytes != null && bytes.Length >= 16) { System.Buffer.BlockCopy(BitConverter.GetBytes(savedFirst), 0, bytes, 0, 4); System.Buffer.BlockCopy(BitConverter.GetBytes(savedSecond), 0, bytes, 4, 4); System.Buffer.BlockCopy(BitConverter.GetBytes(savedFourth), 0, bytes, 12, 4); } ValidateRecords(bytes, DefaultId); }
                 catch (InvalidDataException first)
                 {
                     // The counters are restored so that the fallback assigns the same ids the
                     // first attempt started from.
-                    ItemCount = preCreateWidth; PendingIndex = preCreateSerial;
-                    string fallbackValidation = StringTable.GetString167(); byte[] fallback = ConvertRecords(preCreateParent, true);
-                    if (!ReferenceEquals(fallback, preCreateParent))
+                    ItemCount = savedItemCount; PendingIndex = savedPendingIndex;
+                    string fallbackValidation = StringTable.GetString167(); byte[] fallback = ConvertRecords(original, true);
+                    if (!ReferenceEquals(fallback, original))
                     {
-                        if (HasLegacyIndex) fallback = PreserveFields(preCreateParent, fallback);
-                        fallback = RemapEntries(fallback, keepSingletonWidth ? MainId : 0u);
+                        if (HasLegacyIndex) fallback = PreserveFields(original, fallback);
+                        fallback = RemapEntries(fallback, hasManifest ? MainId : 0u);
                         try { if (FormatVersion >= 21 && NeedsRebuild) fallback = ExpandRecords(fallback); ValidateRecords(fallback, DefaultId); if (UseCompression && FormatVersion <= 17) NeedsTempCopy = true; return fallback; }
-                        catch (InvalidDataException) { ItemCount = preCreateWidth; PendingIndex = preCreateSerial; }
+                        catch (InvalidDataException) { ItemCount = savedItemCount; PendingIndex = savedPendingIndex; }
                     }
-                    if (fallback == null) fallbackValidation = StringTable.GetString168(); else if (ReferenceEquals(fallback, preCreateParent)) fallbackValidation = StringTable.GetString169(); else try { ValidateRecords(fallback, DefaultId); } catch (InvalidDataException sample) { fallbackValidation = sample.Message; }
+                    if (fallback == null) fallbackValidation = StringTable.GetString168(); else if (ReferenceEquals(fallback, original)) fallbackValidation = StringTable.GetString169(); else try { ValidateRecords(fallback, DefaultId); } catch (InvalidDataException fallbackError) { fallbackValidation = fallbackError.Message; }
                     string sampleDirectory = Environment.GetEnvironmentVariable(StringTable.GetString170());
                     // Diagnostic dumps are written only when the environment variable names a
                     // directory. Write failures are ignored so that they never hide the validation
                     // error.
-                    if (!string.IsNullOrEmpty(sampleDirectory)) try { Directory.CreateDirectory(sampleDirectory); string path = Path.Combine(sampleDirectory, StringTable.GetString171() + index.ToString(StringTable.GetString172())); File.WriteAllBytes(path + StringTable.GetString173(), preCreateParent ?? new byte[0]); File.WriteAllBytes(path + StringTable.GetString174(), bytes ?? new byte[0]); File.WriteAllBytes(path + StringTable.GetString175(), fallback ?? new byte[0]); File.WriteAllText(path + StringTable.GetString176(), first.Message + Environment.NewLine + fallbackValidation); } catch { }
+                    if (!string.IsNullOrEmpty(sampleDirectory)) try { Directory.CreateDirectory(sampleDirectory); string path = Path.Combine(sampleDirectory, StringTable.GetString171() + index.ToString(StringTable.GetString172())); File.WriteAllBytes(path + StringTable.GetString173(), original ?? new byte[0]); File.WriteAllBytes(path + StringTable.GetString174(), bytes ?? new byte[0]); File.WriteAllBytes(path + StringTable.GetString175(), fallback ?? new byte[0]); File.WriteAllText(path + StringTable.GetString176(), first.Message + Environment.NewLine + fallbackValidation); } catch { }
                     // With compression on, this failure message still lets the converted bytes
                     // through, together with the counters they consumed.
-                    if (UseCompression && bytes != null && first.Message.IndexOf(StringTable.GetString177(), StringComparison.Ordinal) >= 0) { ItemCount = firstWidth; PendingIndex = firstSerial; return bytes; }
+                    if (UseCompression && bytes != null && first.Message.IndexOf(StringTable.GetString177(), StringComparison.Ordinal) >= 0) { ItemCount = firstItemCount; PendingIndex = firstPendingIndex; return bytes; }
                     throw new InvalidDataException(StringTable.GetString178() + index.ToString() + StringTable.GetString179() + first.Message + StringTable.GetString180() + fallbackValidation + StringTable.GetString181(), first);
                 }
             }
