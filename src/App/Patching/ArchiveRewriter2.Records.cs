@@ -645,12 +645,12 @@ namespace App.Patching
                 int p = 0; uint formatVersion = BitConverter.ToUInt32(content, p); p = 37;
                 uint groupCount, recordCount;
                 { groupCount = ReadCount(content, ref p); for (uint i = 0; i < groupCount; i++) { CheckRange(content, p, 56); p += 52; uint nMacro = BitConverter.ToUInt32(content, p); p += 4; p += nMacro == 1 ? 48 : 8; p += formatVersion == 0 ? 40 : 4; CheckRange(content, p, 0); } }
-                { recordCount = ReadCount(content, ref p); for (uint record = 0; record < recordCount; record++) { CheckRange(content, p, 5); uint serialSize = BitConverter.ToUInt32(content, p); if (expected != 0 && serialSize > expected) throw new InvalidDataException(StringTable.GetString185() + serialSize.ToString() + StringTable.GetString186() + expected.ToString() + StringTable.GetString187()); p += 5; if (formatVersion != 0) p++;
+                { recordCount = ReadCount(content, ref p); for (uint record = 0; record < recordCount; record++) { CheckRange(content, p, 5); uint recordId = BitConverter.ToUInt32(content, p); if (expected != 0 && recordId > expected) throw new InvalidDataException(StringTable.GetString185() + recordId.ToString() + StringTable.GetString186() + expected.ToString() + StringTable.GetString187()); p += 5; if (formatVersion != 0) p++;
                     uint entryCount;
-                    { entryCount = ReadCount(content, ref p); for (uint entry = 0; entry < entryCount; entry++) { CheckRange(content, p, 4); p += 2; byte flags = content[p++], flags2 = content[p++]; if ((flags & 1) != 0) p += 4; if ((flags & 2) != 0) p += 4; if ((flags & 4) != 0) p += 4; if ((flags & 8) != 0) p += 4; if ((flags & 16) != 0) p += 4; if ((flags & 32) != 0) p += 4; if ((flags & 64) != 0) p += 52; if ((flags & 128) != 0) p += 4; CheckRange(content, p, 0); if ((flags2 & 8) != 0) { uint flagCount = ReadCount(content, ref p); p = checked(p + (int)flagCount * 2); CheckRange(content, p, 0); } if ((flags2 & 32) != 0) { CheckRange(content, p, 1); if (content[p] != 0) p += 52; CheckRange(content, p, 0); } } }
-                    uint refCount = ReadCount(content, ref p); p = checked(p + (int)refCount * 8);
+                    { entryCount = ReadCount(content, ref p); for (uint entry = 0; entry < entryCount; entry++) { CheckRange(content, p, 4); p += 2; byte flags = content[p++], flags2 = content[p++]; if ((flags & 1) != 0) p += 4; if ((flags & 2) != 0) p += 4; if ((flags & 4) != 0) p += 4; if ((flags & 8) != 0) p += 4; if ((flags & 16) != 0) p += 4; if ((flags & 32) != 0) p += 4; if ((flags & 64) != 0) p += 52; if ((flags & 128) != 0) p += 4; CheckRange(content, p, 0); if ((flags2 & 8) != 0) { uint charCount = ReadCount(content, ref p); p = checked(p + (int)charCount * 2); CheckRange(content, p, 0); } if ((flags2 & 32) != 0) { CheckRange(content, p, 1); if (content[p] != 0) p += 52; CheckRange(content, p, 0); } } }
+                    uint pairCount = ReadCount(content, ref p); p = checked(p + (int)pairCount * 8);
                     CheckRange(content, p, 0);
-                    uint authorLength = ReadCount(content, ref p); p = checked(p + (int)authorLength + 1);
+                    uint textLength = ReadCount(content, ref p); p = checked(p + (int)textLength + 1);
                     CheckRange(content, p, 0);
                 } }
                 if (p != content.Length) throw new InvalidDataException(StringTable.GetString188() + (content.Length - p).ToString() + StringTable.GetString177());
@@ -663,16 +663,16 @@ namespace App.Patching
         {
             // Only a 3064-byte input is accepted: a 4-byte tag plus a 3060-byte body.
             if (data == null || data.Length != 3064 || Encoding.ASCII.GetString(data, 0, 4) != StringTable.GetString135()) return null;
-            byte[] v8 = CopySegment(data, 4, data.Length - 4);
-            if (BitConverter.ToUInt32(v8, 0) != 46 || BitConverter.ToUInt32(v8, 4) != 2 || BitConverter.ToUInt32(v8, 128) != 2 || BitConverter.ToUInt32(v8, 156) != 3 || BitConverter.ToUInt32(v8, 340) != 2 || BitConverter.ToUInt32(v8, 368) != 2 || BitConverter.ToUInt32(v8, 476) != 1) return null;
+            byte[] body = CopySegment(data, 4, data.Length - 4);
+            if (BitConverter.ToUInt32(body, 0) != 46 || BitConverter.ToUInt32(body, 4) != 2 || BitConverter.ToUInt32(body, 128) != 2 || BitConverter.ToUInt32(body, 156) != 3 || BitConverter.ToUInt32(body, 340) != 2 || BitConverter.ToUInt32(body, 368) != 2 || BitConverter.ToUInt32(body, 476) != 1) return null;
             // Bytes 280 to 339 of the body are dropped, giving 3060 - 60 = 3000 bytes.
-            byte[] out3000 = new byte[3000]; System.Buffer.BlockCopy(v8, 0, out3000, 0, 280); System.Buffer.BlockCopy(v8, 340, out3000, 280, v8.Length - 340); System.Buffer.BlockCopy(BitConverter.GetBytes(2), 0, out3000, 156, 4);
+            byte[] out3000 = new byte[3000]; System.Buffer.BlockCopy(body, 0, out3000, 0, 280); System.Buffer.BlockCopy(body, 340, out3000, 280, body.Length - 340); System.Buffer.BlockCopy(BitConverter.GetBytes(2), 0, out3000, 156, 4);
             int[,] offsets = { { 76, 1 }, { 140, 6 }, { 180, 0 }, { 184, 9 }, { 188, 8782182 }, { 192, 11665417 }, { 196, 42333 }, { 200, 216031 }, { 204, 42333 }, { 240, 0 }, { 244, 9 }, { 248, 8782182 }, { 252, 11665417 }, { 284, 7 }, { 296, 8 }, { 312, 9 }, { 364, 10 }, { 420, 11 }, { 596, 12 } };
             for (int i = 0; i < offsets.GetLength(0); i++) System.Buffer.BlockCopy(BitConverter.GetBytes(offsets[i, 1]), 0, out3000, offsets[i, 0], 4);
-            int pos = 4; int[] strideBeforeD6 = { 60, 12, 60, 12, 52, 152, 784 };
+            int pos = 4; int[] rowSizes = { 60, 12, 60, 12, 52, 152, 784 };
             // Fixed-stride sections are skipped, each as a count followed by count records of the
             // given size.
-            for (int i = 0; i < strideBeforeD6.Length; i++) { int count = BitConverter.ToInt32(out3000, pos); pos += 4 + count * strideBeforeD6[i]; }
+            for (int i = 0; i < rowSizes.Length; i++) { int count = BitConverter.ToInt32(out3000, pos); pos += 4 + count * rowSizes[i]; }
             int ruleCount = BitConverter.ToInt32(out3000, pos); pos += 4;
             // Each rule is 48 bytes, plus 68 when the word at offset 44 is nonzero and 12
             // otherwise.
@@ -681,15 +681,15 @@ namespace App.Patching
             foreach (int stride in trailingStrides) { int count = BitConverter.ToInt32(out3000, pos); pos += 4 + count * stride; }
             for (int index = 0; index < 46; index++)
             {
-                // Each of the 46 entries has 2 codes, plus 5 more if setup is over 1 and 5 more if
-                // it is over 2. The codes come after 24 bytes and constraints×2 bytes.
-                int setup = BitConverter.ToInt32(out3000, pos), constraints = BitConverter.ToInt32(out3000, pos + 20), longs = 2 + (setup > 1 ? 5 : 0) + (setup > 2 ? 5 : 0), longPos = pos + 24 + constraints * 2;
-                for (int i = 0; i < longs; i++)
+                // Each of the 46 entries has 2 codes, plus 5 more if kind is over 1 and 5 more if
+                // it is over 2. The codes come after 24 bytes and nameLength×2 bytes.
+                int kind = BitConverter.ToInt32(out3000, pos), nameLength = BitConverter.ToInt32(out3000, pos + 20), slotCount = 2 + (kind > 1 ? 5 : 0) + (kind > 2 ? 5 : 0), slotStart = pos + 24 + nameLength * 2;
+                for (int i = 0; i < slotCount; i++)
                 {
-                    int p = longPos + i * 4; uint value = BitConverter.ToUInt32(out3000, p), converted = MapCode(index, i, value);
+                    int p = slotStart + i * 4; uint value = BitConverter.ToUInt32(out3000, p), converted = MapCode(index, i, value);
                     if (converted != value) System.Buffer.BlockCopy(BitConverter.GetBytes(converted), 0, out3000, p, 4);
                 }
-                pos = longPos + longs * 4;
+                pos = slotStart + slotCount * 4;
             }
             byte[] output = new byte[out3000.Length + 4]; System.Buffer.BlockCopy(Encoding.ASCII.GetBytes(StringTable.GetString135()), 0, output, 0, 4); System.Buffer.BlockCopy(out3000, 0, output, 4, out3000.Length); return output;
         }
