@@ -318,7 +318,7 @@ internal static partial class ArchiveRewriter2 {
                 // Header words 0, 4 and 12 are saved before conversion and written back at the end
                 // when extended data is present. Bytes 8..11 are not restored.
                 bool restoreHeader = HasLegacyIndex && data != null && data.Length >= 16;
-                bool keepPagedTable = restoreHeader && savedSecond != uint.MaxValue && savedFourth != uint.MaxValue;
+                bool hasHeaderReferences = restoreHeader && savedSecond != uint.MaxValue && savedFourth != uint.MaxValue;
                 bool hasManifest = HasManifestEntries(data);
                 // A source at version 22 or later goes through both conversions, the v22 one
                 // first.
@@ -339,7 +339,7 @@ internal static partial class ArchiveRewriter2 {
                 }
                 data = RemapEntries(data, hasManifest ? MainId : 0u);
                 if (HasLegacyIndex) {
-                    data = MergeWithSource(data, original, savedItemCount, keepPagedTable);
+                    data = MergeWithSource(data, original, savedItemCount, hasHeaderReferences);
                 }
                 if (HasLegacyIndex && FormatVersion == 22 && Environment.GetEnvironmentVariable(Strings.xa()) == Strings.xb()) {
                     data = PatchFromSource(original, data, index, savedItemCount);

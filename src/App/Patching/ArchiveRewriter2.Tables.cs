@@ -1055,7 +1055,7 @@ namespace App.Patching
 		/// attributes, the object whose four keys Upgrader.AdjustJsonBlock copies): the name under
 		/// GetString81 and the value under GetString82. When three or more entries carry such
 		/// settings, the first three give the three criteria (name, GetString82 and GetString83
-		/// values). A record without settings gives a reference that matches nothing (ht 0).
+		/// values). A record without settings gives a reference that matches nothing (Value 0).
 		/// </summary>
 		private static IList<ReferenceEntry> ToReferences(IList<ItemRecord> records)
 		{
@@ -1069,8 +1069,8 @@ namespace App.Patching
 				IDictionary<string, object> settings = Upgrader.GetChild(record.Attributes, StringTable.GetString78()) ?? Upgrader.GetChild(record.Attributes, StringTable.GetString79());
 				ReferenceEntry reference = new ReferenceEntry
 				{
-					hs = GetText(settings, StringTable.GetString81()),
-					ht = (uint)Upgrader.GetInt(settings, StringTable.GetString82())
+					Name = GetText(settings, StringTable.GetString81()),
+					Value = (uint)Upgrader.GetInt(settings, StringTable.GetString82())
 				};
 				List<IDictionary<string, object>> criteria = new List<IDictionary<string, object>>();
 				foreach (RecordEntry entry in record.Entries)
@@ -1083,16 +1083,16 @@ namespace App.Patching
 				}
 				if (criteria.Count >= 3)
 				{
-					reference.id = true;
-					reference.hu = GetText(criteria[0], StringTable.GetString81());
-					reference.hv = (uint)Upgrader.GetInt(criteria[0], StringTable.GetString82());
-					reference.hw = (uint)Upgrader.GetInt(criteria[0], StringTable.GetString83());
-					reference.hx = GetText(criteria[1], StringTable.GetString81());
-					reference.hy = (uint)Upgrader.GetInt(criteria[1], StringTable.GetString82());
-					reference.hz = (uint)Upgrader.GetInt(criteria[1], StringTable.GetString83());
-					reference.ia = GetText(criteria[2], StringTable.GetString81());
-					reference.ib = (uint)Upgrader.GetInt(criteria[2], StringTable.GetString82());
-					reference.ic = (uint)Upgrader.GetInt(criteria[2], StringTable.GetString83());
+					reference.HasCriteria = true;
+					reference.FirstName = GetText(criteria[0], StringTable.GetString81());
+					reference.FirstValue = (uint)Upgrader.GetInt(criteria[0], StringTable.GetString82());
+					reference.FirstExtra = (uint)Upgrader.GetInt(criteria[0], StringTable.GetString83());
+					reference.SecondName = GetText(criteria[1], StringTable.GetString81());
+					reference.SecondValue = (uint)Upgrader.GetInt(criteria[1], StringTable.GetString82());
+					reference.SecondExtra = (uint)Upgrader.GetInt(criteria[1], StringTable.GetString83());
+					reference.ThirdName = GetText(criteria[2], StringTable.GetString81());
+					reference.ThirdValue = (uint)Upgrader.GetInt(criteria[2], StringTable.GetString82());
+					reference.ThirdExtra = (uint)Upgrader.GetInt(criteria[2], StringTable.GetString83());
 				}
 				references.Add(reference);
 			}
