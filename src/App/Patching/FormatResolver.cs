@@ -36,9 +36,9 @@ namespace App.Patching
             return info;
         }
 
-        public static bool TryResolve(string sourcePath, string targetPath, int version, out string outputPath, out string message)
+        public static bool TryResolve(string sourcePath, string targetPath, int version, out string message, out string error)
         {
-            return Upgrader.TryUpgradeToVersion(sourcePath, targetPath, version, out outputPath, out message);
+            return Upgrader.TryUpgradeToVersion(sourcePath, targetPath, version, out message, out error);
         }
     }
 
