@@ -266,7 +266,7 @@ namespace App.Patching
             int treeLength = (int)ReadUInt32(data, 12);
             int treeSize = (int)ReadUInt32(data, 16);
             // The stored size of the length table includes an 8-byte trailer, which is subtracted
-            // here. The tree slice at line 184 likewise drops 8 bytes from treeLength.
+            // here. The tree slice below likewise drops 8 bytes from treeLength.
             int stringsLength = (int)ReadUInt32(data, 20) - 8;
             int stringsSize = (int)ReadUInt32(data, 24);
             byte[] tree = Inflate(Slice(data, 36, treeLength - 8), treeSize);
@@ -1391,7 +1391,7 @@ namespace App.Patching
                     offset += 4;
                     if (flag == 1u) offset += 40;
                     // Version 0 records carry 36 extra bytes per entry, and versions above 0 carry
-                    // one extra byte per group header (line 1120).
+                    // one extra byte per group header (see the group loop below).
                     if (version == 0u) offset += 36;
                     if (offset < 0 || offset > data.Length) return;
                 }
@@ -1522,7 +1522,7 @@ namespace App.Patching
             // The target name value is raised to the source value, never lowered.
             if (source.NameOffset < 0 || target.NameOffset < 0 || ReadUInt32(data, source.NameOffset) <= ReadUInt32(data, target.NameOffset)) return;
             WriteUInt32(data, target.NameOffset, ReadUInt32(data, source.NameOffset));
-            // The library value is written only when the lookup at line 190 found an id on this
+            // The library value is written only when the lookup in RewriteCatalogNode found an id on this
             // thread.
             if (_resolvedLunaObjectLibrary == 0 || library.ValueOffset < 0 || library.ValueEndOffset < 0) return;
             WriteUInt16(data, library.ValueOffset, _resolvedLunaObjectLibrary);
@@ -1911,7 +1911,7 @@ namespace App.Patching
             });
             Dictionary<uint, uint> recordMap = new Dictionary<uint, uint>(sorted.Count * 2);
             for (int index = 0; index < sorted.Count; index++) recordMap[sorted[index].RecordId] = (uint)(index + 1);
-            // Records are remapped in original order but written in sorted order (line 1623).
+            // Records are remapped in original order but written in sorted order (below).
             foreach (IndexedRecord record in records)
             {
                 int start = record.StartOffset;
